@@ -1,0 +1,632 @@
+using Evtelio;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml;
+
+namespace Evtelio
+{
+    public class CSXSDFormatAdapter
+    {
+        private CSPattern _pattern;
+        private Dictionary<int, CSXSDVendor> vendors;
+        private struct CSXSDVendor
+        {
+            public string Code;
+            public string Title;
+        }
+        public CSPattern pattern
+        {
+            get
+            {
+                return this._pattern;
+            }
+        }
+        private uint ROL4(uint Val, uint Iterations)
+        {
+            uint num = Val;
+            uint num2 = Val;
+            uint num3 = 32u;
+            uint num4 = Iterations % num3;
+            return (num << (int)num4) | (num2 >> (int)(num3 - num4));
+        }
+        private void ObfuscateRandomizer(ref uint[] RandVal1Ptr, ref uint RandVal2Ptr, ref uint[] Array)
+        {
+            uint num = 0u;
+            RandVal2Ptr = ((RandVal1Ptr[3] & 255u) | ((BitConverter.GetBytes(RandVal1Ptr[2])[2] | ((RandVal1Ptr[0] << 8 | BitConverter.GetBytes(RandVal1Ptr[1])[1]) << 8)) << 8));
+            byte[] bytes = new byte[16];
+            for (int i = 0; i < 4; i++)
+            {
+                byte[] bytes2 = BitConverter.GetBytes(RandVal1Ptr[i]);
+                for (int j = 0; j < 4; j++)
+                {
+                    bytes[i * 4 + j] = bytes2[j];
+                }
+            }
+            do
+            {
+                Array[(int)num] = (BitConverter.ToUInt32(bytes, (int)(4 * (num / 4u))) >> (int)(num % 4u) & 31u);
+                num += 1u;
+            }
+            while (num < 16u);
+        }
+        private void PreloadVendorList()
+        {
+            this.vendors = new Dictionary<int, CSXSDVendor>();
+            string text = "";
+            using (StreamReader streamReader = new StreamReader(MainActivity.CurrentInstance.Assets.Open("xml/PTMVendors.xml")))
+            {
+                text = streamReader.ReadToEnd();
+            }
+            if (text != "")
+            {
+                XmlDocument xmlDocument = new XmlDocument();
+                xmlDocument.LoadXml(text);
+                foreach (XmlNode xmlNode in xmlDocument.LastChild.ChildNodes)
+                {
+                    XmlElement xmlElement = (XmlElement)xmlNode;
+                    int key = Convert.ToInt32(xmlNode.Attributes["id"].Value);
+                    CSXSDFormatAdapter.CSXSDVendor value = default(CSXSDFormatAdapter.CSXSDVendor);
+                    foreach (XmlNode xmlNode2 in xmlElement.ChildNodes)
+                    {
+                        if (xmlNode2.Name == "code")
+                        {
+                            value.Code = xmlNode2.InnerText;
+                        }
+                        if (xmlNode2.Name == "title")
+                        {
+                            value.Title = xmlNode2.InnerText;
+                        }
+                    }
+                    this.vendors.Add(key, value);
+                }
+            }
+        }
+        private string ReadStringTrim(byte[] data, int offset, int length)
+        {
+            string text = Encoding.Default.GetString(data, offset, length);
+            return new Regex("\\0.*").Replace(text, "");
+        }
+        public CSXSDFormatAdapter(string filePath, bool headerOnly = false)
+        {
+            this.PreloadVendorList();
+            byte[] array = new byte[1024];
+            FileStream fileStream;
+            try
+            {
+                fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
+            } catch
+            {
+                return;
+            }
+            fileStream.Read(array, 0, 2);
+            if (BitConverter.ToUInt16(array, 0) != 1296)
+            {
+                fileStream.Close();
+                return;
+            }
+            this._pattern = new CSPattern(filePath);
+            fileStream.Seek(741L, SeekOrigin.Begin);
+            fileStream.Read(array, 0, 14);
+            this._pattern.Width = BitConverter.ToUInt16(array, 0);
+            this._pattern.Height = BitConverter.ToUInt16(array, 2);
+            uint num = BitConverter.ToUInt32(array, 4);
+            ushort num2 = BitConverter.ToUInt16(array, 8);
+            this._pattern.ThreadCountX = BitConverter.ToUInt16(array, 10);
+            this._pattern.ThreadCountY = BitConverter.ToUInt16(array, 12);
+            fileStream.Seek(761L, SeekOrigin.Begin);
+            fileStream.Read(array, 0, 1);
+            int num3 = (int)array[0];
+            int num4 = 123;
+            fileStream.Seek(763L, SeekOrigin.Begin);
+            for (int i = 0; i < num3; i++)
+            {
+                fileStream.Read(array, 0, num4);
+                CSColor cScolor = new CSColor(i);
+                int key = (int)array[2];
+                if (this.vendors.ContainsKey(key))
+                {
+                    cScolor.VendorCode = this.vendors[key].Code;
+                    cScolor.VendorTitle = this.vendors[key].Title;
+                }
+                else
+                {
+                    cScolor.VendorCode = "ZZZ";
+                    cScolor.VendorTitle = "Unknown";
+                }
+                cScolor.ColorCode = this.ReadStringTrim(array, 3, 11);
+                cScolor.ColorTitle = this.ReadStringTrim(array, 14, 41);
+                cScolor.RGB = new CSRGB((int)array[55], (int)array[56], (int)array[57]);
+                int num5 = (int)BitConverter.ToUInt16(array, 59);
+                int num6 = 61;
+                for (int j = 0; j < 4; j++)
+                {
+                    key = (int)array[num6];
+                    num6++;
+                    string colorCode = this.ReadStringTrim(array, num6, 11);
+                    num6 += 11;
+                    if (j < num5)
+                    {
+                        string vendorTitle;
+                        string vendorCode;
+                        if (this.vendors.ContainsKey(key))
+                        {
+                            vendorCode = this.vendors[key].Code;
+                            vendorTitle = this.vendors[key].Title;
+                        }
+                        else
+                        {
+                            vendorCode = "ZZZ";
+                            vendorTitle = "Unknown";
+                        }
+                        CSColor.BlendColor item = new CSColor.BlendColor
+                        {
+                            VendorCode = vendorCode,
+                            VendorTitle = vendorTitle,
+                            ColorCode = colorCode
+                        };
+                        cScolor.Blends.Add(item);
+                    }
+                }
+                for (int k = 0; k < num5; k++)
+                {
+                    cScolor.Blends[k].Strands.Full = (int)array[num6];
+                    cScolor.Blends[k].Strands.Half = (int)array[num6];
+                    cScolor.Blends[k].Strands.Quarter = (int)array[num6];
+                    cScolor.Blends[k].Strands.ThreeQuarter = (int)array[num6];
+                    cScolor.Blends[k].Strands.Petit = (int)array[num6];
+                    cScolor.Blends[k].Strands.FrenchKnot = (int)array[num6];
+                    cScolor.Blends[k].Strands.BackStitch = (int)array[num6];
+                    num6++;
+                }
+                this._pattern.Colors.Add(cScolor);
+            }
+            fileStream.Seek((long)(num3 * 2), SeekOrigin.Current);
+            for (int l = 0; l < num3 * 9; l++)
+            {
+                fileStream.Read(array, 0, 2);
+                int num9 = (int)BitConverter.ToUInt16(array, 0);
+                if (num9 > 0)
+                {
+                    byte[] data = new byte[num9];
+                    fileStream.Read(data, 0, num9);
+                }
+            }
+            for (int m = 0; m < num3 * 8; m++)
+            {
+                int num10 = (int)Math.Floor((double)((float)m / 8f));
+                int num11 = m % 8;
+                fileStream.Read(array, 0, 2);
+                int num12 = (int)BitConverter.ToUInt16(array, 0);
+                switch (num11)
+                {
+                    case 0:
+                        this._pattern.Colors[num10].Strands.Full = num12;
+                        break;
+                    case 1:
+                        this._pattern.Colors[num10].Strands.Half = num12;
+                        break;
+                    case 2:
+                        this._pattern.Colors[num10].Strands.Quarter = num12;
+                        break;
+                    case 3:
+                        this._pattern.Colors[num10].Strands.BackStitch = num12;
+                        break;
+                    case 4:
+                        this._pattern.Colors[num10].Strands.FrenchKnot = num12;
+                        break;
+                    case 5:
+                        this._pattern.Colors[num10].Strands.Petit = num12;
+                        break;
+                }
+            }
+            fileStream.Seek(2400L, SeekOrigin.Current);
+            fileStream.Seek(2400L, SeekOrigin.Current);
+            fileStream.Seek(960L, SeekOrigin.Current);
+            fileStream.Seek(2400L, SeekOrigin.Current);
+            fileStream.Seek(2400L, SeekOrigin.Current);
+            fileStream.Seek(2400L, SeekOrigin.Current);
+            fileStream.Seek(2400L, SeekOrigin.Current);
+            ushort[] array2 = new ushort[num3];
+            string[] array3 = new string[num3];
+            for (int n = 0; n < 240; n++)
+            {
+                fileStream.Read(array, 0, 53);
+                if (n < num3)
+                {
+                    array3[n] = this.ReadStringTrim(array, 0, 33);
+                    array2[n] = 0;
+                }
+            }
+            for (int num13 = 0; num13 < num3 * 6; num13++)
+            {
+                fileStream.Read(array, 0, 2);
+                int num14 = (int)Math.Floor((double)((float)num13 / 6f));
+                int num15 = num13 % 6;
+                if (num15 == 0 && array[1] != 255 && BitConverter.ToInt16(array, 0) >= 0)
+                {
+                    array2[num14] = BitConverter.ToUInt16(array, 0);
+                }
+                if (num15 > 0 && array2[num14] == 0 && array[1] != 255 && BitConverter.ToInt16(array, 0) >= 0)
+                {
+                    array2[num14] = BitConverter.ToUInt16(array, 0);
+                }
+            }
+            fileStream.Read(array, 0, 53);
+            string text2 = this.ReadStringTrim(array, 0, 33);
+            fileStream.Seek(33L, SeekOrigin.Current);
+            fileStream.Seek(2L, SeekOrigin.Current);
+            fileStream.Seek(4L, SeekOrigin.Current);
+            fileStream.Seek(28L, SeekOrigin.Current);
+            fileStream.Seek(120L, SeekOrigin.Current);
+            fileStream.Seek(120L, SeekOrigin.Current);
+            fileStream.Seek(12L, SeekOrigin.Current);
+            fileStream.Seek(2L, SeekOrigin.Current);
+            fileStream.Seek(2L, SeekOrigin.Current);
+            fileStream.Seek(101L, SeekOrigin.Current);
+            fileStream.Read(array, 0, 3);
+            this.pattern.canvas.DefaultRGB = new CSRGB((int)array[0], (int)array[1], (int)array[2]);
+            fileStream.Seek(65L, SeekOrigin.Current);
+            fileStream.Read(array, 0, 41);
+            this.pattern.info.title = this.ReadStringTrim(array, 0, 41);
+            fileStream.Read(array, 0, 41);
+            this.pattern.info.author = this.ReadStringTrim(array, 0, 41);
+            fileStream.Read(array, 0, 41);
+            this.pattern.info.company = this.ReadStringTrim(array, 0, 41);
+            fileStream.Read(array, 0, 201);
+            this.pattern.info.copyright = this.ReadStringTrim(array, 0, 201);
+            fileStream.Seek(2049L, SeekOrigin.Current);
+            fileStream.Seek(6L, SeekOrigin.Current);
+            fileStream.Read(array, 0, 31);
+            this.pattern.canvas.Title = this.ReadStringTrim(array, 0, 31);
+            fileStream.Seek(216L, SeekOrigin.Current);
+            fileStream.Read(array, 0, 14);
+            this._pattern.strands.Full = BitConverter.ToUInt16(array, 0);
+            this._pattern.strands.Half = BitConverter.ToUInt16(array, 2);
+            this._pattern.strands.Quarter = BitConverter.ToUInt16(array, 4);
+            this._pattern.strands.BackStitch = BitConverter.ToUInt16(array, 6);
+            this._pattern.strands.Petit = BitConverter.ToUInt16(array, 8);
+            this._pattern.strands.FrenchKnot = 2;
+            this._pattern.strands.ThreeQuarter = 2;
+            for (int num16 = 0; num16 < this.pattern.Colors.Count; num16++)
+            {
+                CSColor cScolor2 = this.pattern.Colors[num16];
+                if (array2[num16] > 0)
+                {
+                    string key2 = array3[num16].Replace("@", "");
+                    if (!CSFormatReader.FontRelations.ContainsKey(key2))
+                    {
+                        key2 = text2.Replace("@", "");
+                    }
+                    if (CSFormatReader.FontRelations.ContainsKey(key2) && CSFormatReader.FontRelations[key2].ContainsKey(array2[num16]))
+                    {
+                        ushort num17 = CSFormatReader.FontRelations[key2][array2[num16]];
+                        this.pattern.Colors[num16].Symbol = new String(Convert.ToChar(num17), 1);
+                        if (!this.pattern.UsedColorSymbols.ContainsKey(num17))
+                        {
+                            this.pattern.UsedColorSymbols.Add(num17, true);
+                        }
+                    }
+                }
+                if (cScolor2.Strands.BackStitch == 0)
+                {
+                    cScolor2.Strands.BackStitch = this._pattern.strands.BackStitch;
+                }
+                if (cScolor2.Strands.FrenchKnot == 0)
+                {
+                    cScolor2.Strands.FrenchKnot = this._pattern.strands.FrenchKnot;
+                }
+                if (cScolor2.Strands.Full == 0)
+                {
+                    cScolor2.Strands.Full = this._pattern.strands.Full;
+                }
+                if (cScolor2.Strands.Half == 0)
+                {
+                    cScolor2.Strands.Half = this._pattern.strands.Half;
+                }
+                if (cScolor2.Strands.Petit == 0)
+                {
+                    cScolor2.Strands.Petit = this._pattern.strands.Petit;
+                }
+                if (cScolor2.Strands.Quarter == 0)
+                {
+                    cScolor2.Strands.Quarter = this._pattern.strands.Quarter;
+                }
+                if (cScolor2.Strands.ThreeQuarter == 0)
+                {
+                    cScolor2.Strands.ThreeQuarter = this._pattern.strands.ThreeQuarter;
+                }
+            }
+            if (headerOnly)
+            {
+                fileStream.Close();
+                return;
+            }
+            fileStream.Seek(16994L, SeekOrigin.Current);
+            this.LoadStitches(fileStream, num);
+            fileStream.Seek(2L, SeekOrigin.Current);
+            fileStream.Read(array, 0, 2);
+            ushort num18 = BitConverter.ToUInt16(array, 0);
+            for (int num19 = 0; num19 < (int)num18; num19++)
+            {
+                fileStream.Read(array, 0, 2);
+                if (BitConverter.ToUInt16(array, 0) == 4)
+                {
+                    fileStream.Seek(2L, SeekOrigin.Current);
+                    fileStream.Read(array, 0, 4);
+                    if (Encoding.ASCII.GetString(array, 0, 4) == "sps1")
+                    {
+                        fileStream.Seek(256L, SeekOrigin.Current);
+                        fileStream.Seek(256L, SeekOrigin.Current);
+                        fileStream.Seek(2L, SeekOrigin.Current);
+                        int num20 = 0;
+                        while (num20 < 3)
+                        {
+                            fileStream.Read(array, 0, 10);
+                            fileStream.Read(array, 0, 2);
+                            if (BitConverter.ToUInt16(array, 0) == 1296)
+                            {
+                                fileStream.Read(array, 0, 2);
+                                ushort num21 = BitConverter.ToUInt16(array, 0);
+                                if (num21 > 0)
+                                {
+                                    List<CSNode> list = new List<CSNode>();
+                                    List<CSBackstitch> list2 = new List<CSBackstitch>();
+                                    this.LoadJoints(fileStream, num21, ref list, ref list2);
+                                }
+                                num20++;
+                                continue;
+                            }
+                            break;
+                        }
+                    }
+                }
+            }
+            this.LoadJoints(fileStream, num2, ref this._pattern.nodes, ref this._pattern.backstitches);
+            fileStream.Close();
+        }
+        private void LoadJoints(FileStream fs, ushort count, ref List<CSNode> nodes, ref List<CSBackstitch> backstitches)
+        {
+            byte[] array = new byte[512];
+            for (int i = 0; i < (int)count; i++)
+            {
+                fs.Read(array, 0, 2);
+                ushort num = BitConverter.ToUInt16(array, 0);
+                switch (num)
+                {
+                    case 2:
+                    case 5:
+                    {
+                        fs.Read(array, 0, 12);
+                        CSBackstitch cSbackstitch = new CSBackstitch();
+                        cSbackstitch.x1 = BitConverter.ToUInt16(array, 2);
+                        cSbackstitch.y1 = BitConverter.ToUInt16(array, 4);
+                        cSbackstitch.x2 = BitConverter.ToUInt16(array, 6);
+                        cSbackstitch.y2 = BitConverter.ToUInt16(array, 8);
+                        if (array[10] < this._pattern.Colors.Count)
+                        {
+                            cSbackstitch.color = this._pattern.Colors[(int)array[10]];
+                        }
+                        backstitches.Add(cSbackstitch);
+                        break;
+                    }
+                    case 4:
+                        fs.Seek(23L, SeekOrigin.Current);
+                        break;
+                    case 6:
+                    {
+                        CSNode cSnode = new CSNode();
+                        cSnode.Type = CSNode.NodeType.Bead;
+                        fs.Read(array, 0, 10);
+                        cSnode.X = (int)BitConverter.ToUInt16(array, 2);
+                        cSnode.Y = (int)BitConverter.ToUInt16(array, 4);
+                        if (array[6] < this._pattern.Colors.Count)
+                        {
+                            cSnode.Color = this._pattern.Colors[(int)array[6]];
+                        }
+                        nodes.Add(cSnode);
+                        break;
+                    }
+                    default:
+                    {
+                        if (num == 1)
+                        {
+                            CSNode cSnode2 = new CSNode();
+                            cSnode2.Type = CSNode.NodeType.FrenchKnot;
+                            fs.Read(array, 0, 12);
+                            cSnode2.X = (int)BitConverter.ToUInt16(array, 2);
+                            cSnode2.Y = (int)BitConverter.ToUInt16(array, 4);
+                            if (array[10] < this._pattern.Colors.Count)
+                            {
+                                cSnode2.Color = this._pattern.Colors[(int)array[10]];
+                            }
+                            nodes.Add(cSnode2);
+                        }
+                        else
+                        {
+                            fs.Seek(3L, SeekOrigin.Current);
+                            fs.Read(array, 0, 2);
+                            ushort num2 = BitConverter.ToUInt16(array, 0);
+                            fs.Seek((long)((int)(num2 * 4)), SeekOrigin.Current);
+                        }
+                        break;
+                    }
+                }
+            }
+        }
+        private void LoadStitches(FileStream fs, uint propCount)
+        {
+            byte[] array = new byte[32768];
+            uint num = 1073741824u;
+            uint num2 = 2147483648u;
+            int num3 = this._pattern.Width * this._pattern.Height;
+            List<uint> list = new List<uint>();
+            uint num4 = 0u;
+            uint[] array2 = new uint[16];
+            uint[] array3 = new uint[4];
+            for (int i = 0; i < 4; i++)
+            {
+                fs.Read(array, 0, 4);
+                array3[i] = BitConverter.ToUInt32(array, 0);
+            }
+            this.ObfuscateRandomizer(ref array3, ref num4, ref array2);
+            int num5 = 0;
+            while (list.Count < num3)
+            {
+                fs.Read(array, 0, 4);
+                uint num7 = BitConverter.ToUInt32(array, 0);
+                if (num7 > (uint)(array.Length / 4))
+                {
+                    break;
+                }
+                if (num7 != 0u)
+                {
+                    fs.Read(array, 0, (int)(num7 * 4u));
+                    uint[] array4 = new uint[(int)num7];
+                    for (int j = 0; j < (int)num7; j++)
+                    {
+                        array4[j] = BitConverter.ToUInt32(array, j * 4);
+                        array4[j] = (array4[j] ^ num4 ^ array3[0]);
+                        num4 = this.ROL4(num4, array2[num5]);
+                        array3[0] += array3[1];
+                        num5 = (num5 + 1) % 16;
+                    }
+                    for (int k = 0; k < (int)num7; k++)
+                    {
+                        int num8 = 1;
+                        if ((array4[k] & num) != 0u && (array4[k] & num2) == 0u)
+                        {
+                            num8 = ((int)array4[k] & 1073741823) >> 16;
+                            k++;
+                        }
+                        while (num8 > 0)
+                        {
+                            list.Add(array4[k]);
+                            num8--;
+                        }
+                    }
+                }
+            }
+            List<byte[]> list2 = new List<byte[]>();
+            for (int l = 0; (long)l < (long)((ulong)propCount); l++)
+            {
+                byte[] array5 = new byte[10];
+                fs.Read(array5, 0, 10);
+                list2.Add(array5);
+            }
+            for (int m = 0; m < num3; m++)
+            {
+                if (m >= list.Count)
+                {
+                    break;
+                }
+                byte[] bytes = BitConverter.GetBytes(list[m]);
+                if (bytes[3] != 15)
+                {
+                    int num9 = (int)Math.Floor((double)((float)m / (float)this._pattern.Width));
+                    int offset = m % this._pattern.Width * this._pattern.Height + num9;
+                    if ((bytes[3] & 128) != 0)
+                    {
+                        uint num10 = (list[m] & 65535u) >> 11 << 15;
+                        uint num11 = (list[m] >> 16 & 32767u) + num10;
+                        if (num11 < (uint)list2.Count)
+                        {
+                            byte[] array6 = list2[(int)num11];
+                            if ((array6[0] & 1) != 0)
+                            {
+                                CSStitch cSstitch = new CSStitch();
+                                cSstitch.Color = this._pattern.Colors[(int)array6[2]];
+                                cSstitch.Offset = (uint)offset;
+                                cSstitch.Type = CSStitch.StitchType.HalfTop;
+                                this._pattern.stitches.Add(cSstitch);
+                            }
+                            if ((array6[0] & 2) != 0)
+                            {
+                                CSStitch cSstitch2 = new CSStitch();
+                                cSstitch2.Color = this._pattern.Colors[(int)array6[3]];
+                                cSstitch2.Offset = (uint)offset;
+                                cSstitch2.Type = CSStitch.StitchType.HalfBottom;
+                                this._pattern.stitches.Add(cSstitch2);
+                            }
+                            if ((array6[0] & 4) != 0)
+                            {
+                                CSStitch cSstitch3 = new CSStitch();
+                                cSstitch3.Color = this._pattern.Colors[(int)array6[4]];
+                                cSstitch3.Offset = (uint)offset;
+                                cSstitch3.Type = CSStitch.StitchType.QuarterTL;
+                                this._pattern.stitches.Add(cSstitch3);
+                            }
+                            if ((array6[0] & 16) != 0)
+                            {
+                                CSStitch cSstitch4 = new CSStitch();
+                                cSstitch4.Color = this._pattern.Colors[(int)array6[6]];
+                                cSstitch4.Offset = (uint)offset;
+                                cSstitch4.Type = CSStitch.StitchType.QuarterTR;
+                                this._pattern.stitches.Add(cSstitch4);
+                            }
+                            if ((array6[0] & 32) != 0)
+                            {
+                                CSStitch cSstitch5 = new CSStitch();
+                                cSstitch5.Color = this._pattern.Colors[(int)array6[7]];
+                                cSstitch5.Offset = (uint)offset;
+                                cSstitch5.Type = CSStitch.StitchType.QuarterBR;
+                                this._pattern.stitches.Add(cSstitch5);
+                            }
+                            if ((array6[0] & 8) != 0)
+                            {
+                                CSStitch cSstitch6 = new CSStitch();
+                                cSstitch6.Color = this._pattern.Colors[(int)array6[5]];
+                                cSstitch6.Offset = (uint)offset;
+                                cSstitch6.Type = CSStitch.StitchType.QuarterBL;
+                                this._pattern.stitches.Add(cSstitch6);
+                            }
+                            if ((array6[1] & 1) != 0)
+                            {
+                                CSStitch cSstitch7 = new CSStitch();
+                                cSstitch7.Color = this._pattern.Colors[(int)array6[4]];
+                                cSstitch7.Offset = (uint)offset;
+                                cSstitch7.Type = CSStitch.StitchType.PetitTL;
+                                this._pattern.stitches.Add(cSstitch7);
+                            }
+                            if ((array6[1] & 4) != 0)
+                            {
+                                CSStitch cSstitch8 = new CSStitch();
+                                cSstitch8.Color = this._pattern.Colors[(int)array6[6]];
+                                cSstitch8.Offset = (uint)offset;
+                                cSstitch8.Type = CSStitch.StitchType.PetitTR;
+                                this._pattern.stitches.Add(cSstitch8);
+                            }
+                            if ((array6[1] & 8) != 0)
+                            {
+                                CSStitch cSstitch9 = new CSStitch();
+                                cSstitch9.Color = this._pattern.Colors[(int)array6[7]];
+                                cSstitch9.Offset = (uint)offset;
+                                cSstitch9.Type = CSStitch.StitchType.PetitBR;
+                                this._pattern.stitches.Add(cSstitch9);
+                            }
+                            if ((array6[1] & 2) != 0)
+                            {
+                                CSStitch cSstitch10 = new CSStitch();
+                                cSstitch10.Color = this._pattern.Colors[(int)array6[5]];
+                                cSstitch10.Offset = (uint)offset;
+                                cSstitch10.Type = CSStitch.StitchType.PetitBL;
+                                this._pattern.stitches.Add(cSstitch10);
+                            }
+                        }
+                    }
+                    else
+                    {
+                        CSStitch cSstitch11 = new CSStitch();
+                        cSstitch11.Color = this._pattern.Colors[(int)bytes[2]];
+                        cSstitch11.Offset = (uint)offset;
+                        cSstitch11.Type = CSStitch.StitchType.Full;
+                        this._pattern.stitches.Add(cSstitch11);
+                    }
+                }
+            }
+        }
+    }
+}
