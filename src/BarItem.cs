@@ -11,13 +11,6 @@ using Android.Widget;
 
 namespace Evtelio
 {
-	/// <summary>
-	/// Receives notice when a child item is added or when an item's displayed properties change.
-	/// </summary>
-	public interface ICSBarItemHolder {
-		void ItemAdded (CSBarItem item);
-		void ItemRequestsUpdate (CSBarItem item);
-    }
     /// <summary>
     /// A bar entry that can hold sub-items of its own. When it has any, Text and Glyph come from
     /// the selected sub-item. An item acts as the holder of its own Items.

@@ -78,7 +78,7 @@ namespace Evtelio
 			float factor = Renderer.Factor;
 
 			List<float> vertices = new List<float>();
-			foreach (CSBackstitch backstitch in Renderer.Pattern.Backstitches)
+			foreach (CSBackstitch backstitch in Renderer.Pattern.backstitches)
 			{
 				// Segments whose colour is disabled are left out entirely.
 				if (!backstitch.color.Enabled) continue;

@@ -1375,11 +1375,11 @@ namespace Evtelio
 
             // Idle crops get a light veil at 0.7 with black outline and text. Editing switches to
             // a dark veil at 0.5 with white outline and text.
-            var veilOpacity = (view.CropState == CSView.CropStates.NotActive) ? 0.7f : 0.5f;
-            var veilBrightness = (view.CropState == CSView.CropStates.NotActive) ? 1 : 0;
-            var outlineBrightness = (view.CropState == CSView.CropStates.NotActive) ? 0 : 1;
+            var veilOpacity = (view.CropState == CSView.CropStates.Show) ? 0.7f : 0.5f;
+            var veilBrightness = (view.CropState == CSView.CropStates.Show) ? 1 : 0;
+            var outlineBrightness = (view.CropState == CSView.CropStates.Show) ? 0 : 1;
             var outlineWidth = view.DPIFactor * gridLineWidth;
-            var textBrightness = (view.CropState == CSView.CropStates.NotActive) ? 0 : 1;
+            var textBrightness = (view.CropState == CSView.CropStates.Show) ? 0 : 1;
             var markerSize = view.DPIFactor * textureSize;
 
             var markerLineWidth = outlineWidth;
@@ -1445,7 +1445,7 @@ namespace Evtelio
             GLES20.GlEnableVertexAttribArray(genericRGBATexturedUVSlot);
             GLES20.GlVertexAttribPointer(genericRGBATexturedUVSlot, 2, GLES20.GlFloat, false, 8 * sizeof(float), 6 * sizeof(float));
 
-            if (view.CropState != CSView.CropStates.NotActive)
+            if (view.CropState != CSView.CropStates.Show)
             {
                 // The bottom-right quadrant of the shape atlas, which holds the circle (cell 3 in
                 // PrepareShapeTexture).
@@ -1514,7 +1514,7 @@ namespace Evtelio
                 // Labels draw only when they fit. An idle crop needs 1.5 times the text width; an
                 // edited one needs the text width plus 1.5 text heights. For example, 30 px text
                 // on an idle crop needs more than 45 px.
-                var veilThreshold = (view.CropState == CSView.CropStates.NotActive) ? totalWidth * 1.5f : totalWidth + textHeight * 1.5f;
+                var veilThreshold = (view.CropState == CSView.CropStates.Show) ? totalWidth * 1.5f : totalWidth + textHeight * 1.5f;
                 var available = (istring == 0) ? cropRect.Width : cropRect.Height;
 
                 if (veilThreshold < available)
@@ -1611,12 +1611,12 @@ namespace Evtelio
 
             // Same colour rules as the crop. Idle uses a light veil and dark lines; editing uses a
             // dark veil, and the end being moved is tinted.
-            var veilOpacity = (view.DiagonalState == CSView.DiagonalStates.NotActive) ? 0.7f : 0.5f;
-            var veilBrightness = (view.DiagonalState == CSView.DiagonalStates.NotActive) ? 1 : 0;
+            var veilOpacity = (view.DiagonalState == CSView.DiagonalStates.Show) ? 0.7f : 0.5f;
+            var veilBrightness = (view.DiagonalState == CSView.DiagonalStates.Show) ? 1 : 0;
             var pointBrightnesses = new float[3];
             var badPointBrightnesses = new float[3];
 
-            if (view.DiagonalState == CSView.DiagonalStates.NotActive)
+            if (view.DiagonalState == CSView.DiagonalStates.Show)
             {
                 pointBrightnesses = new float[3];
                 badPointBrightnesses = new float[3];
@@ -1671,7 +1671,7 @@ namespace Evtelio
 
                 // Start point is drawn at the bottom-left corner once the first end is at or past
                 // -(Height - 1).
-                if (diagonalCol1 <= -Pattern.Height + 1 && view.DiagonalState != CSView.DiagonalStates.NotActive)
+                if (diagonalCol1 <= -Pattern.Height + 1 && view.DiagonalState != CSView.DiagonalStates.Show)
                 {
                     var px = AreaOffset + offset.X;
                     var py = offset.Y + Pattern.Height * factor;
@@ -1714,7 +1714,7 @@ namespace Evtelio
 
                 // End point for the second line at the top-right corner, when that end has reached
                 // or passed the right edge.
-                if (diagonalCol2 >= Pattern.Width && view.DiagonalState != CSView.DiagonalStates.NotActive)
+                if (diagonalCol2 >= Pattern.Width && view.DiagonalState != CSView.DiagonalStates.Show)
                 {
                     var px = AreaOffset + offset.X + Pattern.Width * factor;
                     var py = offset.Y;
@@ -1756,7 +1756,7 @@ namespace Evtelio
             {
                 int col2diag;
                 
-                if (diagonalCol1 <= 0 && view.DiagonalState != CSView.DiagonalStates.NotActive)
+                if (diagonalCol1 <= 0 && view.DiagonalState != CSView.DiagonalStates.Show)
                 {
                     var px = AreaOffset + offset.X;
                     var py = offset.Y;
@@ -1796,7 +1796,7 @@ namespace Evtelio
 
                 // End point at the bottom-right corner when the second end reaches Width + Height
                 // - 1, the last possible position.
-                if (diagonalCol2 >= Pattern.Width + Pattern.Height - 1 && view.DiagonalState != CSView.DiagonalStates.NotActive)
+                if (diagonalCol2 >= Pattern.Width + Pattern.Height - 1 && view.DiagonalState != CSView.DiagonalStates.Show)
                 {
                     var px = AreaOffset + offset.X + Pattern.Width * factor;
                     var py = offset.Y + Pattern.Height * factor;

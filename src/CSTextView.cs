@@ -21,7 +21,7 @@ using Java.IO;
 namespace Evtelio
 {
 	/// <summary>
-	/// TextView that applies one of the app's registered fonts, chosen from the cs_font layout
+	/// TextView that applies one of the app's registered fonts, chosen from the font layout
 	/// attribute or the Font property.
 	/// </summary>
 	public class CSTextView : TextView
@@ -46,7 +46,7 @@ namespace Evtelio
 		}
 
 		public CSTextView(Context context, IAttributeSet attrs) : base(context,attrs) {
-			string attribute = this.Context.ObtainStyledAttributes(attrs, Resource.Styleable.Evtelio).GetString (Resource.Styleable.Evtelio_cs_font);
+			string attribute = this.Context.ObtainStyledAttributes(attrs, Resource.Styleable.Evtelio).GetString (Resource.Styleable.Evtelio_font);
 			// A missing or unregistered attribute value leaves the default font.
 			if (attribute != null) {
 				if (CSFont.fonts.ContainsKey (attribute)) {
@@ -57,7 +57,7 @@ namespace Evtelio
 		}
 
 		public CSTextView(Context context, IAttributeSet attrs, int defStyle) : base(context,attrs,defStyle){
-			string attribute = this.Context.ObtainStyledAttributes(attrs, Resource.Styleable.Evtelio).GetString (Resource.Styleable.Evtelio_cs_font);
+			string attribute = this.Context.ObtainStyledAttributes(attrs, Resource.Styleable.Evtelio).GetString (Resource.Styleable.Evtelio_font);
 			if (attribute != null) {
 				if (CSFont.fonts.ContainsKey (attribute)) {
 					font = attribute;

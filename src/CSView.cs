@@ -215,7 +215,7 @@ namespace Evtelio
 			}
 		}
 
-		private CSToolBar ToolBar { get { return (Context as Activity) != null ? (Context as Activity).FindViewById<CSToolBar>(Resource.Id.barItemsBar) : null; } }
+		private CSToolBar ToolBar { get { return (Context as Activity) != null ? (Context as Activity).FindViewById<CSToolBar>(Resource.Id.ToolBar) : null; } }
 
 		public Int32 RenderAreaWidth										{ get { return (Int32)Renderer.AreaWidth; } }
 		public Int32 RenderAreaHeight 										{ get { return (Int32)Renderer.AreaHeight; } }
@@ -1736,9 +1736,9 @@ namespace Evtelio
 				if (color != null)
 				{
 					v.FindViewById<LegendColorSample>(Resource.Id.eyedropperColor).Color 			= color;
-					v.FindViewById<LegendColorSample>(Resource.Id.eyedropperColor).Mode 			= (type == CSPattern.ItemType.BackStitch) ? LegendAdapter.LegendMode.Symbols : LegendAdapter.LegendMode.Full;
+					v.FindViewById<LegendColorSample>(Resource.Id.eyedropperColor).Mode 			= (type == CSPattern.ItemType.BackStitch) ? LegendAdapter.LegendMode.Backstitch : LegendAdapter.LegendMode.Stitches;
 					v.FindViewById<LegendColorStrands>(Resource.Id.eyedropperStrands).Strands 		= color.Strands;
-					v.FindViewById<LegendColorStrands>(Resource.Id.eyedropperStrands).Mode 			= (type == CSPattern.ItemType.BackStitch) ? LegendAdapter.LegendMode.Symbols : LegendAdapter.LegendMode.Full;
+					v.FindViewById<LegendColorStrands>(Resource.Id.eyedropperStrands).Mode 			= (type == CSPattern.ItemType.BackStitch) ? LegendAdapter.LegendMode.Backstitch : LegendAdapter.LegendMode.Stitches;
 					v.FindViewById<CSGlyphButton>(Resource.Id.eyedropperHighlighted).Tag 			= color;
 					v.FindViewById<CSGlyphButton>(Resource.Id.eyedropperHighlighted).Checked 		= color.Highlighted;
 					v.FindViewById<CSGlyphButton>(Resource.Id.eyedropperBlends).Tag 				= color;

@@ -139,7 +139,7 @@ namespace Evtelio
 			{
 				if (Context != null)
 				{
-					return ((Activity)Context).FindViewById<CSView>(Resource.Id.stitchView);
+					return ((Activity)Context).FindViewById<CSView>(Resource.Id.StitchView);
 				}
 				return null;
 			}

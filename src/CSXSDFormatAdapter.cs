@@ -421,8 +421,8 @@ namespace Evtelio
                         CSNode cSnode = new CSNode();
                         cSnode.Type = CSNode.NodeType.Bead;
                         fs.Read(array, 0, 10);
-                        cSnode.X = (int)BitConverter.ToUInt16(array, 2);
-                        cSnode.Y = (int)BitConverter.ToUInt16(array, 4);
+                        cSnode.X = (ushort)BitConverter.ToUInt16(array, 2);
+                        cSnode.Y = (ushort)BitConverter.ToUInt16(array, 4);
                         if (array[6] < this._pattern.Colors.Count)
                         {
                             cSnode.Color = this._pattern.Colors[(int)array[6]];
@@ -437,8 +437,8 @@ namespace Evtelio
                             CSNode cSnode2 = new CSNode();
                             cSnode2.Type = CSNode.NodeType.FrenchKnot;
                             fs.Read(array, 0, 12);
-                            cSnode2.X = (int)BitConverter.ToUInt16(array, 2);
-                            cSnode2.Y = (int)BitConverter.ToUInt16(array, 4);
+                            cSnode2.X = (ushort)BitConverter.ToUInt16(array, 2);
+                            cSnode2.Y = (ushort)BitConverter.ToUInt16(array, 4);
                             if (array[10] < this._pattern.Colors.Count)
                             {
                                 cSnode2.Color = this._pattern.Colors[(int)array[10]];

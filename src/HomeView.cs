@@ -15,12 +15,6 @@ using Android.Graphics;
 using Android.Views.Animations;
 using Android.Graphics.Drawables;
 
-using Evtelio.Utilities;
-using Evtelio.Views;
-
-using IO.Fabric.Sdk.Android;
-using Crashlytics.Droid;
-
 using System.Security.Cryptography;
 
 namespace Evtelio

@@ -263,7 +263,7 @@ namespace Evtelio
 			Pattern.CommitColorHighlights ();
 			// When the pattern view is not in the activity, neither the vertex update nor the
 			// refresh runs, but HighlightClick is still raised.
-			CSView viewPattern = context.FindViewById<CSView> (Resource.Id.viewPattern);
+			CSView viewPattern = context.FindViewById<CSView> (Resource.Id.StitchView);
 			if (viewPattern != null) {
 				if (sender.Tag is CSColor) {
 					CSColor c = (CSColor)sender.Tag;

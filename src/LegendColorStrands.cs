@@ -103,7 +103,7 @@ namespace Evtelio
 			// Running x position shared by every DrawStrands call, so the order of the checks
 			// below fixes the left-to-right order of the glyphs.
 			int o = 0;
-			if (Mode == LegendAdapter.LegendMode.Colors) {
+			if (Mode == LegendAdapter.LegendMode.Stitches) {
 				if ((types & CSPattern.ItemType.Full) == CSPattern.ItemType.Full)
 					DrawStrands (canvas, ref o, '\uE600', strands.Full);
 				if ((types & CSPattern.ItemType.Half) == CSPattern.ItemType.Half)

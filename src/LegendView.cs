@@ -29,7 +29,7 @@ namespace Evtelio
         {
             get
             {
-                return ((Android.App.Activity)Context).FindViewById<CSView>(Resource.Id.stitches);
+                return ((Android.App.Activity)Context).FindViewById<CSView>(Resource.Id.StitchView);
             }
         }
         ListView LegendList
@@ -171,9 +171,9 @@ namespace Evtelio
         /// </summary>
         void UpdateWidgetColorUnhighlight()
         {
-            if (StitchView != null && StitchView.ToolMode == CSView.ToolModes.None && StitchView.Widget != null)
+            if (StitchView != null && StitchView.ToolMode == CSView.ToolModes.View && StitchView.Widget != null)
             {
-                var w = StitchView.Widget.FindViewById<CSGlyphButton>(Resource.Id.unhightlightColors);
+                var w = StitchView.Widget.FindViewById<CSGlyphButton>(Resource.Id.clearHighlightButton);
                 if (w != null)
                     w.Disabled = !StitchView.Pattern.Colors.HasHightlighted;
             }

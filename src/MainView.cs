@@ -31,10 +31,10 @@ namespace Evtelio {
 		/// the child views.
 		/// </summary>
 		public CSView StitchView {
-			get { return FindViewById<CSView>(Resource.Id.stitchView); }
+			get { return FindViewById<CSView>(Resource.Id.StitchView); }
 		}
 		public CSToolBar ToolBar {
-			get { return FindViewById<CSToolBar>(Resource.Id.toolBar); }
+			get { return FindViewById<CSToolBar>(Resource.Id.ToolBar); }
 		}
 		public CSMenuBar MenuBar {
 			get { return FindViewById<CSMenuBar>(Resource.Id.menuBar); }

@@ -33,7 +33,7 @@ namespace Evtelio
             {
                 // Looked up on every access from the hosting activity, so the stitch view must
                 // already be in the activity's layout before this panel is built.
-                return ((Android.App.Activity)Context).FindViewById<CSView>(Resource.Id.stitches);
+                return ((Android.App.Activity)Context).FindViewById<CSView>(Resource.Id.StitchView);
             }
         }
         #endregion        
@@ -209,7 +209,7 @@ namespace Evtelio
                     {
                         try
                         {
-                            var toolBar = ((Android.App.Activity)Context).FindViewById<CSToolBar>(Resource.Id.toolbar);
+                            var toolBar = ((Android.App.Activity)Context).FindViewById<CSToolBar>(Resource.Id.ToolBar);
                             if (toolBar != null)
                             {
                                 var hatchItem = toolBar.Items.FindItemByTag("hatch");

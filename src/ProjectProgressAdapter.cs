@@ -275,7 +275,7 @@ namespace Evtelio
 					// screen, so it no longer shows stitched progress.
 					Pattern.Stats.Clear();
 
-					CSView view = ((Activity)Context).FindViewById<CSView>(Resource.Id.csview);
+					CSView view = ((Activity)Context).FindViewById<CSView>(Resource.Id.StitchView);
 					if (view != null)
 						view.Renderer.UpdateVertices(CSRenderer.FactoryTarget.All);
 

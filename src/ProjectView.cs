@@ -35,7 +35,7 @@ namespace Evtelio
         {
             get
             {
-                return ((Activity)Context).FindViewById<CSView>(Resource.Id.stitchView);
+                return ((Activity)Context).FindViewById<CSView>(Resource.Id.StitchView);
             }
         }
 

@@ -335,11 +335,41 @@ namespace Evtelio
 			// aapt resource value: 0x7f060020
 			public const int HelpContents = 2131099680;
 			
+			// aapt resource value: 0x7f060063
+			public const int HelpFeedbackForm_CloseButton = 2131099747;
+			
+			// aapt resource value: 0x7f060064
+			public const int HelpFeedbackForm_EmailField = 2131099748;
+			
+			// aapt resource value: 0x7f060065
+			public const int HelpFeedbackForm_MessageField = 2131099749;
+			
+			// aapt resource value: 0x7f060066
+			public const int HelpFeedbackForm_SendButton = 2131099750;
+			
+			// aapt resource value: 0x7f060067
+			public const int HelpView_CloseButton = 2131099751;
+			
+			// aapt resource value: 0x7f060068
+			public const int HelpView_Webkit = 2131099752;
+			
 			// aapt resource value: 0x7f060021
 			public const int Home = 2131099681;
 			
 			// aapt resource value: 0x7f060022
 			public const int HomeMenu = 2131099682;
+			
+			// aapt resource value: 0x7f060069
+			public const int HomeMenuBar = 2131099753;
+			
+			// aapt resource value: 0x7f06006a
+			public const int HomeMenuBox = 2131099754;
+			
+			// aapt resource value: 0x7f06006b
+			public const int HomeMenu_FeedbackButton = 2131099755;
+			
+			// aapt resource value: 0x7f06006c
+			public const int HomeMenu_RateButton = 2131099756;
 			
 			// aapt resource value: 0x7f06002a
 			public const int InnerFrame = 2131099690;
@@ -434,6 +464,12 @@ namespace Evtelio
 			// aapt resource value: 0x7f06000f
 			public const int ResetButton = 2131099663;
 			
+			// aapt resource value: 0x7f06006d
+			public const int SelectFileFrame = 2131099757;
+			
+			// aapt resource value: 0x7f06006e
+			public const int SelectionFileList = 2131099758;
+			
 			// aapt resource value: 0x7f060035
 			public const int StitchView = 2131099701;
 			
@@ -446,6 +482,30 @@ namespace Evtelio
 			// aapt resource value: 0x7f060037
 			public const int Widget = 2131099703;
 			
+			// aapt resource value: 0x7f06006f
+			public const int backgroundBorderBottom = 2131099759;
+			
+			// aapt resource value: 0x7f060070
+			public const int backgroundItemTitle = 2131099760;
+			
+			// aapt resource value: 0x7f060071
+			public const int backgroundItemType = 2131099761;
+			
+			// aapt resource value: 0x7f060072
+			public const int backgroundsDefault = 2131099762;
+			
+			// aapt resource value: 0x7f060073
+			public const int backgroundsLeftPanel = 2131099763;
+			
+			// aapt resource value: 0x7f060074
+			public const int backgroundsListView = 2131099764;
+			
+			// aapt resource value: 0x7f060075
+			public const int backgroundsOpacitySlider = 2131099765;
+			
+			// aapt resource value: 0x7f060076
+			public const int blendCode = 2131099766;
+			
 			// aapt resource value: 0x7f06000b
 			public const int blendColorCode = 2131099659;
 			
@@ -455,20 +515,188 @@ namespace Evtelio
 			// aapt resource value: 0x7f06000a
 			public const int blendVendorTitle = 2131099658;
 			
+			// aapt resource value: 0x7f060077
+			public const int blendView = 2131099767;
+			
+			// aapt resource value: 0x7f060078
+			public const int blends = 2131099768;
+			
+			// aapt resource value: 0x7f060079
+			public const int buttonContents = 2131099769;
+			
+			// aapt resource value: 0x7f06007a
+			public const int buttonHighlight = 2131099770;
+			
+			// aapt resource value: 0x7f06007b
+			public const int cSWitch = 2131099771;
+			
+			// aapt resource value: 0x7f06007c
+			public const int cancelButton = 2131099772;
+			
+			// aapt resource value: 0x7f06007d
+			public const int clearHighlightButton = 2131099773;
+			
 			// aapt resource value: 0x7f06002f
 			public const int colorCode = 2131099695;
 			
 			// aapt resource value: 0x7f060032
 			public const int colorHighlight = 2131099698;
 			
+			// aapt resource value: 0x7f06007e
+			public const int colorSample = 2131099774;
+			
 			// aapt resource value: 0x7f060030
 			public const int colorTitle = 2131099696;
+			
+			// aapt resource value: 0x7f06007f
+			public const int counterControl = 2131099775;
+			
+			// aapt resource value: 0x7f060080
+			public const int counterControlGlyph = 2131099776;
+			
+			// aapt resource value: 0x7f060081
+			public const int counterDateLabel = 2131099777;
+			
+			// aapt resource value: 0x7f060082
+			public const int counterDayLabel = 2131099778;
+			
+			// aapt resource value: 0x7f060083
+			public const int counterDefaultLast = 2131099779;
+			
+			// aapt resource value: 0x7f060084
+			public const int counterDefaultList = 2131099780;
+			
+			// aapt resource value: 0x7f060085
+			public const int counterDefaultStarted = 2131099781;
+			
+			// aapt resource value: 0x7f060086
+			public const int counterDelete = 2131099782;
+			
+			// aapt resource value: 0x7f060087
+			public const int counterInfoItemTitle = 2131099783;
+			
+			// aapt resource value: 0x7f060088
+			public const int counterInfoItemValue = 2131099784;
+			
+			// aapt resource value: 0x7f060089
+			public const int counterItemGlyph = 2131099785;
+			
+			// aapt resource value: 0x7f06008a
+			public const int counterItemLabel = 2131099786;
+			
+			// aapt resource value: 0x7f06008b
+			public const int counterItemValue = 2131099787;
+			
+			// aapt resource value: 0x7f06008c
+			public const int counterLabel = 2131099788;
+			
+			// aapt resource value: 0x7f06008d
+			public const int counterLast = 2131099789;
+			
+			// aapt resource value: 0x7f06008e
+			public const int counterList = 2131099790;
+			
+			// aapt resource value: 0x7f06008f
+			public const int counterMenu = 2131099791;
+			
+			// aapt resource value: 0x7f060090
+			public const int counterProgress = 2131099792;
+			
+			// aapt resource value: 0x7f060091
+			public const int counterStarted = 2131099793;
+			
+			// aapt resource value: 0x7f060092
+			public const int dataTransferListItemFolder = 2131099794;
+			
+			// aapt resource value: 0x7f060093
+			public const int dataTransferListItemIcon = 2131099795;
+			
+			// aapt resource value: 0x7f060094
+			public const int dataTransferListItemName = 2131099796;
+			
+			// aapt resource value: 0x7f060095
+			public const int dataTransferListItemSize = 2131099797;
+			
+			// aapt resource value: 0x7f060096
+			public const int deleteButton = 2131099798;
+			
+			// aapt resource value: 0x7f060097
+			public const int designer = 2131099799;
+			
+			// aapt resource value: 0x7f060098
+			public const int diagonalToggle = 2131099800;
+			
+			// aapt resource value: 0x7f060099
+			public const int dialogActionNo = 2131099801;
+			
+			// aapt resource value: 0x7f06009a
+			public const int dialogActionYes = 2131099802;
+			
+			// aapt resource value: 0x7f06009b
+			public const int errorCancel = 2131099803;
+			
+			// aapt resource value: 0x7f06009c
+			public const int errorConfirm = 2131099804;
+			
+			// aapt resource value: 0x7f06009d
+			public const int errorTitle = 2131099805;
+			
+			// aapt resource value: 0x7f06009e
+			public const int eyedropperBlends = 2131099806;
+			
+			// aapt resource value: 0x7f06009f
+			public const int eyedropperCode = 2131099807;
+			
+			// aapt resource value: 0x7f0600a0
+			public const int eyedropperColor = 2131099808;
+			
+			// aapt resource value: 0x7f0600a1
+			public const int eyedropperHighlighted = 2131099809;
+			
+			// aapt resource value: 0x7f0600a2
+			public const int eyedropperStrands = 2131099810;
+			
+			// aapt resource value: 0x7f0600a3
+			public const int eyedropperText = 2131099811;
+			
+			// aapt resource value: 0x7f0600a4
+			public const int fillContigousSwitch = 2131099812;
+			
+			// aapt resource value: 0x7f0600a5
+			public const int globalReset = 2131099813;
+			
+			// aapt resource value: 0x7f0600a6
+			public const int hatchingToggle = 2131099814;
+			
+			// aapt resource value: 0x7f0600a7
+			public const int labelCode = 2131099815;
+			
+			// aapt resource value: 0x7f0600a8
+			public const int labelName = 2131099816;
+			
+			// aapt resource value: 0x7f0600a9
+			public const int labelVendor = 2131099817;
+			
+			// aapt resource value: 0x7f0600aa
+			public const int legendContentFrame = 2131099818;
 			
 			// aapt resource value: 0x7f06002b
 			public const int legendList = 2131099691;
 			
+			// aapt resource value: 0x7f0600ab
+			public const int legendListView = 2131099819;
+			
+			// aapt resource value: 0x7f0600ac
+			public const int legendOptions = 2131099820;
+			
 			// aapt resource value: 0x7f060034
 			public const int legendPopupList = 2131099700;
+			
+			// aapt resource value: 0x7f0600ad
+			public const int legendTypeSelector = 2131099821;
+			
+			// aapt resource value: 0x7f0600ae
+			public const int menuBar = 2131099822;
 			
 			// aapt resource value: 0x7f06003a
 			public const int optionSwitch = 2131099706;
@@ -479,8 +707,74 @@ namespace Evtelio
 			// aapt resource value: 0x7f060038
 			public const int optionsParent = 2131099704;
 			
+			// aapt resource value: 0x7f0600af
+			public const int preview = 2131099823;
+			
+			// aapt resource value: 0x7f0600b0
+			public const int projectAida = 2131099824;
+			
+			// aapt resource value: 0x7f0600b1
+			public const int projectAuthor = 2131099825;
+			
+			// aapt resource value: 0x7f0600b2
+			public const int projectCalendar = 2131099826;
+			
+			// aapt resource value: 0x7f0600b3
+			public const int projectDimension = 2131099827;
+			
+			// aapt resource value: 0x7f0600b4
+			public const int projectFrame = 2131099828;
+			
+			// aapt resource value: 0x7f0600b5
+			public const int projectPreview = 2131099829;
+			
+			// aapt resource value: 0x7f0600b6
+			public const int projectProgress = 2131099830;
+			
+			// aapt resource value: 0x7f0600b7
+			public const int projectSize = 2131099831;
+			
+			// aapt resource value: 0x7f0600b8
+			public const int projectTitle = 2131099832;
+			
+			// aapt resource value: 0x7f0600b9
+			public const int projectWiseHack = 2131099833;
+			
+			// aapt resource value: 0x7f0600ba
+			public const int projectXwise = 2131099834;
+			
+			// aapt resource value: 0x7f0600bb
+			public const int projectYwise = 2131099835;
+			
+			// aapt resource value: 0x7f0600bc
+			public const int projectYwiseTitle = 2131099836;
+			
+			// aapt resource value: 0x7f0600bd
+			public const int segmentBar = 2131099837;
+			
+			// aapt resource value: 0x7f0600be
+			public const int size = 2131099838;
+			
+			// aapt resource value: 0x7f0600bf
+			public const int strandsLeft = 2131099839;
+			
+			// aapt resource value: 0x7f0600c0
+			public const int title = 2131099840;
+			
+			// aapt resource value: 0x7f0600c1
+			public const int value = 2131099841;
+			
 			// aapt resource value: 0x7f06002e
 			public const int vendorTitle = 2131099694;
+			
+			// aapt resource value: 0x7f0600c2
+			public const int viewColor = 2131099842;
+			
+			// aapt resource value: 0x7f0600c3
+			public const int viewStrands = 2131099843;
+			
+			// aapt resource value: 0x7f0600c4
+			public const int widget = 2131099844;
 			
 			/// <summary>
 			/// Runs the runtime id refresh the first time this nested type is used.
@@ -505,6 +799,9 @@ namespace Evtelio
 		public class Layout
 		{
 			
+			// aapt resource value: 0x7f030022
+			public const int BackgroundItemLayout = 2130903074;
+			
 			// aapt resource value: 0x7f030000
 			public const int Backgrounds = 2130903040;
 			
@@ -519,6 +816,12 @@ namespace Evtelio
 			
 			// aapt resource value: 0x7f030004
 			public const int CropResetDialog = 2130903044;
+			
+			// aapt resource value: 0x7f030023
+			public const int DataTransferListItem = 2130903075;
+			
+			// aapt resource value: 0x7f030024
+			public const int DeleteDialog = 2130903076;
 			
 			// aapt resource value: 0x7f030005
 			public const int ExitDialog = 2130903045;
@@ -538,6 +841,12 @@ namespace Evtelio
 			// aapt resource value: 0x7f03000a
 			public const int Help = 2130903050;
 			
+			// aapt resource value: 0x7f030025
+			public const int HelpFeedbackForm = 2130903077;
+			
+			// aapt resource value: 0x7f030026
+			public const int HelpView = 2130903078;
+			
 			// aapt resource value: 0x7f03000b
 			public const int Home = 2130903051;
 			
@@ -546,6 +855,9 @@ namespace Evtelio
 			
 			// aapt resource value: 0x7f03000d
 			public const int LegendItem = 2130903053;
+			
+			// aapt resource value: 0x7f030027
+			public const int LegendListItem = 2130903079;
 			
 			// aapt resource value: 0x7f03000e
 			public const int LegendPopover = 2130903054;
@@ -556,8 +868,14 @@ namespace Evtelio
 			// aapt resource value: 0x7f030010
 			public const int Main = 2130903056;
 			
+			// aapt resource value: 0x7f030028
+			public const int MainView = 2130903080;
+			
 			// aapt resource value: 0x7f030011
 			public const int Options = 2130903057;
+			
+			// aapt resource value: 0x7f030029
+			public const int OptionsMenu = 2130903081;
 			
 			// aapt resource value: 0x7f030012
 			public const int OptionsSwitch = 2130903058;
@@ -589,6 +907,9 @@ namespace Evtelio
 			// aapt resource value: 0x7f03001b
 			public const int ProjectResetDialog = 2130903067;
 			
+			// aapt resource value: 0x7f03002a
+			public const int ToolBarBackgroundMenu = 2130903082;
+			
 			// aapt resource value: 0x7f03001c
 			public const int WidgetDiagonal = 2130903068;
 			
@@ -606,6 +927,57 @@ namespace Evtelio
 			
 			// aapt resource value: 0x7f030021
 			public const int WidgetView = 2130903073;
+			
+			// aapt resource value: 0x7f03002b
+			public const int confirmDialog = 2130903083;
+			
+			// aapt resource value: 0x7f03002c
+			public const int error = 2130903084;
+			
+			// aapt resource value: 0x7f03002d
+			public const int legend_eyedropper = 2130903085;
+			
+			// aapt resource value: 0x7f03002e
+			public const int legend_eyedropper_item = 2130903086;
+			
+			// aapt resource value: 0x7f03002f
+			public const int legend_popover = 2130903087;
+			
+			// aapt resource value: 0x7f030030
+			public const int legend_view_blend = 2130903088;
+			
+			// aapt resource value: 0x7f030031
+			public const int legend_view_blend_row = 2130903089;
+			
+			// aapt resource value: 0x7f030032
+			public const int option_view_switch = 2130903090;
+			
+			// aapt resource value: 0x7f030033
+			public const int projectCalendarData = 2130903091;
+			
+			// aapt resource value: 0x7f030034
+			public const int projectProgressData = 2130903092;
+			
+			// aapt resource value: 0x7f030035
+			public const int projectProgressDataItem = 2130903093;
+			
+			// aapt resource value: 0x7f030036
+			public const int projectProgressGlobal = 2130903094;
+			
+			// aapt resource value: 0x7f030037
+			public const int projectProgressStatsItem = 2130903095;
+			
+			// aapt resource value: 0x7f030038
+			public const int widget_diagonal = 2130903096;
+			
+			// aapt resource value: 0x7f030039
+			public const int widget_fill = 2130903097;
+			
+			// aapt resource value: 0x7f03003a
+			public const int widget_hatching = 2130903098;
+			
+			// aapt resource value: 0x7f03003b
+			public const int widget_view = 2130903099;
 			
 			/// <summary>
 			/// Runs the runtime id refresh the first time this nested type is used.
@@ -631,6 +1003,15 @@ namespace Evtelio
 		/// </summary>
 		public class String
 		{
+			
+			// aapt resource value: 0x7f050055
+			public const int Legend = 2131034197;
+			
+			// aapt resource value: 0x7f050056
+			public const int Options = 2131034198;
+			
+			// aapt resource value: 0x7f050057
+			public const int Project = 2131034199;
 			
 			// aapt resource value: 0x7f050016
 			public const int alert_cancel = 2131034134;
@@ -677,6 +1058,21 @@ namespace Evtelio
 			// aapt resource value: 0x7f050053
 			public const int counter_stopped = 2131034195;
 			
+			// aapt resource value: 0x7f050058
+			public const int cropWarningTitle = 2131034200;
+			
+			// aapt resource value: 0x7f050059
+			public const int cs_connecting = 2131034201;
+			
+			// aapt resource value: 0x7f05005a
+			public const int cs_loading = 2131034202;
+			
+			// aapt resource value: 0x7f05005b
+			public const int dbloading = 2131034203;
+			
+			// aapt resource value: 0x7f05005c
+			public const int diagonalWarningTitle = 2131034204;
+			
 			// aapt resource value: 0x7f050008
 			public const int feedback_feedback = 2131034120;
 			
@@ -686,11 +1082,20 @@ namespace Evtelio
 			// aapt resource value: 0x7f05000b
 			public const int feedback_submit = 2131034123;
 			
+			// aapt resource value: 0x7f05005d
+			public const int feedback_success = 2131034205;
+			
 			// aapt resource value: 0x7f05000c
 			public const int feedback_thank_you = 2131034124;
 			
 			// aapt resource value: 0x7f050009
 			public const int feedback_your_email = 2131034121;
+			
+			// aapt resource value: 0x7f05005e
+			public const int filedownloading = 2131034206;
+			
+			// aapt resource value: 0x7f05005f
+			public const int fileloading = 2131034207;
 			
 			// aapt resource value: 0x7f050002
 			public const int global_timespan_d = 2131034114;
@@ -710,6 +1115,54 @@ namespace Evtelio
 			// aapt resource value: 0x7f050006
 			public const int home_rate_this_app = 2131034118;
 			
+			// aapt resource value: 0x7f050060
+			public const int iconBackStitch = 2131034208;
+			
+			// aapt resource value: 0x7f050061
+			public const int iconBead = 2131034209;
+			
+			// aapt resource value: 0x7f050062
+			public const int iconFrenchKnot = 2131034210;
+			
+			// aapt resource value: 0x7f050063
+			public const int iconFull = 2131034211;
+			
+			// aapt resource value: 0x7f050064
+			public const int iconHalf = 2131034212;
+			
+			// aapt resource value: 0x7f050065
+			public const int iconPetit = 2131034213;
+			
+			// aapt resource value: 0x7f050066
+			public const int iconQuarter = 2131034214;
+			
+			// aapt resource value: 0x7f050067
+			public const int iconThreeQuarter = 2131034215;
+			
+			// aapt resource value: 0x7f050068
+			public const int labelDayAbrev = 2131034216;
+			
+			// aapt resource value: 0x7f050069
+			public const int labelElapsed = 2131034217;
+			
+			// aapt resource value: 0x7f05006a
+			public const int labelHourAbrev = 2131034218;
+			
+			// aapt resource value: 0x7f05006b
+			public const int labelLastUsed = 2131034219;
+			
+			// aapt resource value: 0x7f05006c
+			public const int labelMinuteAbrev = 2131034220;
+			
+			// aapt resource value: 0x7f05006d
+			public const int labelRunning = 2131034221;
+			
+			// aapt resource value: 0x7f05006e
+			public const int labelStart = 2131034222;
+			
+			// aapt resource value: 0x7f05006f
+			public const int labelTimers = 2131034223;
+			
 			// aapt resource value: 0x7f050022
 			public const int legend_backstitch = 2131034146;
 			
@@ -728,8 +1181,17 @@ namespace Evtelio
 			// aapt resource value: 0x7f050027
 			public const int legend_number_of_colors = 2131034151;
 			
+			// aapt resource value: 0x7f050070
+			public const int legend_stitch = 2131034224;
+			
 			// aapt resource value: 0x7f050021
 			public const int legend_threads = 2131034145;
+			
+			// aapt resource value: 0x7f050071
+			public const int loading = 2131034225;
+			
+			// aapt resource value: 0x7f050072
+			public const int loadingColoringCells = 2131034226;
 			
 			// aapt resource value: 0x7f050019
 			public const int loading_downloading_file = 2131034137;
@@ -761,11 +1223,20 @@ namespace Evtelio
 			// aapt resource value: 0x7f05002f
 			public const int options_backstitch = 2131034159;
 			
+			// aapt resource value: 0x7f050073
+			public const int options_backstitches = 2131034227;
+			
 			// aapt resource value: 0x7f050031
 			public const int options_beads = 2131034161;
 			
 			// aapt resource value: 0x7f050037
 			public const int options_centerlines = 2131034167;
+			
+			// aapt resource value: 0x7f050074
+			public const int options_color_markers = 2131034228;
+			
+			// aapt resource value: 0x7f050075
+			public const int options_color_symbols = 2131034229;
 			
 			// aapt resource value: 0x7f050032
 			public const int options_color_underlay = 2131034162;
@@ -776,6 +1247,12 @@ namespace Evtelio
 			// aapt resource value: 0x7f050033
 			public const int options_colored_symbols = 2131034163;
 			
+			// aapt resource value: 0x7f050076
+			public const int options_display_mode_stitches = 2131034230;
+			
+			// aapt resource value: 0x7f050077
+			public const int options_display_mode_symbols = 2131034231;
+			
 			// aapt resource value: 0x7f050039
 			public const int options_filling = 2131034169;
 			
@@ -785,14 +1262,29 @@ namespace Evtelio
 			// aapt resource value: 0x7f05002a
 			public const int options_full = 2131034154;
 			
+			// aapt resource value: 0x7f050078
+			public const int options_full_stitches = 2131034232;
+			
 			// aapt resource value: 0x7f050036
 			public const int options_grid = 2131034166;
 			
 			// aapt resource value: 0x7f05002b
 			public const int options_half = 2131034155;
 			
+			// aapt resource value: 0x7f050079
+			public const int options_half_stitches = 2131034233;
+			
 			// aapt resource value: 0x7f050038
 			public const int options_hatching = 2131034168;
+			
+			// aapt resource value: 0x7f05007a
+			public const int options_hatching_filling = 2131034234;
+			
+			// aapt resource value: 0x7f05007b
+			public const int options_hatching_hatching = 2131034235;
+			
+			// aapt resource value: 0x7f05007c
+			public const int options_hatching_marker = 2131034236;
 			
 			// aapt resource value: 0x7f05003a
 			public const int options_marker = 2131034170;
@@ -802,6 +1294,9 @@ namespace Evtelio
 			
 			// aapt resource value: 0x7f05002c
 			public const int options_quarter = 2131034156;
+			
+			// aapt resource value: 0x7f05007d
+			public const int options_quarter_stitches = 2131034237;
 			
 			// aapt resource value: 0x7f050035
 			public const int options_rulers = 2131034165;
@@ -815,6 +1310,9 @@ namespace Evtelio
 			// aapt resource value: 0x7f05002d
 			public const int options_three_quarter = 2131034157;
 			
+			// aapt resource value: 0x7f05007e
+			public const int options_three_quarter_stitches = 2131034238;
+			
 			// aapt resource value: 0x7f05004d
 			public const int project_34_stitches = 2131034189;
 			
@@ -827,11 +1325,23 @@ namespace Evtelio
 			// aapt resource value: 0x7f050050
 			public const int project_beads = 2131034192;
 			
+			// aapt resource value: 0x7f05007f
+			public const int project_block_aida = 2131034239;
+			
+			// aapt resource value: 0x7f050080
+			public const int project_block_author = 2131034240;
+			
+			// aapt resource value: 0x7f050081
+			public const int project_block_dimension = 2131034241;
+			
 			// aapt resource value: 0x7f05003d
 			public const int project_calendar = 2131034173;
 			
 			// aapt resource value: 0x7f050041
 			public const int project_canvas_type = 2131034177;
+			
+			// aapt resource value: 0x7f050082
+			public const int project_countoptions_title_mode2 = 2131034242;
 			
 			// aapt resource value: 0x7f050047
 			public const int project_custom_cuounters = 2131034183;
@@ -883,6 +1393,24 @@ namespace Evtelio
 			
 			// aapt resource value: 0x7f050044
 			public const int project_vertical_thread_count = 2131034180;
+			
+			// aapt resource value: 0x7f050083
+			public const int tab_device = 2131034243;
+			
+			// aapt resource value: 0x7f050084
+			public const int thread_blend = 2131034244;
+			
+			// aapt resource value: 0x7f050085
+			public const int thread_blendof = 2131034245;
+			
+			// aapt resource value: 0x7f050086
+			public const int top_header_title_counters = 2131034246;
+			
+			// aapt resource value: 0x7f050087
+			public const int top_header_title_progress = 2131034247;
+			
+			// aapt resource value: 0x7f050088
+			public const int top_header_title_projectinfo = 2131034248;
 			
 			// aapt resource value: 0x7f050020
 			public const int widget_contigous = 2131034144;
