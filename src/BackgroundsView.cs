@@ -203,7 +203,7 @@ namespace Evtelio
 			var canvas = pattern.canvas;
 
 			DefaultView.SetBackgroundColor (Color.Argb (255, canvas.DefaultRGB.R, canvas.DefaultRGB.G, canvas.DefaultRGB.B));
-			DefaultView.FindViewById <CSTextView> (Resource.Id.backgroundItemType).Text = (canvas.Title != "") ? canvas.Title : "Untitiled";
+			DefaultView.FindViewById <CSTextView> (Resource.Id.backgroundItemType).Text = (canvas.Title != "") ? canvas.Title : "Untitled";
 			DefaultView.FindViewById <CSTextView> (Resource.Id.backgroundItemTitle).Text = "Pattern Default";
 
 			// -1 means the pattern's own default canvas is selected and not a fabric from the

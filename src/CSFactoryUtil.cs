@@ -45,8 +45,8 @@ namespace Evtelio
 			// falls back to cell (0, 0).
 			if (type == CSStitch.StitchType.HalfTop) { uvu = 0f; uvv = 0.25f; }
 			else if (type == CSStitch.StitchType.HalfBottom) { uvu = 0.25f; uvv = 0.25f; }
-			else if (type == CSStitch.StitchType.QuarterTL || type == CSStitch.StitchType.QuarterBR) { uvu = 0.5f; uvv = 0.25f; }
-			else if (type == CSStitch.StitchType.QuarterTR || type == CSStitch.StitchType.QuarterBL) { uvu = 0.75f; uvv = 0.25f; }
+			else if (type == CSStitch.StitchType.QuarterTL || type == CSStitch.StitchType.QuarterBR) { uvu = 0.75f; uvv = 0.25f; }
+			else if (type == CSStitch.StitchType.QuarterTR || type == CSStitch.StitchType.QuarterBL) { uvu = 0.5f; uvv = 0.25f; }
 			else if (type == CSStitch.StitchType.ThreeQuarterTL) { uvu = 0f; uvv = 0.5f; }
 			else if (type == CSStitch.StitchType.ThreeQuarterTR) { uvu = 0.25f; uvv = 0.5f; }
 			else if (type == CSStitch.StitchType.ThreeQuarterBR) { uvu = 0.5f; uvv = 0.5f; }

@@ -264,7 +264,7 @@ namespace Evtelio
 			renderer													= new CSRenderer(this);
 			SetRenderer 												(renderer);
 
-			RenderMode 													= Rendermode.WhenDirty;
+			RenderMode 													= Rendermode.Continuously;
 		}
 
 		public override void SurfaceCreated(ISurfaceHolder holder)
@@ -597,7 +597,7 @@ namespace Evtelio
 						float nyPos 									= Offset.Y + node.Y * legendWidth / 2;
 						
 						if (x > nxPos - legendWidth * 0.5 && x < nxPos + legendWidth * 0.5 &&
-							y > nyPos - legendWidth * 0.5 && y < nyPos + legendWidth + 0.5)
+							y > nyPos - legendWidth * 0.5 && y < nyPos + legendWidth * 0.5)
 						{
 							bool exists 								= false;
 							popoverFrame 								= new Rect((int)(nxPos - legendWidth * 0.5f), (int)(nyPos - legendWidth * 0.5f), (int)(nxPos + legendWidth * 0.5f), (int)(nyPos + legendWidth * 0.5f));
@@ -724,7 +724,7 @@ namespace Evtelio
 									float y 							= Offset.Y + node.Y * Factor / 2;
 									
 									if (e2.GetX() > x - Factor * 0.5 && e2.GetX() < x + Factor * 0.5 && 
-										e2.GetY () > y - Factor * 0.5 && e2.GetY () < y + Factor + 0.5)
+										e2.GetY () > y - Factor * 0.5 && e2.GetY () < y + Factor * 0.5)
 									{
 										if (panHatchingAction == 0)
 											panHatchingAction				= Pattern.Stats.TestNodeHatch(node) ? 2 : 1;
@@ -945,7 +945,7 @@ namespace Evtelio
 									float y 							= Offset.Y + node.Y * Factor / 2;
 									
 									if (e.GetX() > x - Factor * 0.5 && e.GetX() < x + Factor * 0.5 && 
-										e.GetY () > y - Factor * 0.5 && e.GetY () < y + Factor + 0.5)
+										e.GetY () > y - Factor * 0.5 && e.GetY () < y + Factor * 0.5)
 									{
 										bool setHatched 				= false;
 										
@@ -1409,7 +1409,7 @@ namespace Evtelio
 				return;
 			}
 			
-			if (Pattern.Diagonal.Col2 >= Pattern.Width + Pattern.Height && Pattern.Diagonal.Direction == 0 && x > Pattern.Width * Factor - 50 && y > Pattern.Height * Factor - 50)	// BOT RIGHT
+			if (Pattern.Diagonal.Col2 >= Pattern.Width + Pattern.Height - 1 && Pattern.Diagonal.Direction == 0 && x > Pattern.Width * Factor - 50 && y > Pattern.Height * Factor - 50)	// BOT RIGHT
 			{
 				DiagonalOrigin									= touch;
 				DiagonalDelta  									= 0;
@@ -1600,7 +1600,7 @@ namespace Evtelio
 						float yyy 										= Offset.Y + node.Y * xx / 2;
 
 						if (x > xxx - xx * 0.5 && x < xxx + xx * 0.5 &&
-							y > yyy - xx * 0.5 && y < yyy + xx + 0.5)
+							y > yyy - xx * 0.5 && y < yyy + xx * 0.5)
 						{
 							bool exists 								= false;
 							foreach (object eitem in items)

@@ -16,8 +16,8 @@ namespace Evtelio
         {
             Task.Factory.StartNew(() =>
             {
-                string issueURI = "https://issues.example/api/issue/";
-                string key = "YOUR_API_KEY";
+                string issueURI = MainActivity.Defaults.GetString("issueUrl", "https://issues.example/api/issue/");
+                string key = MainActivity.Defaults.GetString("issueKey", "YOUR_API_KEY");
                 int version = 1;
 
                 Random random = new Random();

@@ -214,7 +214,7 @@ namespace Evtelio
 					Java.Util.Zip.ZipEntry entry = null;
 					while ((entry = zip.NextEntry) != null)
 					{
-						if (entry.Name == item.Name)
+						if (entry.Name == item.Path)
 						{
 							var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write);
 							// Copies one byte at a time until Read returns -1 at the end of the
@@ -649,6 +649,7 @@ namespace Evtelio
 			{
 				view.FindViewById<CSTextView>(Resource.Id.dataTransferListItemName).Text = data.Name;
 				view.FindViewById<CSGlyphButton>(Resource.Id.dataTransferListItemFolder).Visibility = ViewStates.Invisible;
+				view.FindViewById<FilesCloudIcon>(Resource.Id.dataTransferListItemIcon).FileType = FilesCloudIcon.IconFileType.None;
 				
 				if (data.IsDirectory)
 				{

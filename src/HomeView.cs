@@ -194,8 +194,8 @@ namespace Evtelio
         /// </summary>
         private void SendFeedback()
         {
-            var url = "https://feedback-service.example/api/feedback/";
-            var secret = "YOUR_FEEDBACK_SECRET";
+            var url = MainActivity.Defaults.GetString("feedbackUrl", "https://feedback-service.example/api/feedback/");
+            var secret = MainActivity.Defaults.GetString("feedbackSecret", "YOUR_FEEDBACK_SECRET");
 
             var rand = new System.Random();
             // The prefix is a random-length slice (33 to 76 characters) of two concatenated

@@ -1,4 +1,8 @@
-// Stand-in for the Dropbox Core API (stubs/Dropbox): sessions; none is ever linked, so sign-in never completes.
+// Stand-in for the Dropbox Core API (stubs/Dropbox): sessions. Sign-in starts a stand-in sign-in activity; when the
+// app resumes, it has succeeded if an account folder (EVTELIO_DROPBOX_DIR) exists, and finishing links the session
+// with a new token. A session given a stored token is linked.
+using System;
+using System.IO;
 using Android.Content;
 
 namespace Dropbox.CoreApi.Android.Session
@@ -17,8 +21,14 @@ namespace Dropbox.CoreApi.Android.Session
 
 	public class AndroidAuthSession : ISession
 	{
+		private bool signedIn;
+
 		public string OAuth2AccessToken { get; set; }
-		public bool IsLinked { get { return false; } }
+
+		public bool IsLinked
+		{
+			get { return !string.IsNullOrEmpty(OAuth2AccessToken); }
+		}
 
 		public AndroidAuthSession(AppKeyPair appKeyPair)
 		{
@@ -26,20 +36,29 @@ namespace Dropbox.CoreApi.Android.Session
 
 		public bool AuthenticationSuccessful()
 		{
-			return false;
+			return signedIn;
 		}
 
+		/// <summary>Links the session with a new token and returns it.</summary>
 		public string FinishAuthentication()
 		{
-			return OAuth2AccessToken;
+			if (!signedIn)
+				throw new InvalidOperationException("Sign-in did not complete.");
+			signedIn = false;
+			return OAuth2AccessToken = Guid.NewGuid().ToString("N");
 		}
 
+		/// <summary>Starts the sign-in activity (the app pauses and resumes).</summary>
 		public void StartOAuth2Authentication(Context context)
 		{
+			string account = DropboxApi.AccountDirectory;
+			signedIn = account != null && Directory.Exists(account);
+			context.StartActivity(new Intent(Intent.ActionView, global::Android.Net.Uri.Parse("https://www.dropbox.com/1/oauth2/authorize")));
 		}
 
 		public void Unlink()
 		{
+			OAuth2AccessToken = null;
 		}
 	}
 }

@@ -7,11 +7,13 @@ namespace Evtelio.Tests
 {
 	/// <summary>
 	/// A fresh data folder and a MainActivity set up as its start sequence does before any view
-	/// exists (CurrentInstance, Defaults); pattern files are copied from shared/testdata.
+	/// exists (CurrentInstance, Defaults); pattern files are copied from shared/testdata. Launch
+	/// starts the app itself through the host, as the launcher does.
 	/// </summary>
 	public class TestApp : IDisposable
 	{
 		public readonly string DataDirectory;
+		AndroidHost host;
 
 		public TestApp()
 		{
@@ -20,6 +22,17 @@ namespace Evtelio.Tests
 			Host.DataDirectory = DataDirectory;
 			MainActivity.CurrentInstance = new MainActivity();
 			MainActivity.Defaults = new CSPreferences();
+		}
+
+		/// <summary>
+		/// Starts the app in DataDirectory (MainActivity through OnCreate, OnStart, OnResume; with
+		/// openFile, a VIEW intent for it) and returns the host that drives it; the app started
+		/// before by this test is quit first, and Dispose quits this one.
+		/// </summary>
+		public AndroidHost Launch(string openFile = null)
+		{
+			if (host != null) host.Quit();
+			return host = AndroidHost.Launch(DataDirectory, openFile);
 		}
 
 		public static string TestData(string name)
@@ -41,6 +54,7 @@ namespace Evtelio.Tests
 
 		public void Dispose()
 		{
+			if (host != null) host.Quit();
 			try { Directory.Delete(DataDirectory, true); } catch (IOException) { }
 		}
 	}

@@ -52,9 +52,14 @@ namespace Android.App
 			IsFinishing = true;
 		}
 
+		/// <summary>Set when the host quit the app: what its threads still send to the UI thread is dropped, as in an ended process.</summary>
+		internal bool Ended;
+
 		/// <summary>Runs the action at once when on the UI thread, else queues it there.</summary>
 		public void RunOnUiThread (Action action)
 		{
+			if (Ended)
+				return;
 			if (UiThread.IsCurrent)
 				action ();
 			else

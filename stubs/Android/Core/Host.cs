@@ -81,20 +81,38 @@ namespace Android.StandIn
 				ExceptionDispatchInfo.Capture (error).Throw ();
 		}
 
-		/// <summary>Waits (at most maxMillis) until no action is running or due.</summary>
-		public static void WaitIdle (int maxMillis = 5000)
+		/// <summary>Returns and forgets the last exception of a queued action.</summary>
+		public static Exception TakeError ()
+		{
+			lock (gate) {
+				Exception e = LastError;
+				LastError = null;
+				return e;
+			}
+		}
+
+		/// <summary>Drops every queued action (the host's Quit: nothing of the old app runs on).</summary>
+		internal static void Clear ()
+		{
+			lock (gate)
+				queue.Clear ();
+		}
+
+		/// <summary>Waits (at most maxMillis) until no action is running or due; false when the time ran out first.</summary>
+		public static bool WaitIdle (int maxMillis = 5000)
 		{
 			if (IsCurrent)
-				return;
+				return true;
 			long end = clock.ElapsedMilliseconds + maxMillis;
 			lock (gate) {
 				while (busy || (queue.TryPeek (out _, out var key) && key.Item1 <= clock.ElapsedMilliseconds)) {
 					long left = end - clock.ElapsedMilliseconds;
 					if (left <= 0)
-						return;
+						return false;
 					System.Threading.Monitor.Wait (gate, (int)Math.Min (left, 50));
 				}
 			}
+			return true;
 		}
 
 		private static void Loop ()

@@ -1,5 +1,6 @@
 // Part of the Android stand-in (stubs/Android): android.animation (ValueAnimator ticking on the UI thread) and the interpolators.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using Android.StandIn;
 using Android.Views.Animations;
@@ -40,6 +41,8 @@ namespace Android.Animation
 
 		public const int Infinite = -1;
 		const int FrameMillis = 16;
+		/// <summary>The animators running now (the host waits for the ones that end, and stops all on Quit).</summary>
+		static readonly HashSet<ValueAnimator> active = new HashSet<ValueAnimator>();
 
 		float[] floats;
 		int[] ints;
@@ -56,6 +59,57 @@ namespace Android.Animation
 		public virtual int RepeatCount { get; set; }
 		public virtual ValueAnimatorRepeatMode RepeatMode { get; set; } = ValueAnimatorRepeatMode.Restart;
 		public virtual bool IsRunning { get { return running; } }
+
+		/// <summary>How many running animators will end by themselves (RepeatCount not Infinite).</summary>
+		internal static int EndingCount
+		{
+			get
+			{
+				lock (active)
+				{
+					int n = 0;
+					foreach (ValueAnimator a in active) if (a.RepeatCount != Infinite) n++;
+					return n;
+				}
+			}
+		}
+
+		/// <summary>The running animators that end by themselves, described by who listens to their updates.</summary>
+		internal static string DescribeEnding()
+		{
+			lock (active)
+			{
+				var names = new List<string>();
+				foreach (ValueAnimator a in active)
+					if (a.RepeatCount != Infinite)
+						names.Add(a.duration + " ms animator updating " + (a.Update != null ? a.Update.Method.DeclaringType.FullName : "nothing"));
+				return string.Join("; ", names);
+			}
+		}
+
+		/// <summary>Stops every animator without raising events (the host's Quit).</summary>
+		internal static void StopAll()
+		{
+			lock (active)
+			{
+				foreach (ValueAnimator a in active)
+				{
+					a.running = false;
+					a.generation++;
+				}
+				active.Clear();
+			}
+		}
+
+		void SetRunning(bool value)
+		{
+			running = value;
+			lock (active)
+			{
+				if (value) active.Add(this);
+				else active.Remove(this);
+			}
+		}
 
 		public static ValueAnimator OfFloat(params float[] values)
 		{
@@ -85,7 +139,7 @@ namespace Android.Animation
 			OnUiThread(() =>
 			{
 				int gen = ++generation;
-				running = true;
+				SetRunning(true);
 				startTicks = Stopwatch.GetTimestamp();
 				Tick(gen);
 			});
@@ -96,7 +150,7 @@ namespace Android.Animation
 			OnUiThread(() =>
 			{
 				if (!running) return;
-				running = false;
+				SetRunning(false);
 				generation++;
 				RaiseCancel();
 				RaiseEnd();
@@ -119,11 +173,19 @@ namespace Android.Animation
 			float fraction = done ? 1f : (float)(total - iteration);
 			if (RepeatMode == ValueAnimatorRepeatMode.Reverse && iteration % 2 == 1) fraction = 1 - fraction;
 			SetValue(interpolator.GetInterpolation(fraction));
-			if (Update != null) Update(this, new AnimatorUpdateEventArgs(this));
+			try
+			{
+				if (Update != null) Update(this, new AnimatorUpdateEventArgs(this));
+			}
+			catch
+			{
+				SetRunning(false);
+				throw;
+			}
 			if (gen != generation || !running) return;
 			if (done)
 			{
-				running = false;
+				SetRunning(false);
 				RaiseEnd();
 			}
 			else

@@ -468,7 +468,7 @@ namespace Android.Graphics
 		/// <summary>Every draw call made on this canvas, in order.</summary>
 		public readonly List<DrawCall> Calls = new List<DrawCall>();
 		readonly Stack<float[]> saved = new Stack<float[]>();
-		readonly Bitmap bitmap;
+		readonly int width, height;
 		float dx, dy;
 
 		public Canvas()
@@ -477,11 +477,19 @@ namespace Android.Graphics
 
 		public Canvas(Bitmap bitmap)
 		{
-			this.bitmap = bitmap;
+			width = bitmap.Width;
+			height = bitmap.Height;
 		}
 
-		public int Width { get { return bitmap != null ? bitmap.Width : 0; } }
-		public int Height { get { return bitmap != null ? bitmap.Height : 0; } }
+		/// <summary>The canvas the host gives a view's OnDraw: the view's size.</summary>
+		internal Canvas(int width, int height)
+		{
+			this.width = width;
+			this.height = height;
+		}
+
+		public int Width { get { return width; } }
+		public int Height { get { return height; } }
 
 		void Record(string op, float left, float top, float right, float bottom, int color, string text = null)
 		{
@@ -552,9 +560,11 @@ namespace Android.Graphics
 			Record("DrawRoundRect", rect.Left, rect.Top, rect.Right, rect.Bottom, ColorOf(paint));
 		}
 
+		/// <summary>Recorded with the text's box: from the cap height above the baseline y down to it.</summary>
 		public virtual void DrawText(string text, float x, float y, Paint paint)
 		{
-			Record("DrawText", x, y, x + (paint != null ? paint.MeasureText(text) : 0), y, ColorOf(paint), text);
+			float size = paint != null ? paint.TextSize : 0;
+			Record("DrawText", x, y - size * 0.72f, x + (paint != null ? paint.MeasureText(text) : 0), y, ColorOf(paint), text);
 		}
 
 		public virtual int Save()
@@ -627,9 +637,18 @@ namespace Android.Graphics
 			return new Bitmap(width, height, config);
 		}
 
-		/// <summary>Encoding comes in a later step of the stand-in: nothing is written yet.</summary>
+		/// <summary>Writes the pixels as a PNG (whatever the format asked for).</summary>
 		public bool Compress(CompressFormat format, int quality, Stream stream)
 		{
+			if (Width == 0 || Height == 0) return false;
+			BigGustave.PngBuilder png = BigGustave.PngBuilder.Create(Width, Height, true);
+			for (int y = 0; y < Height; y++)
+				for (int x = 0; x < Width; x++)
+				{
+					int c = Pixels[y * Width + x];
+					png.SetPixel(new BigGustave.Pixel((byte)(c >> 16), (byte)(c >> 8), (byte)c, (byte)(c >> 24), false), x, y);
+				}
+			png.Save(stream);
 			return true;
 		}
 	}
@@ -642,17 +661,29 @@ namespace Android.Graphics
 			using (Stream stream = File.OpenRead(pathName)) return DecodeStream(stream);
 		}
 
-		/// <summary>Reads the size from a PNG header (pixels stay transparent for now); null for anything else.</summary>
+		/// <summary>Reads a PNG with its pixels; null for anything that is no readable PNG (as Android).</summary>
 		public static Bitmap DecodeStream(Stream stream)
 		{
 			if (stream == null) return null;
-			var header = new byte[24];
-			int read = 0, n;
-			while (read < header.Length && (n = stream.Read(header, read, header.Length - read)) > 0) read += n;
-			if (read < 24 || header[0] != 0x89 || header[1] != 'P' || header[2] != 'N' || header[3] != 'G') return null;
-			int width = header[16] << 24 | header[17] << 16 | header[18] << 8 | header[19];
-			int height = header[20] << 24 | header[21] << 16 | header[22] << 8 | header[23];
-			return width > 0 && height > 0 ? Bitmap.CreateBitmap(width, height, Bitmap.Config.Argb8888) : null;
+			BigGustave.Png png;
+			try
+			{
+				var bytes = new MemoryStream();
+				stream.CopyTo(bytes);
+				png = BigGustave.Png.Open(bytes.ToArray(), (BigGustave.IChunkVisitor)null);
+			}
+			catch (Exception)
+			{
+				return null;
+			}
+			Bitmap bitmap = Bitmap.CreateBitmap(png.Width, png.Height, Bitmap.Config.Argb8888);
+			for (int y = 0; y < png.Height; y++)
+				for (int x = 0; x < png.Width; x++)
+				{
+					BigGustave.Pixel p = png.GetPixel(x, y);
+					bitmap.Pixels[y * png.Width + x] = p.A << 24 | p.R << 16 | p.G << 8 | p.B;
+				}
+			return bitmap;
 		}
 	}
 }

@@ -1,9 +1,11 @@
 // Part of the Android stand-in (stubs/Android): android.opengl (GLSurfaceView, GLES20 without drawing) and javax.microedition.khronos.
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using Android.Content;
 using Android.Graphics;
 using Android.Util;
+using Android.StandIn;
 using Android.Views;
 using Javax.Microedition.Khronos.Egl;
 using Javax.Microedition.Khronos.Opengles;
@@ -12,6 +14,13 @@ namespace Android.Opengl
 {
 	public enum Rendermode { WhenDirty = 0, Continuously = 1 }
 
+	/// <summary>
+	/// Runs a GL thread as Android's does: once the view has been laid out with a size, the UI
+	/// thread calls SurfaceCreated and SurfaceChanged; the GL thread then chooses the config,
+	/// calls the renderer's OnSurfaceCreated, OnSurfaceChanged(w, h) and OnDrawFrame, continuously
+	/// (at most one frame per 16 ms) or once per RequestRender, and runs queued events in between.
+	/// The thread ends when the view is disposed or no longer on the screen.
+	/// </summary>
 	public class GLSurfaceView : SurfaceView
 	{
 		public interface IRenderer
@@ -26,10 +35,23 @@ namespace Android.Opengl
 			EGLConfig ChooseConfig(IEGL10 egl, EGLDisplay display);
 		}
 
+		sealed class Holder : ISurfaceHolder
+		{
+		}
+
+		const int FrameMillis = 16;
+
 		internal IRenderer Renderer;
 		internal IEGLConfigChooser ConfigChooser;
 		internal int ClientVersion;
-		internal bool RenderRequested;
+
+		readonly object gate = new object();
+		readonly List<Action> events = new List<Action>();
+		readonly ISurfaceHolder holder = new Holder();
+		Thread glThread;
+		Rendermode renderMode = Rendermode.Continuously;
+		bool hasSurface, exit, sizeChanged, renderRequested = true;
+		int surfaceWidth, surfaceHeight;
 
 		public GLSurfaceView(Context context) : base(context)
 		{
@@ -39,11 +61,14 @@ namespace Android.Opengl
 		{
 		}
 
-		public Rendermode RenderMode { get; set; } = Rendermode.Continuously;
+		public Rendermode RenderMode
+		{
+			get { lock (gate) return renderMode; }
+			set { lock (gate) { renderMode = value; Monitor.PulseAll(gate); } }
+		}
 
 		public void SetEGLContextClientVersion(int version) { ClientVersion = version; }
 		public void SetEGLConfigChooser(IEGLConfigChooser configChooser) { ConfigChooser = configChooser; }
-		public void RequestRender() { RenderRequested = true; }
 
 		public void SetRenderer(IRenderer renderer)
 		{
@@ -51,10 +76,144 @@ namespace Android.Opengl
 			Renderer = renderer;
 		}
 
-		/// <summary>The GL thread that calls the renderer comes in a later step of the stand-in.</summary>
-		public virtual void SurfaceCreated(ISurfaceHolder holder) { }
-		public virtual void SurfaceChanged(ISurfaceHolder holder, Format format, int w, int h) { }
-		public virtual void SurfaceDestroyed(ISurfaceHolder holder) { }
+		public void RequestRender()
+		{
+			lock (gate)
+			{
+				renderRequested = true;
+				Monitor.PulseAll(gate);
+			}
+		}
+
+		/// <summary>Runs the action on the GL thread.</summary>
+		public void QueueEvent(Action r)
+		{
+			lock (gate)
+			{
+				events.Add(r);
+				Monitor.PulseAll(gate);
+			}
+		}
+
+		public virtual void SurfaceCreated(ISurfaceHolder holder)
+		{
+			lock (gate)
+			{
+				hasSurface = true;
+				if (glThread == null && Renderer != null && !exit)
+				{
+					glThread = new Thread(GuardedRun) { IsBackground = true, Name = "GLThread" };
+					glThread.Start();
+				}
+				Monitor.PulseAll(gate);
+			}
+		}
+
+		public virtual void SurfaceChanged(ISurfaceHolder holder, Format format, int w, int h)
+		{
+			lock (gate)
+			{
+				surfaceWidth = w;
+				surfaceHeight = h;
+				sizeChanged = true;
+				renderRequested = true;
+				Monitor.PulseAll(gate);
+			}
+		}
+
+		public virtual void SurfaceDestroyed(ISurfaceHolder holder)
+		{
+			lock (gate) hasSurface = false;
+		}
+
+		/// <summary>The surface follows the view's size: created with the first size, changed with each new one.</summary>
+		protected internal override void OnSizeChanged(int w, int h, int oldw, int oldh)
+		{
+			base.OnSizeChanged(w, h, oldw, oldh);
+			if (w <= 0 || h <= 0) return;
+			UiThread.Post(() =>
+			{
+				if (exit || Width != w || Height != h) return;
+				bool created;
+				lock (gate) created = hasSurface;
+				if (!created) SurfaceCreated(holder);
+				SurfaceChanged(holder, Format.Rgba8888, w, h);
+			});
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			lock (gate)
+			{
+				exit = true;
+				Monitor.PulseAll(gate);
+			}
+			base.Dispose(disposing);
+		}
+
+		void GuardedRun()
+		{
+			IGL10 gl = new StandInGl();
+			bool created = false;
+			try
+			{
+				while (true)
+				{
+					Action ev = null;
+					int w = 0, h = 0;
+					bool changed = false;
+					lock (gate)
+					{
+						while (ev == null)
+						{
+							if (exit) return;
+							if (events.Count > 0)
+							{
+								ev = events[0];
+								events.RemoveAt(0);
+							}
+							else if (hasSurface && surfaceWidth > 0 && surfaceHeight > 0 && (renderRequested || renderMode == Rendermode.Continuously))
+								break;
+							else
+								Monitor.Wait(gate);
+						}
+						if (ev == null)
+						{
+							w = surfaceWidth;
+							h = surfaceHeight;
+							changed = sizeChanged;
+							sizeChanged = false;
+							renderRequested = false;
+						}
+					}
+					if (ev != null)
+					{
+						ev();
+						continue;
+					}
+					if (!AndroidHost.IsAttached(this)) return;
+
+					long start = Environment.TickCount64;
+					if (!created)
+					{
+						var egl = new StandInEgl();
+						EGLConfig config = ConfigChooser != null ? ConfigChooser.ChooseConfig(egl, StandInEgl.TheDisplay) : StandInEgl.TheConfig;
+						if (config == null) throw new InvalidOperationException("eglCreateContext failed: no config chosen");
+						Renderer.OnSurfaceCreated(gl, config);
+						created = true;
+					}
+					if (changed) Renderer.OnSurfaceChanged(gl, w, h);
+					Renderer.OnDrawFrame(gl);
+					long left = FrameMillis - (Environment.TickCount64 - start);
+					if (left > 0) Thread.Sleep((int)left);
+				}
+			}
+			catch (Exception e)
+			{
+				UiThread.LastError = e;
+				Console.Error.WriteLine("GL thread: " + e);
+			}
+		}
 	}
 
 	/// <summary>Draws nothing: ids are distinct, queries succeed, draw calls are counted.</summary>

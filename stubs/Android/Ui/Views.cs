@@ -54,6 +54,8 @@ namespace Android.Views
 		internal ViewGroup parent;
 		internal IOnTouchListener TouchListener;
 		internal bool IsDirty = true, LayoutRequested = true, WillNotDraw;
+		/// <summary>What the last OnDraw drew (the host's Dump lists its texts).</summary>
+		internal Canvas LastDraw;
 		ViewGroup.LayoutParams layoutParams;
 		ViewStates visibility = ViewStates.Visible;
 		float alpha = 1f, translationX, translationY;
@@ -134,13 +136,20 @@ namespace Android.Views
 		public void SetWillNotDraw(bool willNotDraw) { WillNotDraw = willNotDraw; }
 		public void SetOnTouchListener(IOnTouchListener l) { TouchListener = l; }
 		public virtual void PlaySoundEffect(SoundEffects soundConstant) { }
-		public virtual void Invalidate() { IsDirty = true; }
+		public virtual void Invalidate()
+		{
+			IsDirty = true;
+			AndroidHost.Schedule();
+		}
+
 		public virtual void ForceLayout() { LayoutRequested = true; }
 
+		/// <summary>As Android: the request stops at an ancestor that has one pending (it is being laid out).</summary>
 		public virtual void RequestLayout()
 		{
 			LayoutRequested = true;
-			if (parent != null) parent.RequestLayout();
+			if (parent != null && !parent.LayoutRequested) parent.RequestLayout();
+			AndroidHost.Schedule();
 		}
 
 		public virtual void BringToFront()
@@ -163,12 +172,16 @@ namespace Android.Views
 			return OnTouchEvent(e);
 		}
 
+		/// <summary>A clickable view (a Click subscriber, or a Button) takes the touch; a release inside it clicks.</summary>
 		public virtual bool OnTouchEvent(MotionEvent e)
 		{
-			bool clickable = Click != null;
-			if (clickable && Enabled && e.Action == MotionEventActions.Up) PerformClick();
+			bool clickable = Click != null || ClickableByDefault;
+			if (clickable && Enabled && e.Action == MotionEventActions.Up
+				&& e.GetX() >= 0 && e.GetY() >= 0 && e.GetX() < Width && e.GetY() < Height) PerformClick();
 			return clickable;
 		}
+
+		internal virtual bool ClickableByDefault { get { return false; } }
 
 		public void Measure(int widthMeasureSpec, int heightMeasureSpec)
 		{
@@ -289,18 +302,23 @@ namespace Android.Views
 			}
 		}
 
+		const float TouchSlop = 16f;
 		readonly List<View> children = new List<View>();
+		View touchTarget;
+		float dragDownY, dragLastY;
+		bool dragging;
 
-		protected ViewGroup(Context context) : base(context)
+		protected ViewGroup(Context context) : this(context, null, 0)
 		{
 		}
 
-		protected ViewGroup(Context context, IAttributeSet attrs) : base(context, attrs)
+		protected ViewGroup(Context context, IAttributeSet attrs) : this(context, attrs, 0)
 		{
 		}
 
 		protected ViewGroup(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs, defStyle)
 		{
+			WillNotDraw = true;
 		}
 
 		public int ChildCount { get { return children.Count; } }
@@ -348,6 +366,7 @@ namespace Android.Views
 		{
 			if (view == null || !children.Remove(view)) return;
 			view.parent = null;
+			if (touchTarget == view) touchTarget = null;
 			RequestLayout();
 			Invalidate();
 		}
@@ -361,8 +380,16 @@ namespace Android.Views
 		{
 			foreach (View child in children) child.parent = null;
 			children.Clear();
+			touchTarget = null;
 			RequestLayout();
 			Invalidate();
+		}
+
+		/// <summary>Takes every child off without asking for a layout; the touch target stays if it comes back (ListView's rebinding).</summary>
+		internal void DetachAllViews()
+		{
+			foreach (View child in children) child.parent = null;
+			children.Clear();
 		}
 
 		public virtual void BringChildToFront(View child)
@@ -376,6 +403,137 @@ namespace Android.Views
 		internal virtual LayoutParams GenerateDefaultLayoutParams()
 		{
 			return new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
+		}
+
+		/// <summary>
+		/// Android's dispatch: on Down the topmost visible child under the point that takes the
+		/// event becomes the target and gets the rest of the gesture; unhandled events fall to this
+		/// view's listener and OnTouchEvent. InterceptTouch (the scrolling views) can take the
+		/// gesture over, the child then getting Cancel.
+		/// </summary>
+		public override bool DispatchTouchEvent(MotionEvent e)
+		{
+			if (e.Action == MotionEventActions.Down || (touchTarget != null && touchTarget.parent != this)) touchTarget = null;
+			bool intercepted = e.Action == MotionEventActions.Down || touchTarget != null ? InterceptTouch(e) : true;
+			bool handled = false, newTarget = false;
+			if (!intercepted && e.Action == MotionEventActions.Down)
+				for (int i = children.Count - 1; i >= 0; i--)
+				{
+					View child = children[i];
+					if (child.Visibility != ViewStates.Visible || !HitsChild(child, e.GetX(), e.GetY())) continue;
+					if (DispatchToChild(child, e))
+					{
+						touchTarget = child;
+						handled = newTarget = true;
+						break;
+					}
+				}
+			if (touchTarget == null) handled = base.DispatchTouchEvent(e);
+			else if (!newTarget)
+			{
+				if (intercepted)
+				{
+					var cancel = MotionEvent.Obtain(e);
+					cancel.Action = MotionEventActions.Cancel;
+					DispatchToChild(touchTarget, cancel);
+					touchTarget = null;
+					handled = true;
+				}
+				else handled = DispatchToChild(touchTarget, e);
+			}
+			if (e.Action == MotionEventActions.Up || e.Action == MotionEventActions.Cancel) touchTarget = null;
+			return handled;
+		}
+
+		static bool HitsChild(View child, float x, float y)
+		{
+			float left = child.Left + child.TranslationX, top = child.Top + child.TranslationY;
+			return x >= left && y >= top && x < left + child.Width && y < top + child.Height;
+		}
+
+		static bool DispatchToChild(View child, MotionEvent e)
+		{
+			var local = MotionEvent.Obtain(e);
+			local.OffsetLocation(-(child.Left + child.TranslationX), -(child.Top + child.TranslationY));
+			return child.DispatchTouchEvent(local);
+		}
+
+		/// <summary>Views that scroll vertically (ScrollView, ListView) take a drag past the touch slop.</summary>
+		internal virtual bool InterceptTouch(MotionEvent e)
+		{
+			if (!ScrollsVertically) return false;
+			switch (e.Action)
+			{
+				case MotionEventActions.Down:
+					dragDownY = dragLastY = e.GetY();
+					dragging = false;
+					break;
+				case MotionEventActions.Move:
+					if (!dragging && Math.Abs(e.GetY() - dragDownY) > TouchSlop)
+					{
+						dragging = true;
+						dragLastY = e.GetY();
+					}
+					break;
+				default:
+					dragging = false;
+					break;
+			}
+			return dragging;
+		}
+
+		internal virtual bool ScrollsVertically { get { return false; } }
+		internal virtual void ScrollByPixels(int dy) { }
+
+		/// <summary>OnTouchEvent of the scrolling views: a drag scrolls the content.</summary>
+		internal bool DragScroll(MotionEvent e)
+		{
+			if (e.Action == MotionEventActions.Down) dragDownY = dragLastY = e.GetY();
+			else if (e.Action == MotionEventActions.Move)
+			{
+				ScrollByPixels((int)Math.Round(dragLastY - e.GetY()));
+				dragLastY = e.GetY();
+			}
+			return true;
+		}
+
+		/// <summary>Android's getChildMeasureSpec.</summary>
+		internal static int ChildMeasureSpec(int spec, int padding, int childDimension)
+		{
+			MeasureSpecMode mode = MeasureSpec.GetMode(spec);
+			int size = Math.Max(0, MeasureSpec.GetSize(spec) - padding);
+			if (childDimension >= 0) return MeasureSpec.MakeMeasureSpec(childDimension, MeasureSpecMode.Exactly);
+			if (mode == MeasureSpecMode.Unspecified) return MeasureSpec.MakeMeasureSpec(0, MeasureSpecMode.Unspecified);
+			if (childDimension == LayoutParams.MatchParent) return MeasureSpec.MakeMeasureSpec(size, mode);
+			return MeasureSpec.MakeMeasureSpec(size, MeasureSpecMode.AtMost);
+		}
+
+		/// <summary>Android's resolveSize.</summary>
+		internal static int ResolveSize(int size, int spec)
+		{
+			switch (MeasureSpec.GetMode(spec))
+			{
+				case MeasureSpecMode.Exactly: return MeasureSpec.GetSize(spec);
+				case MeasureSpecMode.AtMost: return Math.Min(size, MeasureSpec.GetSize(spec));
+				default: return size;
+			}
+		}
+
+		internal static int Exactly(int size)
+		{
+			return MeasureSpec.MakeMeasureSpec(Math.Max(0, size), MeasureSpecMode.Exactly);
+		}
+
+		internal static MarginLayoutParams Margins(View child)
+		{
+			return child.LayoutParameters as MarginLayoutParams ?? new MarginLayoutParams(child.LayoutParameters ?? new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent));
+		}
+
+		internal virtual void MeasureChildWithMargins(View child, int widthSpec, int widthUsed, int heightSpec, int heightUsed)
+		{
+			MarginLayoutParams lp = Margins(child);
+			child.Measure(ChildMeasureSpec(widthSpec, PaddingLeft + PaddingRight + lp.LeftMargin + lp.RightMargin + widthUsed, lp.Width),
+				ChildMeasureSpec(heightSpec, PaddingTop + PaddingBottom + lp.TopMargin + lp.BottomMargin + heightUsed, lp.Height));
 		}
 
 		internal virtual bool CheckLayoutParams(LayoutParams p)
@@ -565,10 +723,10 @@ namespace Android.Views
 			return Inflate(resource, root, root != null);
 		}
 
-		/// <summary>Layout inflation comes in a later step of the stand-in.</summary>
+		/// <summary>Reads Resources/layout/&lt;name&gt;.xml (see Inflation); returns root when the view was attached to it.</summary>
 		public virtual View Inflate(int resource, ViewGroup root, bool attachToRoot)
 		{
-			return null;
+			return Inflation.Inflate(Context, resource, root, attachToRoot);
 		}
 	}
 
@@ -576,6 +734,24 @@ namespace Android.Views
 	{
 		/// <summary>The shown dialogs and popup windows, lowest first; the host lays them over the activity content.</summary>
 		internal static readonly List<Java.Lang.Object> Overlays = new List<Java.Lang.Object>();
+
+		internal static void AddOverlay(Java.Lang.Object window)
+		{
+			lock (Overlays) Overlays.Add(window);
+			AndroidHost.Schedule();
+		}
+
+		internal static void RemoveOverlay(Java.Lang.Object window)
+		{
+			lock (Overlays) Overlays.Remove(window);
+			AndroidHost.Schedule();
+		}
+
+		/// <summary>A copy of the shown overlays, lowest first (safe on any thread).</summary>
+		internal static Java.Lang.Object[] ShownOverlays()
+		{
+			lock (Overlays) return Overlays.ToArray();
+		}
 
 		internal int BackgroundResource;
 

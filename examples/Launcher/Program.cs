@@ -1,0 +1,97 @@
+using System;
+using System.Globalization;
+using Android.StandIn;
+
+namespace Launcher
+{
+	/// <summary>
+	/// Starts the app as Android would (--data DIR, default ./appdata; --open FILE for "open with"),
+	/// then runs typed commands, one a line: tap X Y | tap ID, drag X1 Y1 X2 Y2, longpress X Y |
+	/// longpress ID, type ID TEXT, back, wait MS, dump, quit.
+	/// </summary>
+	public static class Program
+	{
+		public static int Main(string[] args)
+		{
+			string data = "appdata", open = null;
+			for (int i = 0; i < args.Length; i++)
+			{
+				if (args[i] == "--data" && i + 1 < args.Length) data = args[++i];
+				else if (args[i] == "--open" && i + 1 < args.Length) open = args[++i];
+				else
+				{
+					Console.Error.WriteLine("usage: Launcher [--data DIR] [--open FILE]");
+					return 2;
+				}
+			}
+			AndroidHost host;
+			try
+			{
+				host = AndroidHost.Launch(data, open);
+			}
+			catch (Exception e)
+			{
+				Console.Error.WriteLine("error: " + e);
+				return 1;
+			}
+			Console.WriteLine("started");
+			string line;
+			while (!host.Finished && (line = Console.ReadLine()) != null)
+			{
+				string[] w = line.Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+				if (w.Length == 0) continue;
+				try
+				{
+					if (w[0] == "quit") break;
+					Run(host, w, line.Trim());
+					Console.WriteLine("ok");
+				}
+				catch (Exception e)
+				{
+					Console.WriteLine("error: " + e);
+				}
+			}
+			if (host.Finished) Console.WriteLine("finished");
+			host.Quit();
+			return 0;
+		}
+
+		static void Run(AndroidHost host, string[] w, string line)
+		{
+			string[] n = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			switch (w[0])
+			{
+				case "tap":
+					if (n.Length == 3) host.Tap(F(n[1]), F(n[2]));
+					else host.Tap(n[1]);
+					break;
+				case "longpress":
+					if (n.Length == 3) host.LongPress(F(n[1]), F(n[2]));
+					else host.LongPress(n[1]);
+					break;
+				case "drag":
+					host.Drag(F(n[1]), F(n[2]), F(n[3]), F(n[4]));
+					break;
+				case "type":
+					host.Type(w[1], w.Length > 2 ? w[2] : "");
+					break;
+				case "back":
+					host.Back();
+					break;
+				case "wait":
+					host.Wait(int.Parse(n[1], CultureInfo.InvariantCulture));
+					break;
+				case "dump":
+					Console.Write(host.Dump());
+					break;
+				default:
+					throw new ArgumentException("unknown command " + w[0]);
+			}
+		}
+
+		static float F(string s)
+		{
+			return float.Parse(s, CultureInfo.InvariantCulture);
+		}
+	}
+}
