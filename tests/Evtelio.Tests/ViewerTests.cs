@@ -23,6 +23,17 @@ namespace Evtelio.Tests
 		AndroidHost host;
 		CSView view;
 
+		/// <summary>
+		/// Each viewer keeps a pool thread polling for the navigator frame until it is closed,
+		/// and the tool bar's long press is a pool timer: enough pool threads keep that timer on
+		/// time while earlier tests' viewers still poll.
+		/// </summary>
+		static ViewerTests()
+		{
+			System.Threading.ThreadPool.GetMinThreads(out int workers, out int io);
+			System.Threading.ThreadPool.SetMinThreads(Math.Max(workers, 64), io);
+		}
+
 		/// <summary>Opens the file with the app (zoom: a cell size in px remembered from before) and waits for the chart.</summary>
 		void Open(string file, float zoom = 0)
 		{
@@ -59,7 +70,7 @@ namespace Evtelio.Tests
 		void TapText(string text)
 		{
 			PointF p = host.FindText(text);
-			Assert.True(p != null, "Nothing on the screen shows " + text);
+			Assert.True(p != null, "Nothing on the screen shows " + string.Concat(text.Select(c => c > '~' ? "\\u" + ((int)c).ToString("X4") : c.ToString())));
 			host.Tap(p.X, p.Y);
 		}
 
@@ -69,6 +80,16 @@ namespace Evtelio.Tests
 			PointF p = host.FindText(group);
 			host.LongPress(p.X, p.Y);
 			TapText(variant);
+		}
+
+		/// <summary>Waits until the fill's loading overlay over the chart is gone, as a user would.</summary>
+		void WaitForLoading()
+		{
+			Assert.True(host.Until(() =>
+			{
+				var frame = (Android.Views.ViewGroup)view.Parent;
+				return !Enumerable.Range(0, frame.ChildCount).Any(i => frame.GetChildAt(i) is CSLoadingView);
+			}), "The loading overlay stayed");
 		}
 
 		string StatsFile(string name)
@@ -136,17 +157,22 @@ namespace Evtelio.Tests
 		{
 			Open("mini.xsd", 600);
 			PointF start = host.Run(() => new PointF(view.Offset.X, view.Offset.Y));
-			host.Drag(640, 400, 440, 300);
+			float[] built = host.Run(() => view.Renderer.StitchSolidVertices);
+			host.Drag(1000, 600, 600, 500);
+			// 400 px left reaches the limit: the chart's right edge 10 dp inside the area.
+			PointF pan = host.Run(() => new PointF(-(1800 - view.RenderAreaWidth + view.Padding), start.Y - 100));
 			host.Run(() =>
 			{
 				Assert.Equal(600f, view.Factor);
-				Assert.Equal(start.X - 200, view.Offset.X, 0);
-				Assert.Equal(start.Y - 100, view.Offset.Y, 0);
+				Assert.Equal(pan.X, view.Offset.X, 0);
+				Assert.Equal(pan.Y, view.Offset.Y, 0);
 			});
 			var prefs = new CSPreferences("mini.xsd");
-			Assert.Equal(start.X - 200, prefs.GetFloat("recentPanX", 0), 0);
-			Assert.Equal(start.Y - 100, prefs.GetFloat("recentPanY", 0), 0);
+			Assert.Equal(pan.X, prefs.GetFloat("recentPanX", 0), 0);
+			Assert.Equal(pan.Y, prefs.GetFloat("recentPanY", 0), 0);
 			Assert.Equal(600f, prefs.GetFloat("recentZoom", 0));
+			// The renderer keeps drawing: a pan of over a quarter screen rebuilds the vertices.
+			Assert.True(host.Until(() => view.Renderer.StitchSolidVertices != built), "The chart was not drawn again");
 
 			// Reopened (the app reopens the last pattern): the same zoom and pan.
 			host = Launch();
@@ -155,8 +181,8 @@ namespace Evtelio.Tests
 			host.Run(() =>
 			{
 				Assert.Equal(600f, view.Factor);
-				Assert.Equal(start.X - 200, view.Offset.X, 0);
-				Assert.Equal(start.Y - 100, view.Offset.Y, 0);
+				Assert.Equal(pan.X, view.Offset.X, 0);
+				Assert.Equal(pan.Y, view.Offset.Y, 0);
 			});
 		}
 
@@ -236,8 +262,9 @@ namespace Evtelio.Tests
 			TapAt(0.5f, 0.5f);
 			AssertStoredMask("mini.xsd", 0, 0);
 
-			// A drag along row 0: the first stitch decides (mark) for the whole stroke.
-			PointF a = At(0.5f, 0.5f), b = At(2.5f, 0.5f);
+			// A drag along row 0 from beside the pattern: the first stitch decides (mark) for the
+			// whole stroke.
+			PointF a = At(-0.5f, 0.5f), b = At(2.5f, 0.5f);
 			host.Drag(a.X, a.Y, b.X, b.Y);
 			AssertStoredMask("mini.xsd", 4, 1);
 			host.Run(() => Assert.Equal(new uint[] { 0, 2, 4 }, view.Pattern.Stats.CellHatches.Keys.OrderBy(k => k).ToArray()));
@@ -307,20 +334,23 @@ namespace Evtelio.Tests
 			Variant(Cell, Fill);
 			// Contiguous (the default): red (2, 0) touches no other red cell.
 			TapAt(2.5f, 0.5f);
-			Assert.True(host.Until(() => view.Pattern.Stats.CellHatches.Count == 1));
+			WaitForLoading();
 			AssertStoredMask("mini.xsd", 4, 1);
+			host.Run(() => Assert.Equal(new uint[] { 4 }, view.Pattern.Stats.CellHatches.Keys.ToArray()));
 
 			// Not contiguous: every red cell; the switch is remembered.
 			host.Tap(host.Find("fillContigousSwitch"));
 			Assert.False(new CSPreferences("mini.xsd").GetBoolean("fillContigous", true));
 			Assert.False(MainActivity.Defaults.GetBoolean("fillContigous", true));
 			TapAt(0.5f, 1.5f);
+			WaitForLoading();
 			AssertStoredMask("mini.xsd", 1, 1);
 			host.Run(() => Assert.Equal(new uint[] { 1, 4 }, view.Pattern.Stats.CellHatches.Keys.OrderBy(k => k).ToArray()));
 
 			// Black, contiguous again: (0, 0), (1, 0) and the half stitch in (1, 1).
 			host.Tap(host.Find("fillContigousSwitch"));
 			TapAt(0.5f, 0.5f);
+			WaitForLoading();
 			AssertStoredMask("mini.xsd", 3, 1);
 			host.Run(() => Assert.Equal(new uint[] { 0, 1, 2, 3, 4 }, view.Pattern.Stats.CellHatches.Keys.OrderBy(k => k).ToArray()));
 		}
@@ -373,28 +403,29 @@ namespace Evtelio.Tests
 			Assert.Equal(1, new CSPreferences("mini.xsd").GetInt("diagonalDirection", 0));
 			TapText("\uE646");
 
-			// The top left corner takes the first edge: dragged right it stops at column 0, then
-			// moves on by two columns.
-			PointF a = At(0.1f, 0.1f), b = At(1.1f, 0.1f);
+			// The bottom right corner takes the second edge: dragged in, it stops at the last
+			// column (Width + Height - 1), where the corner still takes it.
+			PointF a = At(2.9f, 1.9f), b = At(1.9f, 0.9f);
 			host.Drag(a.X, a.Y, b.X, b.Y);
-			host.Run(() => Assert.Equal(0, view.Pattern.Diagonal.Col1));
-			host.Drag(a.X, a.Y, At(2.1f, 0.1f).X, a.Y);
-			host.Run(() => Assert.Equal(2, view.Pattern.Diagonal.Col1));
-			Assert.Equal("2," + band[1] + ",0", string.Join(",", new CSPreferences("mini.xsd").GetListOfInt("diagonal")));
-
-			// The bottom right corner takes the second edge once it is at its last column.
-			PointF c = At(2.9f, 1.9f);
-			host.Drag(c.X, c.Y, At(2.4f, 1.4f).X, At(2.4f, 1.4f).Y);
 			host.Run(() => Assert.Equal(4, view.Pattern.Diagonal.Col2));
-			host.Drag(c.X, c.Y, At(2.4f, 1.4f).X, At(2.4f, 1.4f).Y);
-			host.Run(() => Assert.Equal(3, view.Pattern.Diagonal.Col2));
+			host.Drag(a.X, a.Y, b.X, b.Y);
+			host.Run(() => Assert.Equal(2, view.Pattern.Diagonal.Col2));
 
-			// Row 0 holds columns 2 of the band [2, 3): only red (2, 0) can be marked.
+			// The top left corner takes the first edge: dragged right it stops at column 0, then
+			// moves on.
+			PointF c = At(0.1f, 0.1f), d = At(1.1f, 0.1f);
+			host.Drag(c.X, c.Y, d.X, d.Y);
+			host.Run(() => Assert.Equal(0, view.Pattern.Diagonal.Col1));
+			host.Drag(c.X, c.Y, d.X, d.Y);
+			host.Run(() => Assert.Equal(1, view.Pattern.Diagonal.Col1));
+			Assert.Equal("1,2,0", string.Join(",", new CSPreferences("mini.xsd").GetListOfInt("diagonal")));
+
+			// Row 0 of the band [1, 2) holds column 1 only.
 			TapText(Cell);
 			TapAt(2.5f, 0.5f);
 			TapAt(1.5f, 0.5f);
-			AssertStoredMask("mini.xsd", 4, 1);
-			host.Run(() => Assert.Equal(new uint[] { 4 }, view.Pattern.Stats.CellHatches.Keys.ToArray()));
+			AssertStoredMask("mini.xsd", 2, 1);
+			host.Run(() => Assert.Equal(new uint[] { 2 }, view.Pattern.Stats.CellHatches.Keys.ToArray()));
 		}
 
 		[Fact]

@@ -185,8 +185,14 @@ namespace Android.Views
 
 		public void Measure(int widthMeasureSpec, int heightMeasureSpec)
 		{
+			measured = true;
+			lastWidthSpec = widthMeasureSpec;
+			lastHeightSpec = heightMeasureSpec;
 			OnMeasure(widthMeasureSpec, heightMeasureSpec);
 		}
+
+		bool measured;
+		int lastWidthSpec, lastHeightSpec;
 
 		public static int GetDefaultSize(int size, int measureSpec)
 		{
@@ -217,7 +223,18 @@ namespace Android.Views
 				if (oldWidth != Width || oldHeight != Height) OnSizeChanged(Width, Height, oldWidth, oldHeight);
 				Invalidate();
 			}
-			if (changed || LayoutRequested) OnLayout(changed, l, t, r, b);
+			if (changed || LayoutRequested)
+			{
+				OnLayout(changed, l, t, r, b);
+				// A child that asked for layout during OnLayout (its LayoutParameters or
+				// Visibility set there) gets a second pass, as Android's ViewRootImpl runs one.
+				var group = this as ViewGroup;
+				if (measured && group != null && group.ChildLayoutRequested())
+				{
+					Measure(lastWidthSpec, lastHeightSpec);
+					OnLayout(false, l, t, r, b);
+				}
+			}
 			LayoutRequested = false;
 		}
 
@@ -544,6 +561,13 @@ namespace Android.Views
 		internal virtual LayoutParams GenerateLayoutParams(LayoutParams p)
 		{
 			return p;
+		}
+
+		internal bool ChildLayoutRequested()
+		{
+			foreach (View child in children)
+				if (child.LayoutRequested && child.Visibility != ViewStates.Gone) return true;
+			return false;
 		}
 
 		internal override View FindViewTraversal(int id)
