@@ -247,7 +247,8 @@ namespace Evtelio.Tests
 			Tap("Legend");
 			TapIn(Rows("legendList")[0], Resource.Id.buttonHighlight);
 			AssertHighlighted(0);
-			Assert.Equal(new[] { 237, 219 }, host.Run(() => Rows("legendList").Select(r => (int)((Android.Graphics.Drawables.ColorDrawable)r.Background).Color.R).ToArray()));
+			Assert.Equal(new[] { 237, 219 }, host.Run(() => Rows("legendList")
+				.Select(r => (int)((Android.Graphics.Drawables.ColorDrawable)r.Background).Color.R).ToArray()));
 			Assert.False(host.Find<CSGlyphButton>("clearHighlightButton").Disabled);
 			host.Back();
 			Tap(HatchTool);
@@ -282,7 +283,6 @@ namespace Evtelio.Tests
 		[Fact]
 		public void J32_LegendConvertsCodesToAnotherVendorPerPattern()
 		{
-			Open("mini7.pat");
 			Open("mini.xsd");
 			Tap("Legend");
 			Tap("DMC");
