@@ -7,7 +7,8 @@ namespace Launcher
 	/// <summary>
 	/// Starts the app as Android would (--data DIR, default ./appdata; --open FILE for "open with"),
 	/// then runs typed commands, one a line: tap X Y | tap ID, drag X1 Y1 X2 Y2, longpress X Y |
-	/// longpress ID, type ID TEXT, back, wait MS, dump, quit.
+	/// longpress ID, type ID TEXT, back, wait MS, dump, quit. Each activity that the app starts is
+	/// printed (action and data) after the command that started it.
 	/// </summary>
 	public static class Program
 	{
@@ -35,6 +36,7 @@ namespace Launcher
 				return 1;
 			}
 			Console.WriteLine("started");
+			int shown = ShowStarted(host, 0);
 			string line;
 			while (!host.Finished && (line = Console.ReadLine()) != null)
 			{
@@ -44,6 +46,7 @@ namespace Launcher
 				{
 					if (w[0] == "quit") break;
 					Run(host, w, line.Trim());
+					shown = ShowStarted(host, shown);
 					Console.WriteLine("ok");
 				}
 				catch (Exception e)
@@ -87,6 +90,16 @@ namespace Launcher
 				default:
 					throw new ArgumentException("unknown command " + w[0]);
 			}
+		}
+
+		/// <summary>Prints the activities started since the first `shown` ones, as Android would show the other app.</summary>
+		static int ShowStarted(AndroidHost host, int shown)
+		{
+			var started = host.Activity.StartedIntents;
+			lock (started)
+				for (; shown < started.Count; shown++)
+					Console.WriteLine("activity " + started[shown].Action + " " + started[shown].DataString);
+			return shown;
 		}
 
 		static float F(string s)

@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -212,6 +213,24 @@ namespace Evtelio.Tests
 			app.Back();
 			Assert.Equal(0f, app.Run(() => app.Find("SelectFileFrame").GetX()));
 			Assert.False(app.Finished);
+
+			// Through the launcher, the store page that the app starts is shown after the tap.
+			app.Quit();
+			TextReader input = Console.In;
+			TextWriter output = Console.Out;
+			var shown = new StringWriter();
+			try
+			{
+				Console.SetIn(new StringReader($"tap {(int)menu.X} {(int)menu.Y}\ntap HomeMenu_RateButton\nquit\n"));
+				Console.SetOut(shown);
+				Launcher.Program.Main(new[] { "--data", DataDirectory });
+			}
+			finally
+			{
+				Console.SetIn(input);
+				Console.SetOut(output);
+			}
+			Assert.Contains("ok\nactivity android.intent.action.VIEW market://details?id=com.evtelio.viewer\nok\n", shown.ToString().Replace("\r", ""));
 		}
 
 		[Fact]

@@ -443,6 +443,9 @@ namespace Evtelio.Tests
 				Assert.Equal(2, rows.ChildCount);
 				Assert.Equal(new[] { "310", "321" }, Enumerable.Range(0, 2).Select(i => rows.GetChildAt(i).FindViewById<CSTextView>(Resource.Id.eyedropperCode).Text).ToArray());
 				Assert.Equal("DMC", rows.GetChildAt(0).FindViewById<CSTextView>(Resource.Id.eyedropperText).Text);
+				// Brand and code are laid out at their text width.
+				foreach (var text in Enumerable.Range(0, 2).SelectMany(i => new[] { Resource.Id.eyedropperText, Resource.Id.eyedropperCode }.Select(id => rows.GetChildAt(i).FindViewById<CSTextView>(id))))
+					Assert.Equal((int)Math.Ceiling(new Android.Graphics.Paint { TextSize = text.TextSize }.MeasureText(text.Text)), text.Width);
 			});
 
 			// Dragged to cell (2, 0): one row, red.
@@ -493,6 +496,7 @@ namespace Evtelio.Tests
 			// The strength slider: dragged up, the fabric gets lighter.
 			var slider = host.Find("backgroundsOpacitySlider");
 			Android.Graphics.Rect s = host.Bounds(slider);
+			Assert.True(s.Left >= host.Bounds(host.Find("backgroundsLeftPanel")).Right, "The slider lies over the fabric list");
 			int sx = (s.Left + s.Right) / 2;
 			host.Drag(sx, (s.Top + s.Bottom) / 2, sx, s.Top + s.Height() / 4);
 			Assert.True(prefs.GetInt("canvasFactor", 0) > 0);
