@@ -15,6 +15,17 @@ namespace Evtelio.Tests
 		public readonly string DataDirectory;
 		AndroidHost host;
 
+		/// <summary>
+		/// Each viewer keeps a pool thread polling for the navigator frame until it is closed, and
+		/// the tool bar's long press and the stats' save are pool work: enough pool threads keep
+		/// them on time while earlier tests' viewers still poll.
+		/// </summary>
+		static TestApp()
+		{
+			System.Threading.ThreadPool.GetMinThreads(out int workers, out int io);
+			System.Threading.ThreadPool.SetMinThreads(Math.Max(workers, 64), io);
+		}
+
 		public TestApp()
 		{
 			DataDirectory = Path.Combine(Path.GetTempPath(), "evtelio-test-" + Guid.NewGuid().ToString("N"));

@@ -23,17 +23,6 @@ namespace Evtelio.Tests
 		AndroidHost host;
 		CSView view;
 
-		/// <summary>
-		/// Each viewer keeps a pool thread polling for the navigator frame until it is closed,
-		/// and the tool bar's long press is a pool timer: enough pool threads keep that timer on
-		/// time while earlier tests' viewers still poll.
-		/// </summary>
-		static ViewerTests()
-		{
-			System.Threading.ThreadPool.GetMinThreads(out int workers, out int io);
-			System.Threading.ThreadPool.SetMinThreads(Math.Max(workers, 64), io);
-		}
-
 		/// <summary>Opens the file with the app (zoom: a cell size in px remembered from before) and waits for the chart.</summary>
 		void Open(string file, float zoom = 0)
 		{
