@@ -433,8 +433,12 @@ namespace Evtelio.Tests
 				Assert.Equal(new[] { "310", "321" }, Enumerable.Range(0, 2).Select(i => rows.GetChildAt(i).FindViewById<CSTextView>(Resource.Id.eyedropperCode).Text).ToArray());
 				Assert.Equal("DMC", rows.GetChildAt(0).FindViewById<CSTextView>(Resource.Id.eyedropperText).Text);
 				// Brand and code are laid out at their text width.
-				foreach (var text in Enumerable.Range(0, 2).SelectMany(i => new[] { Resource.Id.eyedropperText, Resource.Id.eyedropperCode }.Select(id => rows.GetChildAt(i).FindViewById<CSTextView>(id))))
-					Assert.Equal((int)Math.Ceiling(new Android.Graphics.Paint { TextSize = text.TextSize }.MeasureText(text.Text)), text.Width);
+				for (int i = 0; i < 2; i++)
+					foreach (int id in new[] { Resource.Id.eyedropperText, Resource.Id.eyedropperCode })
+					{
+						var text = rows.GetChildAt(i).FindViewById<CSTextView>(id);
+						Assert.Equal((int)Math.Ceiling(new Android.Graphics.Paint { TextSize = text.TextSize }.MeasureText(text.Text)), text.Width);
+					}
 			});
 
 			// Dragged to cell (2, 0): one row, red.

@@ -66,10 +66,10 @@ namespace Android.Content
 			return new FileStream (FilePath (name), FileMode.Open, FileAccess.Read);
 		}
 
-		/// <summary>Every mode is accepted; Append appends, the others truncate.</summary>
+		/// <summary>Every mode is accepted; the file is written anew.</summary>
 		public virtual Stream OpenFileOutput (string name, FileCreationMode mode)
 		{
-			return new FileStream (FilePath (name), (mode & FileCreationMode.Append) != 0 ? FileMode.Append : FileMode.Create, FileAccess.Write);
+			return new FileStream (FilePath (name), FileMode.Create, FileAccess.Write);
 		}
 
 		public virtual ISharedPreferences GetSharedPreferences (string name, FileCreationMode mode)
@@ -105,12 +105,7 @@ namespace Android.Content
 	public enum FileCreationMode
 	{
 		Private = 0,
-		WorldReadable = 1,
-		WorldWriteable = 2,
-		MultiProcess = 4,
-		EnableWriteAheadLogging = 8,
-		NoLocalized = 16,
-		Append = 32768
+		WorldReadable = 1
 	}
 
 	public class Intent : Java.Lang.Object

@@ -57,23 +57,12 @@ namespace Android.Util
 	public enum ComplexUnitType
 	{
 		Px = 0,
-		Dip = 1,
-		Sp = 2,
-		Pt = 3,
-		In = 4,
-		Mm = 5
+		Sp = 2
 	}
 
 	public enum DisplayMetricsDensity
 	{
-		Low = 120,
-		Medium = 160,
-		Default = 160,
-		Tv = 213,
-		High = 240,
-		Xhigh = 320,
-		Xxhigh = 480,
-		Xxxhigh = 640
+		Xhigh = 320
 	}
 
 	/// <summary>A 1280x800 px screen at 320 dpi (density 2).</summary>

@@ -7,7 +7,7 @@ using Android.Content.Res;
 namespace Android.Graphics
 {
 	public enum TypefaceStyle { Normal = 0, Bold = 1, Italic = 2, BoldItalic = 3 }
-	public enum Format { Unknown = 0, Rgba8888 = 1, Rgbx8888 = 2, Rgb888 = 3, Rgb565 = 4, Opaque = -1, Transparent = -2, Translucent = -3 }
+	public enum Format { Rgba8888 = 1 }
 
 	public struct Color
 	{

@@ -388,7 +388,7 @@ namespace Android.Widget
 
 		public virtual void SetTextSize(ComplexUnitType unit, float size)
 		{
-			textSize = (int)unit == 0 ? size : size * Density;
+			textSize = unit == ComplexUnitType.Px ? size : size * Density;
 			RequestLayout();
 			Invalidate();
 		}
