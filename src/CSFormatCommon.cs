@@ -102,10 +102,13 @@ namespace Evtelio
             List<Byte> buff = new List<Byte>();
             do {
                 int segmentSize = bytesRead + SEGMENT_SIZE > length ? (length - bytesRead) : SEGMENT_SIZE;
-                stream.Read(bytes, 0, segmentSize);
-                buff.AddRange(bytes.Take(segmentSize).ToArray());
+                int segmentRead = stream.Read(bytes, 0, segmentSize);
+                if (segmentRead <= 0) {
+                    break;
+                }
+                buff.AddRange(bytes.Take(segmentRead).ToArray());
                 
-                bytesRead += segmentSize;
+                bytesRead += segmentRead;
             } while (bytesRead < length);
             
             return CSFormatCommon.ReadString(buff.ToArray(), 0, buff.Count, detectEncoding, withEncoding, stopCharacter);

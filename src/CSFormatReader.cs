@@ -62,16 +62,16 @@ namespace Evtelio
 		{
 			LoadFontRelations ();
 
-			Regex xsdRegex = new Regex (@"\.xsd", RegexOptions.IgnoreCase);
-			Regex patRegex = new Regex (@"\.pat", RegexOptions.IgnoreCase);
+			Regex xsdRegex = new Regex (@"\.xsd$", RegexOptions.IgnoreCase);
+			Regex patRegex = new Regex (@"\.pat$", RegexOptions.IgnoreCase);
 
 			if (xsdRegex.Match (filePath).Success) {
 				CSXSDFormatAdapter adapter = new CSXSDFormatAdapter (filePath, headerOnly);
 				_pattern = adapter.pattern;
 			}
 
-			// Both patterns are unanchored, so a path matching both ends up with the .pat
-			// adapter's result; a path matching neither leaves pattern null.
+			// Only the extension at the end of the path counts; a path matching neither leaves
+			// pattern null.
 			if (patRegex.Match (filePath).Success) {
 				CSPCSFormatAdapter adapter = new CSPCSFormatAdapter (filePath, headerOnly);
 				_pattern = adapter.pattern;

@@ -386,7 +386,7 @@ namespace Evtelio
 				return new [] { new Interval<T>(value.Min, this.min), new Interval<T>(this.max, value.Max)};
 			}
 			
-			T excleudeMin = ((this.min.CompareTo(value.Min) < 0) && ((this.max.CompareTo(value.Min) > 0))) ? this.max : value.Min;
+			T excleudeMin = ((this.min.CompareTo(value.Min) <= 0) && ((this.max.CompareTo(value.Min) > 0))) ? this.max : value.Min;
 			T excleudeMax = ((this.min.CompareTo(value.Max) < 0) && (this.min.CompareTo(value.Min) > 0)) ? this.min : value.Max;
 			
 			if (excleudeMin.CompareTo(excleudeMax) >= 0)

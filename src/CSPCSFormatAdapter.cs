@@ -88,25 +88,27 @@ namespace Evtelio
 
 			this._pattern = new CSPattern (filePath);
 
-			if (version >= 5 && version <= 7) {
-				this.Load7Head (fs);
-				if (headerOnly) {
-					fs.Close ();
-					return;
+			try {
+				if (version >= 5 && version <= 7) {
+					this.Load7Head (fs);
+					if (headerOnly) {
+						fs.Close ();
+						return;
+					}
+					this.Load7Data (fs);
 				}
-				this.Load7Data (fs);
-			}
 
-			if (version >= 8) {
-				this.LoadAHead (fs);
-				if (headerOnly) {
-					fs.Close ();
-					return;
+				if (version >= 8) {
+					this.LoadAHead (fs);
+					if (headerOnly) {
+						fs.Close ();
+						return;
+					}
+					this.LoadAData (fs);
 				}
-				this.LoadAData (fs);
+			} finally {
+				fs.Close ();
 			}
-
-			fs.Close ();
 		}
 
 		private static bool ReadFull (FileStream fs, byte[] buffer, int count)
@@ -1004,7 +1006,7 @@ namespace Evtelio
 						sColor.Strands.FrenchKnot = (int)(strand == uint.MaxValue ? (uint)pattern.strands.Full : strand);
 						break;
 					case 7:
-						sColor.Strands.BackStitch = (int)(strand == uint.MaxValue ? (uint)pattern.strands.Full : strand);
+						sColor.Strands.BackStitch = (int)(strand == uint.MaxValue ? (uint)pattern.strands.BackStitch : strand);
 						break;
 					}
 				}

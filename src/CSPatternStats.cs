@@ -79,6 +79,11 @@ namespace Evtelio
         private Java.Util.Concurrent.Semaphore commitRunningSem = new Java.Util.Concurrent.Semaphore(1);
         private bool commitRunning;
         private bool commitRequired;
+        /// <summary>
+        /// After a failed open or write, a save task raises the request again only while it has
+        /// made fewer than this many passes; a later Commit starts a new task.
+        /// </summary>
+        private const int MaxRecommitAttempts = 3;
 
         public class CalendarComparer : IComparer<string>
         {
@@ -692,8 +697,13 @@ namespace Evtelio
                         s = MainActivity.CurrentInstance.OpenFileOutput(FileName, FileCreationMode.WorldReadable);
                     }
                     catch (Exception) {
-                        // If the file cannot be opened, this pass is skipped and the loop goes
-                        // back to check the flag.
+                        // If the file cannot be opened, this pass is skipped and the request is
+                        // raised again, as after a failed write.
+                        if (recommitAttempts < MaxRecommitAttempts) {
+                            commitRequiredSem.Acquire();
+                            commitRequired = true;
+                            commitRequiredSem.Release();
+                        }
                         continue;
                     }
                     ushort fileType = 12461; // 2 BYTES
@@ -849,11 +859,17 @@ namespace Evtelio
                     }
                     dataSem.Release();
 
-                    s.Close();
+                    // Closing flushes what is left, so it can fail like a write.
+                    try {
+                        s.Close();
+                    }
+                    catch {
+                        errorDuringRun = true;
+                    }
 
                     // A failed write raises the request flag again, so the loop writes the file
-                    // once more.
-                    if (errorDuringRun) {
+                    // once more, while the task has made fewer than MaxRecommitAttempts passes.
+                    if (errorDuringRun && recommitAttempts < MaxRecommitAttempts) {
                         commitRequiredSem.Acquire();
                         commitRequired = true;
                         commitRequiredSem.Release();

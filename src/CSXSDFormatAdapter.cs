@@ -476,7 +476,10 @@ namespace Evtelio
             int num5 = 0;
             while (list.Count < num3)
             {
-                fs.Read(array, 0, 4);
+                if (fs.Read(array, 0, 4) < 4)
+                {
+                    break;
+                }
                 uint num7 = BitConverter.ToUInt32(array, 0);
                 if (num7 > (uint)(array.Length / 4))
                 {

@@ -44,6 +44,19 @@ namespace Evtelio.Tests
 				scrambled.stitches.Select(s => (s.Offset, s.Type, s.Color.Index)));
 		}
 
+		[Fact]
+		public void XsdCutOffAfterAnEmptyStitchChunkStillLoads()
+		{
+			// mini.xsd up to its 4 seed words (its last 56 bytes are stitch chunk, records and
+			// joints), then an empty chunk and the end of the file.
+			byte[] full = File.ReadAllBytes(TestData("mini.xsd"));
+			string path = Path.Combine(DataDirectory, "cut.xsd");
+			File.WriteAllBytes(path, full.Take(full.Length - 56).Concat(new byte[4]).ToArray());
+			var load = System.Threading.Tasks.Task.Run(() => new CSFormatReader(path).pattern);
+			Assert.True(load.Wait(10000), "The reader does not return");
+			Assert.Empty(load.Result.stitches);
+		}
+
 		[Theory]
 		[InlineData("mini7.pat")]
 		[InlineData("mini8.pat")]
@@ -90,6 +103,17 @@ namespace Evtelio.Tests
 			Assert.True(again.Stats.TestNodeHatch(again.nodes[0]));
 			Assert.Equal(0.5f, again.Stats.GetLineTotal(again.backstitches[0]), 3);
 			Assert.Equal(1, again.Stats.DefaultCounter.Totals[(int)ItemType.Full]);
+		}
+
+		[Fact]
+		public void UnmarkingFromALinesStartCutsItsDoneRange()
+		{
+			CSPattern p = Read("mini.xsd");
+			CSBackstitch line = p.backstitches[0];
+			p.Stats.ToggleLineHatch(line, new Interval<float>(0, 0.5f), true);
+			// Clamped to start at 0, as a tap near the line's start is.
+			p.Stats.ToggleLineHatch(line, new Interval<float>(-0.2f, 0.25f), false);
+			Assert.Equal(0.25f, p.Stats.GetLineTotal(line), 3);
 		}
 
 		[Fact]
