@@ -11,8 +11,9 @@ namespace Evtelio
 		public readonly CSRenderer Renderer;
 
 		private bool working;
-		private bool make;
-		private bool stop;
+		// Set by other threads and read by Run without the semaphore.
+		private volatile bool make;
+		private volatile bool stop;
 
 		private Semaphore workingSem;
 		private Semaphore makeSem;

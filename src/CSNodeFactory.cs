@@ -38,8 +38,9 @@ namespace Evtelio
 			int sectorEndX = (int)Math.Ceiling((float)nodeEndX / 10f);
 			int sectorEndY = (int)Math.Ceiling((float)nodeEndY / 10f);
 
-			// Only the upper end is clamped here. Out-of-range indices are skipped by the bounds
-			// check below.
+			// Both ends are clamped: a negative row would map into the previous column's sectors.
+			if (sectorStartX < 0) sectorStartX = 0;
+			if (sectorStartY < 0) sectorStartY = 0;
 			if (sectorEndX >= rawSectorsWide) sectorEndX = rawSectorsWide - 1;
 			if (sectorEndY >= rawSectorsTall) sectorEndY = rawSectorsTall - 1;
 

@@ -243,6 +243,7 @@ namespace Evtelio
 					textureClip.Bottom = ch + (int)iSize;
 					
 					textureCanvas.DrawBitmap(icon, null, textureClip, null);
+					icon.Dispose();
 				}
 			}
 			
@@ -375,6 +376,10 @@ namespace Evtelio
 			}
 			
 			// Clean up
+			shaderFloss1.Dispose();
+			shaderFloss2.Dispose();
+			texFloss1.Dispose();
+			texFloss2.Dispose();
 			texture.Dispose();
 			paintMain.Dispose();
 			drawRect.Dispose();

@@ -326,7 +326,9 @@ namespace Evtelio
             genericTexturedUVSlot = GLES20.GlGetAttribLocation(genericTexturedProgram, "uv");
 
             // The generic programs get their own uniform dictionary here. FillUniformLocations
-            // would add stitch uniforms they do not have.
+            // would add stitch uniforms they do not have. Those of a lost context go first: a new
+            // context can give the same program ids again.
+            uniformLocations.Clear();
             uniformLocations.Add(genericTexturedProgram, new Dictionary<string, int>());
             uniformLocations[genericTexturedProgram].Add("texture", GLES20.GlGetUniformLocation(genericTexturedProgram, "texture"));
 
@@ -429,16 +431,20 @@ namespace Evtelio
             PrepareRulerTexture();
             PrepareCropTexture();
 
-            // start vertex factories
-            StitchFactory.Start();
-            BackstitchFactory.Start();
-            NodeFactory.Start();
+            // start vertex factories. They outlive a lost context, and a thread starts only once.
+            if (!StitchFactory.IsAlive)
+                StitchFactory.Start();
+            if (!BackstitchFactory.IsAlive)
+                BackstitchFactory.Start();
+            if (!NodeFactory.IsAlive)
+                NodeFactory.Start();
         }
 
         public void OnSurfaceChanged(IGL10 gl, int width, int height)
         {
-            // Only records the size. Screen feeds the pixel-to-clip conversions and the
-            // visible-range maths.
+            // Screen feeds the pixel-to-clip conversions and the visible-range maths. The
+            // viewport follows the size, since a resize keeps the context and its old viewport.
+            GLES20.GlViewport(0, 0, width, height);
             Screen = new SizeF(width, height);
         }
 
@@ -589,7 +595,10 @@ namespace Evtelio
                         GLES20.GlDisableVertexAttribArray(threadStitchColorRGBSlot);
                     }
                 }
-                catch (Exception) { }
+                catch (Exception e)
+                {
+                    Android.Util.Log.Info("evtelio", "Renderer (stitches) exception: " + e.Message);
+                }
                 StitchSem.Release();
             }
             else
@@ -726,7 +735,10 @@ namespace Evtelio
                         GLES20.GlDisableVertexAttribArray(stitchSymbolColorRGBSlot);
                     }
                 }
-                catch (Exception) { }
+                catch (Exception e)
+                {
+                    Android.Util.Log.Info("evtelio", "Renderer (stitches) exception: " + e.Message);
+                }
                 StitchSem.Release();
             }
 
@@ -2327,6 +2339,10 @@ namespace Evtelio
             paint.Dispose();
             paint2.Dispose();
             textBounds.Dispose();
+            shader1.Dispose();
+            shader2.Dispose();
+            bitmap1.Dispose();
+            bitmap2.Dispose();
 
             LoadBitmapIntoTexture(bitmap, 3, true);
 

@@ -307,8 +307,9 @@ namespace Evtelio
 				return true;
 			}
 
-			// Сценарии, когда прикосновение находится в пределах виджета
-			if ((widgetFrame != null) && (PointInRect(point, widgetFrame)))
+			// Сценарии, когда прикосновение находится в пределах виджета, and the release of a
+			// press on the preview wherever the finger is lifted.
+			if ((widgetFrame != null) && (PointInRect(point, widgetFrame) || ((e.Action == MotionEventActions.Up) && previewDown)))
 			{
 				// Касание кнопок виджета.
 				if (e.Action == MotionEventActions.Down)
@@ -492,7 +493,8 @@ namespace Evtelio
 		{
 			if (Extras != null)
 			{
-				float ratio = (float)StitchView.Pattern.PreviewBitmap.Width / 
+				// Without a preview bitmap (see OnLayout) the preview takes no height.
+				float ratio = (StitchView.Pattern.PreviewBitmap == null) ? float.PositiveInfinity : (float)StitchView.Pattern.PreviewBitmap.Width / 
 					StitchView.Pattern.PreviewBitmap.Height;
 				
 				float dh = HeaderHeight * (int)Resources.DisplayMetrics.DensityDpi / 160f;
@@ -553,7 +555,8 @@ namespace Evtelio
 				float stroke = AreaStroke * (int)dm.DensityDpi / 160;
 				float total = dh;
 
-				float ratio = (float)StitchView.Pattern.PreviewBitmap.Width / 
+				// Without a preview bitmap (OnLayout's else branch) the preview takes no height.
+				float ratio = (StitchView.Pattern.PreviewBitmap == null) ? float.PositiveInfinity : (float)StitchView.Pattern.PreviewBitmap.Width / 
 					StitchView.Pattern.PreviewBitmap.Height;
 				
 				int displayHeight = (int)Math.Round((widgetWidth - (dp * 2)) / ratio);
@@ -589,6 +592,12 @@ namespace Evtelio
 		protected override void OnDraw(Canvas canvas)
 		{
 			base.OnDraw(canvas);
+
+			// Nothing to draw before the pattern and its preview are loaded; OnLayout allows both.
+			if ((StitchView == null) || (StitchView.Pattern == null) || (StitchView.Pattern.PreviewBitmap == null))
+			{
+				return;
+			}
 
 			var dm = Resources.DisplayMetrics;
 

@@ -142,6 +142,17 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
+		public void J17_ChartIsDrawnOnAfterANewGLContext()
+		{
+			Open("mini.xsd", 600);
+			// After a lost GL context, GLSurfaceView calls OnSurfaceCreated again on its GL thread.
+			host.Run(() => view.QueueEvent(() => view.Renderer.OnSurfaceCreated(null, null)));
+			float[] built = host.Run(() => view.Renderer.StitchSolidVertices);
+			host.Drag(1000, 600, 600, 500);
+			Assert.True(host.Until(() => view.Renderer.StitchSolidVertices != built), "The chart was not drawn again");
+		}
+
+		[Fact]
 		public void J18_PanIsRememberedPerPattern()
 		{
 			Open("mini.xsd", 600);
@@ -202,6 +213,20 @@ namespace Evtelio.Tests
 			host.Tap(b.Left + x + 100 + widget.WidgetWidth - 24 - 20, b.Top + y + 50 + 40);
 			Assert.True(MainActivity.Defaults.GetBoolean("widgetMinimized", false));
 			host.Run(() => Assert.True(widget.Minimized));
+		}
+
+		[Fact]
+		public void J19_PreviewDragEndingOutsideTheWidgetLetsTheChartIdle()
+		{
+			Open("mini.xsd", 600);
+			CSWidget widget = host.Find<CSWidget>("widget");
+			Android.Graphics.Rect b = host.Bounds(widget);
+			// The debug frame-rate readout (MainView.DisplayFrameRate) shows how often the chart is drawn.
+			var fps = host.Run(() => view.Renderer.FrameRateView = new Android.Widget.TextView(view.Context));
+			PointF p = host.Run(() => new PointF((widget.PreviewFrame.Left + widget.PreviewFrame.Right) / 2, (widget.PreviewFrame.Top + widget.PreviewFrame.Bottom) / 2));
+			host.Drag(b.Left + p.X, b.Top + p.Y, 1200, 700);
+			// Once the finger is up, an unchanged chart is drawn about once a second.
+			Assert.True(host.Until(() => int.TryParse(fps.Text, out int rate) && rate <= 2), "The chart kept redrawing at " + fps.Text + " fps");
 		}
 
 		[Fact]

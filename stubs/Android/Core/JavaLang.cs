@@ -95,16 +95,25 @@ namespace Java.Lang
 		}
 	}
 
-	/// <summary>A Java thread: Start runs Run on a new background thread.</summary>
+	/// <summary>A Java thread: Start runs Run on a new background thread, once (a second Start throws, as Java's does).</summary>
 	public class Thread : Object
 	{
+		System.Threading.Thread thread;
+
+		public bool IsAlive
+		{
+			get { return thread != null && thread.IsAlive; }
+		}
+
 		public virtual void Run ()
 		{
 		}
 
 		public virtual void Start ()
 		{
-			new System.Threading.Thread (Run) { IsBackground = true, Name = GetType ().Name }.Start ();
+			if (thread != null) throw new InvalidOperationException ("Thread already started");
+			thread = new System.Threading.Thread (Run) { IsBackground = true, Name = GetType ().Name };
+			thread.Start ();
 		}
 
 		public static void Sleep (long millis)

@@ -292,6 +292,7 @@ namespace Android.Opengl
 		public static void GlUniform4f(int location, float x, float y, float z, float w) { }
 		public static void GlUseProgram(int program) { }
 		public static void GlVertexAttribPointer(int indx, int size, int type, bool normalized, int stride, int offset) { }
+		public static void GlViewport(int x, int y, int width, int height) { }
 	}
 
 	public class GLUtils : Java.Lang.Object
