@@ -307,8 +307,8 @@ namespace Evtelio
 				return true;
 			}
 
-			// Сценарии, когда прикосновение находится в пределах виджета, and the release of a
-			// press on the preview wherever the finger is lifted.
+			// Сценарии, когда прикосновение находится в пределах виджета. A press on the preview
+			// ends wherever the finger is lifted.
 			if ((widgetFrame != null) && (PointInRect(point, widgetFrame) || ((e.Action == MotionEventActions.Up) && previewDown)))
 			{
 				// Касание кнопок виджета.
