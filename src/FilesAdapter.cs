@@ -195,7 +195,7 @@ namespace Evtelio
 				}
 			}
 			
-			// While an archive is open, the cloud-typed items are entries inside it, and Name is
+			// While an archive is open, the cloud-typed items are entries inside it, and Path is
 			// the entry name that is matched against the archive.
 			if (item.Type == FilesItem.ItemType.Dropbox && zipRealPath != "")
 			{
@@ -211,12 +211,15 @@ namespace Evtelio
 				Task.Factory.StartNew(() =>
 				{
 					var zip = new Java.Util.Zip.ZipInputStream(new FileStream(zipRealPath, FileMode.Open, FileAccess.Read));
+					try
+					{
 					Java.Util.Zip.ZipEntry entry = null;
 					while ((entry = zip.NextEntry) != null)
 					{
 						if (entry.Name == item.Path)
 						{
-							var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write);
+							using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write))
+							{
 							// Copies one byte at a time until Read returns -1 at the end of the
 							// current entry.
 							int c = zip.Read();
@@ -228,9 +231,11 @@ namespace Evtelio
 							}
 
 							localFile.Close();
+							}
 							break;
 						}
 					}
+					} catch {} // a broken entry or a failed write still ends the loading below
 					
 					zip.Close();
 					
@@ -440,7 +445,9 @@ namespace Evtelio
 			var storages = StorageUtils.GetStorageList();
 			Regex re = new Regex(@"\.(xsd|pat)$", RegexOptions.IgnoreCase);
 			
+			itemsSem.Acquire();
 			Items.Clear();
+			itemsSem.Release();
 				
 			for (int i = 0; i < storages.Count; i++)
 			{
@@ -478,12 +485,15 @@ namespace Evtelio
 						// Items whose prefix is already cached show their author and size
 						// immediately, without waiting for the loader.
 						var prefix = CSPattern.GetInternalFilePrefix(f.FullName);
+						lock (MetaDataCache)
 						if (MetaDataCache.ContainsKey(prefix))
 						{
 							fileItem.MetaData = MetaDataCache[prefix];
 						}
 						
+						itemsSem.Acquire();
 						Items.Add(fileItem);
+						itemsSem.Release();
 					}
 				}
 			}
@@ -492,7 +502,7 @@ namespace Evtelio
 			if (!reload) ResetScroll();
 			
 			// load patterns in background
-			Task.Factory.StartNew(() =>
+			var metaDataTask = Task.Factory.StartNew(() =>
 			{
 				// Items.Count is read on each pass, so a list that is cleared or rebuilt while
 				// this runs cuts the loop short or makes it see new items.
@@ -501,14 +511,15 @@ namespace Evtelio
 					if (Mode != FilesMode.Local || Cancel) break;
 					
 					itemsSem.Acquire();
-					var item = Items[i];
+					var item = i < Items.Count ? Items[i] : null;
 					itemsSem.Release();
-					if (Mode != FilesMode.Local || Cancel) break;
+					if (item == null || Mode != FilesMode.Local || Cancel) break;
 					
 					if (item.MetaData == null) // haven't loaded this one yet
 					{
 						var m = new MetaData();
 						var reader = new CSFormatReader(item.Path, true); // load metadata from file -- do not render it yet
+						if (reader.pattern == null) continue; // no pattern: the row keeps its placeholders
 						m.Pattern = reader.pattern;
 						
 						var imagefile = Activity.CacheDir + "/" + reader.pattern.InternalFilePrefix + ".small.png";
@@ -517,9 +528,9 @@ namespace Evtelio
 							m.ThumbnailPath = imagefile;
 						}
 					
-						// Add throws if another file yields the same prefix that is already
-						// cached, and that ends this task.
-						MetaDataCache.Add(reader.pattern.InternalFilePrefix, m);
+						// Loaders of an earlier listing may cache the same file at the same time, so
+						// the entry is set, not added, under a lock.
+						lock (MetaDataCache) MetaDataCache[reader.pattern.InternalFilePrefix] = m;
 						item.MetaData = m;
 						// notify main thread that we just loaded another one...
 						try 
@@ -542,14 +553,15 @@ namespace Evtelio
 					if (Mode != FilesMode.Local || Cancel) break;
 					
 					itemsSem.Acquire();
-					var item = Items[i];
+					var item = i < Items.Count ? Items[i] : null;
 					itemsSem.Release();
-					if (Mode != FilesMode.Local) break;
+					if (item == null || Mode != FilesMode.Local) break;
 					if (Cancel) break;
 					
-					// If the metadata task stopped before reaching this item, this wait never
-					// ends.
-					while (item.MetaData == null) { System.Threading.Thread.Sleep(200); }
+					// The wait ends when the metadata task is over, also when it stopped before
+					// this item or could not read it; such an item gets no thumbnail.
+					while (item.MetaData == null && !metaDataTask.IsCompleted) { System.Threading.Thread.Sleep(200); }
+					if (item.MetaData == null) continue;
 					
 					if (item.MetaData.ThumbnailPath == "")
 					{

@@ -225,13 +225,30 @@ namespace Evtelio
 
             try
             {
-                System.Net.WebClient client = new System.Net.WebClient();
-                var response = client.UploadValues(url, values);
+                using (System.Net.WebClient client = new System.Net.WebClient())
+                {
+                    var response = client.UploadValues(url, values);
+                }
             }
-            catch { }
+            catch
+            {
+                // A failed upload keeps the form and its text and enables it again for another try.
+                ((Activity)Context).RunOnUiThread(() =>
+                {
+                    if (feedbackLayout == null)
+                        return;
+                    feedbackLayout.FindViewById<CSButton>(Resource.Id.HelpFeedbackForm_SendButton).Alpha = 1f;
+                    feedbackLayout.FindViewById<CSButton>(Resource.Id.HelpFeedbackForm_SendButton).Enabled = true;
+                    feedbackLayout.FindViewById<CSGlyphButton>(Resource.Id.HelpFeedbackForm_CloseButton).Disabled = false;
+                });
+                return;
+            }
 
+            // Back may have closed the form meanwhile; then there is nothing left to show or remove.
             ((Activity)Context).RunOnUiThread(() =>
             {
+                if (feedbackLayout == null)
+                    return;
                 ((ViewGroup)feedbackLayout).RemoveAllViews();
 
                 var successText = new CSTextView(Context);
@@ -271,6 +288,8 @@ namespace Evtelio
 
             ((Activity)Context).RunOnUiThread(() =>
             {
+                if (feedbackLayout == null)
+                    return;
                 RemoveView(feedbackLayout);
                 feedbackLayout.Dispose();
                 feedbackLayout = null;
@@ -541,6 +560,10 @@ namespace Evtelio
                 };
                 mainViewSlider.AnimationEnd += (a, b) =>
                 {
+                    // Android raises this after the cancel handler below too, which has already
+                    // removed the view.
+                    if (hidingMainView == null)
+                        return;
                     RemoveView(hidingMainView);
                     hidingMainView.Dispose();
                     hidingMainView = null;

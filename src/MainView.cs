@@ -57,6 +57,8 @@ namespace Evtelio {
 		/// views can still be found by id.
 		/// </summary>
 		protected override void Dispose(bool disposing) {
+			// Found first: the frame can't look up its children after the base dispose.
+			var stitchView = StitchView;
 			StitchView.Pattern.Stats.Commit();
 			
 			if(Widget != null) {
@@ -64,9 +66,7 @@ namespace Evtelio {
 			}
 			
 			base.Dispose(disposing);
-			// Runs after base.Dispose, so the stitch view lookup happens on an already disposed
-			// frame.
-			StitchView.Dispose();
+			stitchView.Dispose();
 		}
 		
 		protected override void OnFinishInflate() {

@@ -186,12 +186,16 @@ namespace Evtelio
                 animator.Start();
             };
 				
+            // The rest reads the pattern, which only a stitch view has.
+            if (StitchView == null)
+                return;
+
             ushort xThreads = StitchView.Pattern.CurrentThreadCountX;
             ushort yThreads = StitchView.Pattern.CurrentThreadCountY;
 
 			// When the title is blank, a trailing pat or xsd extension is stripped from the file
 			// name.
-			var rex = new Regex(".(pat|xsd)$");
+			var rex = new Regex(@"\.(pat|xsd)$");
 
 			FindViewById<CSTextView>(Resource.Id.projectTitle).Text = (StitchView.Pattern.info.title.Trim() != "")? StitchView.Pattern.info.title : rex.Replace(StitchView.Pattern.FileName, "");
 			FindViewById<ProjectPatternPreview>(Resource.Id.projectPreview).Pattern = StitchView.Pattern;

@@ -71,16 +71,26 @@ namespace Evtelio.Tests
 				Assert.Equal("report", XDocument.Parse(post["report"]).Root.Name.LocalName);
 				Assert.True(app.Until(() => !app.Dump().Contains(thanks)), "the form stayed");
 				Assert.InRange(clock.ElapsedMilliseconds, 2000, 8000);
+
+				// Back closes the form during the thanks; its end finds nothing left to remove.
+				SendFeedback(app, thanks);
+				app.Back();
+				app.Wait(2500);
+				Assert.Null(app.Find("HelpFeedbackForm_SendButton"));
 			}
 			finally
 			{
 				server.Stop();
 			}
 
-			// With the server down (the menu still open) the error is swallowed: the same thanks, the form goes, nothing stored.
-			SendFeedback(app, thanks);
-			Assert.True(app.Until(() => !app.Dump().Contains(thanks)), "the form stayed");
-			Assert.Single(Directory.GetFiles(posts));
+			// With the server down (the menu still open) no thanks: the form stays with its text, Send on again; nothing stored.
+			app.Tap("HomeMenu_FeedbackButton");
+			app.Type("HelpFeedbackForm_MessageField", "Lovely charts");
+			app.Tap("HelpFeedbackForm_SendButton");
+			Assert.True(app.Until(() => app.Find("HelpFeedbackForm_SendButton")?.Enabled == true), "Send stayed off");
+			Assert.DoesNotContain(thanks, app.Dump());
+			Assert.Equal("Lovely charts", app.Find<Android.Widget.EditText>("HelpFeedbackForm_MessageField").Text);
+			Assert.Equal(2, Directory.GetFiles(posts).Length);
 		}
 
 		[Fact]

@@ -90,6 +90,18 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
+		public void FileThatIsNoPatternLeavesTheOtherRowsLoading()
+		{
+			Put("mini.xsd");
+			Put("min7.pat");
+			foreach (string name in new[] { "a.xsd", "b.pat", "c.xsd" })
+				File.WriteAllText(Path.Combine(Patterns, name), "this is no pattern");
+			AndroidHost app = Launch();
+			Assert.True(app.Until(() => Files(app).Items.Where(i => i.Name.StartsWith("min")).All(i => i.MetaData != null
+				&& File.Exists(i.MetaData.ThumbnailPath)), 20000), "a pattern after the broken files got no metadata or thumbnail");
+		}
+
+		[Fact]
 		public void TapRowOpensPatternInViewerAndRemembersIt()
 		{
 			string path = Put("mini.xsd");
@@ -185,6 +197,14 @@ namespace Evtelio.Tests
 			Assert.Null(Child<MainView>(app));
 			Assert.Equal("", Recent);
 			Assert.False(app.Finished);
+
+			// Back and at once a tap on the row that the sliding viewer uncovers: the pattern opens again.
+			View row = Row(Rows(app, 1), "mini.xsd");
+			app.Tap(row.FindViewById(Resource.Id.title));
+			OpenViewer(app);
+			app.Run(() => { app.Back(); row.PerformClick(); });
+			OpenViewer(app);
+			app.Back();
 
 			app.Back();
 			Assert.True(app.Finished);
