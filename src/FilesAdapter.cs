@@ -213,29 +213,30 @@ namespace Evtelio
 					var zip = new Java.Util.Zip.ZipInputStream(new FileStream(zipRealPath, FileMode.Open, FileAccess.Read));
 					try
 					{
-					Java.Util.Zip.ZipEntry entry = null;
-					while ((entry = zip.NextEntry) != null)
-					{
-						if (entry.Name == item.Path)
+						Java.Util.Zip.ZipEntry entry = null;
+						while ((entry = zip.NextEntry) != null)
 						{
-							using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write))
+							if (entry.Name == item.Path)
 							{
-							// Copies one byte at a time until Read returns -1 at the end of the
-							// current entry.
-							int c = zip.Read();
+								using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write))
+								{
+									// Copies one byte at a time until Read returns -1 at the end of the
+									// current entry.
+									int c = zip.Read();
 
-							while (c != -1)
-							{
-								localFile.WriteByte((byte)c);
-								c = zip.Read();
-							}
+									while (c != -1)
+									{
+										localFile.WriteByte((byte)c);
+										c = zip.Read();
+									}
 
-							localFile.Close();
+									localFile.Close();
+								}
+								break;
 							}
-							break;
 						}
 					}
-					} catch {} // a broken entry or a failed write still ends the loading below
+					catch { } // a broken entry or a failed write still ends the loading below
 					
 					zip.Close();
 					
@@ -486,10 +487,10 @@ namespace Evtelio
 						// immediately, without waiting for the loader.
 						var prefix = CSPattern.GetInternalFilePrefix(f.FullName);
 						lock (MetaDataCache)
-						if (MetaDataCache.ContainsKey(prefix))
-						{
-							fileItem.MetaData = MetaDataCache[prefix];
-						}
+							if (MetaDataCache.ContainsKey(prefix))
+							{
+								fileItem.MetaData = MetaDataCache[prefix];
+							}
 						
 						itemsSem.Acquire();
 						Items.Add(fileItem);
