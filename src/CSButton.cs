@@ -25,7 +25,9 @@ namespace Evtelio {
 		
 		public CSButton (Context context, IAttributeSet attrs) : base (context, attrs) { 
 			//Check for font attribute
-			string aFont = Context.ObtainStyledAttributes(attrs, Resource.Styleable.Evtelio).GetString(Resource.Styleable.Evtelio_font);
+			var styled = Context.ObtainStyledAttributes(attrs, Resource.Styleable.Evtelio);
+			string aFont = styled.GetString(Resource.Styleable.Evtelio_font);
+			styled.Recycle();
 			if(aFont != null && CSFont.fonts.ContainsKey(aFont)) { this.font = aFont; }
 			
 			Initialize(); 
@@ -33,7 +35,9 @@ namespace Evtelio {
 
 		public CSButton (Context context, IAttributeSet attrs, int defStyle) : base (context, attrs, defStyle) { 
 			//Check for font attribute
-			string aFont = Context.ObtainStyledAttributes(attrs, Resource.Styleable.Evtelio).GetString(Resource.Styleable.Evtelio_font);
+			var styled = Context.ObtainStyledAttributes(attrs, Resource.Styleable.Evtelio);
+			string aFont = styled.GetString(Resource.Styleable.Evtelio_font);
+			styled.Recycle();
 			if(aFont != null && CSFont.fonts.ContainsKey(aFont)) { this.font = aFont; }
 			
 			Initialize(); 

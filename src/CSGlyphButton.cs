@@ -125,8 +125,11 @@ namespace Evtelio
 			_glyphSpacing = styled.GetDimension(7, 10f * (int)Resources.DisplayMetrics.DensityDpi / 160f);
 			if(_text == null)
 				_text = "";
+			if(_glyph == null)
+				_glyph = "";
 			if(styled.GetString(2) == "toggle")
 				_style = ButtonStyle.Toggle;
+			styled.Recycle();
 			Initialize ();
 		}
 
@@ -174,7 +177,7 @@ namespace Evtelio
 			Paint paint = new Paint();
 			paint.SetTypeface(CSFont.fonts["glyphs"].typeface);
 			paint.TextSize = (float)heightAvailable * glyphSizeFactor;
-			paint.GetTextBounds(Glyph, 0, 1, bounds);
+			paint.GetTextBounds(Glyph, 0, Glyph.Length, bounds);
 			// The width is left padding plus glyph width plus spacing plus label width plus right
 			// padding. Each part is measured with the font and size that OnDraw uses.
 			width = PaddingLeft + bounds.Width() + GlyphSpacing;

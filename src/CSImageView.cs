@@ -87,7 +87,8 @@ namespace Evtelio
 			spinnerAnimator = ValueAnimator.OfFloat(new float[] { 0, 360 });
 			spinnerAnimator.SetInterpolator(new Android.Views.Animations.LinearInterpolator());
 			spinnerAnimator.SetDuration(1300);
-			// -1 repeats the animation forever; it is cancelled only when a bitmap is set.
+			// -1 repeats the animation forever; it is cancelled when a bitmap is set or the view
+			// is disposed.
 			spinnerAnimator.RepeatCount = -1;
 			spinnerAnimator.RepeatMode = ValueAnimatorRepeatMode.Restart;
 			spinnerAnimator.Update += (sender, e) =>
@@ -177,6 +178,7 @@ namespace Evtelio
 			
 			if (bmp != null) bmp.Dispose();
 			if (spinnerRect != null) spinnerRect.Dispose();
+			if (spinnerAnimator != null) spinnerAnimator.Cancel();
 		}
 	}
 }

@@ -32,9 +32,9 @@ namespace Evtelio {
 			}
 			
 			// Calling Show again on the same frame only replaces the text and does not fade in
-			// again.
+			// again; it keeps an overlay that an earlier Hide is about to fade out.
 			if(activeView == null) {
-				activeView = new CSLoadingView(rootFrame.Context);
+				CSLoadingView view = activeView = new CSLoadingView(rootFrame.Context);
 				activeView.Alpha = 0;
 				rootFrame.AddView(activeView);
 				
@@ -48,12 +48,16 @@ namespace Evtelio {
 				ValueAnimator animator = ValueAnimator.OfFloat(new float[] { 0f, 1f} );
 				animator.SetInterpolator(new LinearInterpolator());
 				animator.Update += delegate(object sender, ValueAnimator.AnimatorUpdateEventArgs ev) {
-					activeView.Alpha = (float)ev.Animation.AnimatedValue;
+					// A Hide within the fade in may already have removed this overlay.
+					if(activeView == view) {
+						view.Alpha = (float)ev.Animation.AnimatedValue;
+					}
 				};
 				animator.SetDuration(150);
 				animator.Start();
 			}
 			
+			activeView.hiding = false;
 			activeView.Text = text;
 		}
 		
@@ -63,21 +67,23 @@ namespace Evtelio {
 			if(animated) {
 				// The fade out starts 250 ms after the call and then takes 150 ms; the view stays
 				// in place and keeps blocking touches until it ends.
+				CSLoadingView view = activeView;
+				view.hiding = true;
 				Task.Factory.StartNew(() => {
 					Thread.Sleep(250);
 					((Activity)activeView.Context).RunOnUiThread(() => {
 						ValueAnimator animator2 = ValueAnimator.OfFloat(new float[] { 1f, 0f});
 						animator2.SetInterpolator(new LinearInterpolator());
 						animator2.Update += delegate(object sender, ValueAnimator.AnimatorUpdateEventArgs ev) {
-							if(activeView != null) {
-								activeView.Alpha = (float)ev.Animation.AnimatedValue;
+							if(activeView == view) {
+								view.Alpha = view.hiding ? (float)ev.Animation.AnimatedValue : 1f;
 							}
 						};
 						animator2.AnimationEnd += delegate {
-							// A Show or non animated Hide within the delay may already have
-							// cleared or replaced activeView, so the shared field is checked again
-							// here.
-							if(activeView != null) {
+							// A Show or non animated Hide within the delay or the fade may
+							// already have kept, cleared or replaced this overlay, so it is
+							// removed only while it is still the one being hidden.
+							if(activeView == view && view.hiding) {
 								((FrameLayout)activeView.Parent).RemoveView(activeView);
 								activeView.Dispose();
 								activeView = null;
@@ -110,6 +116,7 @@ namespace Evtelio {
 		}
 		
 		static CSLoadingView activeView = null;
+		bool hiding;
 		
 		
 		

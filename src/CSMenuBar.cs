@@ -106,10 +106,9 @@ namespace Evtelio
             }
             set
             {
-                // Items[value] is read before any range check, so -1 or an out-of-range index
-                // throws here. A non-selectable item leaves the selection unchanged but still
-                // redraws.
-                if (Items[value].Selectable)
+                // -1 clears the selection. A non-selectable item leaves the selection unchanged
+                // but still redraws.
+                if (value < 0 || Items[value].Selectable)
                 {
                     selectedIndex = value;
                 }
@@ -189,6 +188,7 @@ namespace Evtelio
             {
                 return;
             }
+            var hideIndex = downIndex;
             downAnimator = ValueAnimator.OfFloat(1f, 0f);
             downAnimator.SetInterpolator(new LinearInterpolator());
             downAnimator.SetDuration(50);
@@ -214,12 +214,13 @@ namespace Evtelio
                 downAnimator.AnimationEnd += (visAnim, visEv) =>
                 {
                     // The item's choice is applied and ItemChange is raised only after the close
-                    // animation ends. downIndex is cleared before the handler runs, so the handler
+                    // animation ends, to the item that was open even if a touch has closed the
+                    // list meanwhile. downIndex is cleared before the handler runs, so the handler
                     // sees no open drop down.
                     if (selectItemIndex > -1)
                     {
-                        Items[downIndex].SelectedIndex = selectItemIndex;
-                        var changedItem = Items[downIndex];
+                        Items[hideIndex].SelectedIndex = selectItemIndex;
+                        var changedItem = Items[hideIndex];
                         downIndex = -1;
                         Invalidate();
                         if (ItemChange != null)
@@ -251,14 +252,13 @@ namespace Evtelio
                 selectedIndex = Items.IndexOf(item);
                 if (animated)
                 {
-                    itemTransitionIndex = selectedIndex;
                     // A running transition is cancelled first. Its cancel handler clears the
-                    // transition state, so itemTransitionIndex is set again further down by the
-                    // new animator's updates only through the new index set above.
+                    // transition state, so the new index is set after it.
                     if (transitionAnimator != null)
                     {
                         transitionAnimator.Cancel();
                     }
+                    itemTransitionIndex = selectedIndex;
                     transitionAnimator = ValueAnimator.OfFloat(0f, 1f);
                     transitionAnimator.SetInterpolator(new LinearInterpolator());
                     transitionAnimator.SetDuration(200);
@@ -297,14 +297,15 @@ namespace Evtelio
             {
                 if (animated)
                 {
-                    // The old index is kept in itemTransitionIndex so the item can fade from the
-                    // highlight colour to white after selectedIndex is cleared.
-                    itemTransitionIndex = selectedIndex;
-                    selectedIndex = -1;
                     if (transitionAnimator != null)
                     {
                         transitionAnimator.Cancel();
                     }
+                    // The old index is kept in itemTransitionIndex so the item can fade from the
+                    // highlight colour to white after selectedIndex is cleared; it is set after the
+                    // cancel above, whose handlers clear it.
+                    itemTransitionIndex = selectedIndex;
+                    selectedIndex = -1;
                     transitionAnimator = ValueAnimator.OfFloat(1f, 0f);
                     transitionAnimator.SetInterpolator(new LinearInterpolator());
                     transitionAnimator.SetDuration(200);
@@ -551,7 +552,7 @@ namespace Evtelio
                     textPaint.GetTextBounds(item.Text, 0, item.Text.Length, titleBounds);
                     itemWidth += titleBounds.Width();
                 }
-                if (item.Items.Count > 1)
+                if (item.Items.Count > 1 && item.Alignment == CSBarItem.ItemAlignment.Left)
                 {
                     downPaint.GetTextBounds(DownGlyph, 0, 1, glyphBounds);
                     itemWidth += itemGlyphSpacing + glyphBounds.Width();
@@ -686,7 +687,7 @@ namespace Evtelio
                 {
                     // Right items are laid out from the right edge inward, text first and then the
                     // glyph to its left, so later items sit further left. No down glyph is drawn
-                    // here, although the measuring pass counts one.
+                    // here, and the measuring pass counts none.
                     var width = padding;
                     if (item.Text != "")
                     {

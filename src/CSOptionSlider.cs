@@ -187,7 +187,12 @@ namespace Evtelio
 			canvas.DrawLine (x, y, x + length, y, paint);
 
 			// The track line is drawn even when there are no items.
-			if (Items.Count == 0) return;
+			if (Items.Count == 0) {
+				textBounds.Dispose ();
+				paint.Dispose ();
+				textPaint.Dispose ();
+				return;
+			}
 
 			float spacing = Items.Count > 1 ? (length) / (Items.Count - 1) : 0;
 

@@ -280,8 +280,8 @@ namespace Evtelio
 				SetPadding(1, arrowSize, 1, 1);
 			}
 
-			// Screen size is passed straight as the measure specs.
-			Measure (res.X, res.Y);
+			// The screen size bounds the measure, so wide content and long text wrap within it.
+			Measure (MeasureSpec.MakeMeasureSpec(res.X, MeasureSpecMode.AtMost), MeasureSpec.MakeMeasureSpec(res.Y, MeasureSpecMode.AtMost));
 
 			var width = MeasuredWidth;
 			if(this.location == Location.Left) {

@@ -25,6 +25,7 @@ namespace Evtelio
 
 		bool transitionStatus = false;
 		float transitionValue = 0;
+		ValueAnimator animator;
 
 		bool status = false;
 		public bool Status {
@@ -75,15 +76,22 @@ namespace Evtelio
 			if (e.Action == MotionEventActions.Up && !Disabled) {
 				PlaySoundEffect(SoundEffects.Click);
 
+				// A running animation is cancelled first (its end handler clears transitionStatus),
+				// and the new one starts where the knob is.
+				float from = transitionStatus ? transitionValue : (Status ? 1 : 0);
+				if(animator != null) {
+					animator.Cancel();
+				}
+
 				// Set before toggling Status so the setter does not redraw the final state before
 				// the animation starts.
 				transitionStatus = true;
 
 				Status = !Status;
 
-				// Animates 0 to 1 when turning on and 1 to 0 when turning off, so transitionValue
+				// Animates to 1 when turning on and to 0 when turning off, so transitionValue
 				// also tracks the knob position.
-				ValueAnimator animator = ValueAnimator.OfFloat(Status ? new float[] { 0, 1 } : new float[] { 1, 0 });
+				animator = ValueAnimator.OfFloat(new float[] { from, Status ? 1 : 0 });
 				animator.SetInterpolator(new LinearInterpolator ());
 				animator.Update += delegate(object sender, ValueAnimator.AnimatorUpdateEventArgs ev) {
 					transitionValue = (float)ev.Animation.AnimatedValue;

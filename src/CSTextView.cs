@@ -46,7 +46,9 @@ namespace Evtelio
 		}
 
 		public CSTextView(Context context, IAttributeSet attrs) : base(context,attrs) {
-			string attribute = this.Context.ObtainStyledAttributes(attrs, Resource.Styleable.Evtelio).GetString (Resource.Styleable.Evtelio_font);
+			var styled = this.Context.ObtainStyledAttributes(attrs, Resource.Styleable.Evtelio);
+			string attribute = styled.GetString (Resource.Styleable.Evtelio_font);
+			styled.Recycle ();
 			// A missing or unregistered attribute value leaves the default font.
 			if (attribute != null) {
 				if (CSFont.fonts.ContainsKey (attribute)) {
@@ -57,7 +59,9 @@ namespace Evtelio
 		}
 
 		public CSTextView(Context context, IAttributeSet attrs, int defStyle) : base(context,attrs,defStyle){
-			string attribute = this.Context.ObtainStyledAttributes(attrs, Resource.Styleable.Evtelio).GetString (Resource.Styleable.Evtelio_font);
+			var styled = this.Context.ObtainStyledAttributes(attrs, Resource.Styleable.Evtelio);
+			string attribute = styled.GetString (Resource.Styleable.Evtelio_font);
+			styled.Recycle ();
 			if (attribute != null) {
 				if (CSFont.fonts.ContainsKey (attribute)) {
 					font = attribute;

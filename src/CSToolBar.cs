@@ -96,12 +96,11 @@ namespace Evtelio
 					RemoveView(popupView);
 					popupView.Dispose();
 					popupView = null;
-					// This raises PopupViewDismiss without a null check, unlike OnTouch. With no
-					// subscriber and an open popup view, this setter throws.
-					PopupViewDismiss(this, new EventArgs());
+					if (PopupViewDismiss != null)
+						PopupViewDismiss(this, new EventArgs());
 				}
 				_selectedIndex = value;
-				if (_selectedIndex >= 0)
+				if (_selectedIndex >= 0 && ItemSelect != null)
 					ItemSelect(this, Items[_selectedIndex]);
 				Invalidate();
 			}
@@ -257,6 +256,7 @@ namespace Evtelio
 		{
 			if (popupItemIndex < 0)
 				return;
+			int hideItemIndex = popupItemIndex;
 			popupAnimator = ValueAnimator.OfFloat(1.0f, 0.0f);
 			popupAnimator.SetInterpolator(new LinearInterpolator());
 			popupAnimator.SetDuration(50);
@@ -278,8 +278,8 @@ namespace Evtelio
 					{
 						// The variant index is set before the bar index, so ItemSelect already
 						// sees the new variant.
-						Items[popupItemIndex].SelectedIndex = setSelectedItem;
-						SelectedIndex = popupItemIndex;
+						Items[hideItemIndex].SelectedIndex = setSelectedItem;
+						SelectedIndex = hideItemIndex;
 					}
 
 					popupItemIndex = -1;
@@ -291,8 +291,8 @@ namespace Evtelio
 		}
 
 		/// <summary>
-		/// The long-press timer calls this on a thread-pool thread, so the animators are created on
-		/// the UI thread. The index and the zeroed visibility are set right away so the next draw
+		/// The animators are created on the UI thread, so this may also be called from another
+		/// thread. The index and the zeroed visibility are set right away so the next draw
 		/// already lays out the strip.
 		/// </summary>
 		public void ShowPopup(int itemIndex)
@@ -378,6 +378,7 @@ namespace Evtelio
 			if (e.Action == MotionEventActions.Down)
 			{
 				downItem = null;
+				downPopupItemIndex = -1;
 				downPinControl = false;
 				moveOffset = null;
 				resizeOffset = null;
@@ -421,19 +422,24 @@ namespace Evtelio
 
 				// Only items with more than one variant start the 500 ms long-press timer. If it
 				// fires, downItem is cleared so the following Up does not also select the item.
+				// It fires on a pool thread and acts on the UI thread, and only while it is still
+				// the timer of the current touch.
 				if (downItem != null && downItem.Items.Count > 1)
 				{
-					longPressTimer = new System.Timers.Timer(500);
+					System.Timers.Timer timer = longPressTimer = new System.Timers.Timer(500);
 					longPressTimer.Elapsed += delegate
 					{
-						if (downItem != null)
-						{
-							ShowPopup(Items.IndexOf(downItem));
-							downItem = null;
-						}
-						longPressTimer.Stop();
-						longPressTimer.Dispose();
-						longPressTimer = null;
+						((Activity)this.Context).RunOnUiThread(new Action(delegate() {
+							timer.Dispose();
+							if (longPressTimer != timer)
+								return;
+							if (downItem != null)
+							{
+								ShowPopup(Items.IndexOf(downItem));
+								downItem = null;
+							}
+							longPressTimer = null;
+						}));
 					};
 					longPressTimer.Start();
 				}

@@ -79,6 +79,7 @@ namespace Evtelio
 			// Index 3 of the Evtelio styleable is read as the text color, falling back to black
 			// when the attribute is absent.
 			color = a.GetColor (3, (int)Color.Black);
+			a.Recycle ();
 			Initialize ();
 		}
 
@@ -86,6 +87,7 @@ namespace Evtelio
 		{
 			global::Android.Content.Res.TypedArray a = Context.ObtainStyledAttributes (attrs, Resource.Styleable.Evtelio);
 			color = a.GetColor (3, (int)Color.Black);
+			a.Recycle ();
 			Initialize ();
 		}
 

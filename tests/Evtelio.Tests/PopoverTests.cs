@@ -302,6 +302,18 @@ namespace Evtelio.Tests
 			Assert.NotNull(host.FindText("Anchor"));
 		}
 
+		[Fact]
+		public void J32_VendorTappedTwiceWhileItsListClosesIsKept()
+		{
+			Open("mini.xsd");
+			Tap("Legend");
+			Tap("DMC");
+			PointF anchor = host.FindText("Anchor");
+			host.Run(() => { host.Tap(anchor.X, anchor.Y); host.Tap(anchor.X, anchor.Y); });
+			Assert.Equal("ANC", host.Run(() => Pattern.Preferences.GetString("legendVendor", "")));
+			Assert.Equal(new[] { "403", "9046" }, Texts(Rows("legendList"), Resource.Id.labelCode));
+		}
+
 		/// <summary>mini.xsd with its black made a blend of DMC 310 (2 strands) and DMC 666 (1 strand).</summary>
 		static void MakeBlend(byte[] d)
 		{

@@ -254,6 +254,40 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
+		public void J20_VariantPickedRightBeforeADragOfTheBarStillApplies()
+		{
+			Open("mini.xsd");
+			PointF cell = host.FindText(Cell);
+			host.LongPress(cell.X, cell.Y);
+			PointF fill = host.FindText(Fill), move = host.FindText("\uE633");
+			// The drag starts while the strip is still closing.
+			host.Run(() =>
+			{
+				host.Tap(fill.X, fill.Y);
+				host.Drag(move.X, move.Y, move.X, move.Y + 40);
+			});
+			host.Run(() => Assert.Equal(CSView.ToolModes.Fill, view.ToolMode));
+		}
+
+		[Fact]
+		public void J20_TouchSlidOffTheBarLeavesNoLongPressForLaterTaps()
+		{
+			Open("mini.xsd");
+			PointF cell = host.FindText(Cell), crop = host.FindText(Crop), pan = host.FindText("\uE638");
+			// Pressed on the hatch group and slid off the bar, then the parking group tapped,
+			// all within the long press time.
+			host.Run(() =>
+			{
+				host.Drag(cell.X, cell.Y, 640, cell.Y);
+				host.Tap(crop.X, crop.Y);
+			});
+			host.Run(() => Assert.Equal(CSView.ToolModes.Crop, view.ToolMode));
+			// A slow tap on the pan tool still picks it.
+			host.LongPress(pan.X, pan.Y);
+			host.Run(() => Assert.Equal(CSView.ToolModes.View, view.ToolMode));
+		}
+
+		[Fact]
 		public void J21_CellToolMarksTogglesAndClears()
 		{
 			Open("mini.xsd");
@@ -367,6 +401,20 @@ namespace Evtelio.Tests
 			WaitForLoading();
 			AssertStoredMask("mini.xsd", 3, 1);
 			host.Run(() => Assert.Equal(new uint[] { 0, 1, 2, 3, 4 }, view.Pattern.Stats.CellHatches.Keys.OrderBy(k => k).ToArray()));
+		}
+
+		[Fact]
+		public void J24_LoadingOverlayHiddenDuringItsFadeInOrShownAgainBeforeItsFadeOut()
+		{
+			Open("mini.xsd");
+			var frame = host.Run(() => (Android.Widget.FrameLayout)view.Parent);
+			// Hidden at once while it fades in.
+			host.Run(() => { CSLoadingView.Show(frame); CSLoadingView.Hide(false); });
+			// Shown again before an earlier Hide fades it out: it stays.
+			host.Run(() => { CSLoadingView.Show(frame); CSLoadingView.Hide(); CSLoadingView.Show(frame); });
+			host.Wait(600);
+			Assert.True(host.Run(() => Enumerable.Range(0, frame.ChildCount).Any(i => frame.GetChildAt(i) is CSLoadingView && frame.GetChildAt(i).Alpha == 1)));
+			host.Run(() => CSLoadingView.Hide(false));
 		}
 
 		[Fact]
