@@ -71,7 +71,7 @@ namespace Evtelio {
 				view.hiding = true;
 				Task.Factory.StartNew(() => {
 					Thread.Sleep(250);
-					((Activity)activeView.Context).RunOnUiThread(() => {
+					((Activity)view.Context).RunOnUiThread(() => {
 						ValueAnimator animator2 = ValueAnimator.OfFloat(new float[] { 1f, 0f});
 						animator2.SetInterpolator(new LinearInterpolator());
 						animator2.Update += delegate(object sender, ValueAnimator.AnimatorUpdateEventArgs ev) {
