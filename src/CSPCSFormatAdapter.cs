@@ -92,7 +92,6 @@ namespace Evtelio
 				if (version >= 5 && version <= 7) {
 					this.Load7Head (fs);
 					if (headerOnly) {
-						fs.Close ();
 						return;
 					}
 					this.Load7Data (fs);
@@ -101,7 +100,6 @@ namespace Evtelio
 				if (version >= 8) {
 					this.LoadAHead (fs);
 					if (headerOnly) {
-						fs.Close ();
 						return;
 					}
 					this.LoadAData (fs);
