@@ -11,7 +11,7 @@ using Xunit;
 namespace Evtelio.Tests
 {
 	/// <summary>
-	/// The Dropbox tab (jobs J4-J7) on an account folder in the data folder (EVTELIO_DROPBOX_DIR):
+	/// The Dropbox tab on an account folder in the data folder (EVTELIO_DROPBOX_DIR):
 	/// mini.xsd, notes.txt, Archive.zip (mini8.pat, readme.txt, set/min.xsd) and Sets/ (mini7.pat,
 	/// More/min7.pat).
 	/// </summary>

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Evtelio.Tests
 {
-	/// <summary>The home screen jobs (J1-J3, J8-J11, J13), each run through the launcher's host.</summary>
+	/// <summary>The home screen, driven through the launcher's host.</summary>
 	public class HomeTests : TestApp
 	{
 		string Patterns => Path.Combine(DataDirectory, "sdcard", "Patterns");

@@ -11,7 +11,7 @@ using Xunit;
 namespace Evtelio.Tests
 {
 	/// <summary>
-	/// The viewer's Legend, Options and Project popovers (jobs J30-J39), driven through the host as
+	/// The viewer's Legend, Options and Project popovers, driven through the host as
 	/// a user would: open a pattern, tap the menu bar, tap rows, switches and sliders.
 	/// </summary>
 	public class PopoverTests : TestApp
@@ -158,7 +158,7 @@ namespace Evtelio.Tests
 
 		/// <summary>
 		/// The .stats file's counts: marked cells, done knots, lines with done ranges, timers and
-		/// days (the §3.1 layout); null while it is missing or half written.
+		/// days; null while it is missing or half written.
 		/// </summary>
 		int[] StatsFile()
 		{
@@ -194,7 +194,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J30_LegendListsTheColoursOfEachStitchKind()
+		public void LegendListsTheColoursOfEachStitchKind()
 		{
 			// mini7.pat with its French knot turned into a bead: 310 has full stitches and the
 			// backstitch, 321 full stitches and the bead.
@@ -240,7 +240,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J31_HighlightColoursAndClearThem()
+		public void HighlightColoursAndClearThem()
 		{
 			Open("mini.xsd");
 			// Legend row: black highlighted, red dimmed, and red cells can't be marked.
@@ -281,7 +281,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J32_LegendConvertsCodesToAnotherVendorPerPattern()
+		public void LegendConvertsCodesToAnotherVendorPerPattern()
 		{
 			Open("mini.xsd");
 			Tap("Legend");
@@ -303,7 +303,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J32_VendorTappedTwiceWhileItsListClosesIsKept()
+		public void VendorTappedTwiceWhileItsListClosesIsKept()
 		{
 			Open("mini.xsd");
 			Tap("Legend");
@@ -342,7 +342,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J33_BlendContentsFromLegendAndEyedropper()
+		public void BlendContentsFromLegendAndEyedropper()
 		{
 			Open("mini.xsd", MakeBlend);
 			Tap("Legend");
@@ -364,7 +364,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J34_DisplayOptionsAreStoredPerPatternAndAsDefaults()
+		public void DisplayOptionsAreStoredPerPatternAndAsDefaults()
 		{
 			Open("mini.xsd");
 			Tap(HatchTool);
@@ -407,7 +407,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J35_OverallProgressMatchesTheMarks()
+		public void OverallProgressMatchesTheMarks()
 		{
 			Open("mini.xsd");
 			Tap(HatchTool);
@@ -424,7 +424,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J36_ResetClearsMarksTimersAndDaysOnlyWhenConfirmed()
+		public void ResetClearsMarksTimersAndDaysOnlyWhenConfirmed()
 		{
 			Open("mini.xsd");
 			Tap(HatchTool);
@@ -450,7 +450,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J37_TimersCountTheMarksMadeWhileRunning()
+		public void TimersCountTheMarksMadeWhileRunning()
 		{
 			Open("mini.xsd");
 			Project("Progress");
@@ -488,7 +488,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J38_DailyHistoryHasOneRowPerDay()
+		public void DailyHistoryHasOneRowPerDay()
 		{
 			Open("mini.xsd");
 			Tap(HatchTool);
@@ -518,7 +518,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J39_ProjectInfoAndFinishedSize()
+		public void ProjectInfoAndFinishedSize()
 		{
 			Open("mini.xsd");
 			Project("Project info");

@@ -8,7 +8,7 @@ using PointF = Android.Graphics.PointF;
 namespace Evtelio.Tests
 {
 	/// <summary>
-	/// The pattern viewer's jobs (J17-J29), each from the launcher's host: the pattern is opened
+	/// The pattern viewer, driven from the launcher's host: the pattern is opened
 	/// with the app, then the chart, tool bar and widget are tapped and dragged as a user would.
 	/// mini.xsd (3x2): row 0 black, black, red; row 1 red, half-top black, empty; a red backstitch
 	/// across cell (0, 0). mini7.pat (3x2): full stitches but in cell (1, 1), a red French knot in
@@ -102,7 +102,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J17_ChartVerticesHoldStitchesBackstitchesAndKnots()
+		public void ChartVerticesHoldStitchesBackstitchesAndKnots()
 		{
 			Open("mini7.pat");
 			host.Run(() =>
@@ -142,7 +142,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J17_ChartIsDrawnOnAfterANewGLContext()
+		public void ChartIsDrawnOnAfterANewGLContext()
 		{
 			Open("mini.xsd", 600);
 			// After a lost GL context, GLSurfaceView calls OnSurfaceCreated again on its GL thread.
@@ -153,7 +153,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J18_PanIsRememberedPerPattern()
+		public void PanIsRememberedPerPattern()
 		{
 			Open("mini.xsd", 600);
 			PointF start = host.Run(() => new PointF(view.Offset.X, view.Offset.Y));
@@ -187,7 +187,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J19_NavigatorJumpsMovesAndMinimises()
+		public void NavigatorJumpsMovesAndMinimises()
 		{
 			Open("mini.xsd", 600);
 			CSWidget widget = host.Find<CSWidget>("widget");
@@ -216,7 +216,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J19_PreviewDragEndingOutsideTheWidgetLetsTheChartIdle()
+		public void PreviewDragEndingOutsideTheWidgetLetsTheChartIdle()
 		{
 			Open("mini.xsd", 600);
 			CSWidget widget = host.Find<CSWidget>("widget");
@@ -230,7 +230,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J20_ToolBarMovesDocksResizesAndPicksVariants()
+		public void ToolBarMovesDocksResizesAndPicksVariants()
 		{
 			Open("mini.xsd");
 			PointF move = host.FindText("\uE633");
@@ -254,7 +254,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J20_VariantPickedRightBeforeADragOfTheBarStillApplies()
+		public void VariantPickedRightBeforeADragOfTheBarStillApplies()
 		{
 			Open("mini.xsd");
 			PointF cell = host.FindText(Cell);
@@ -270,7 +270,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J20_TouchSlidOffTheBarLeavesNoLongPressForLaterTaps()
+		public void TouchSlidOffTheBarLeavesNoLongPressForLaterTaps()
 		{
 			Open("mini.xsd");
 			PointF cell = host.FindText(Cell), crop = host.FindText(Crop), pan = host.FindText("\uE638");
@@ -288,7 +288,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J21_CellToolMarksTogglesAndClears()
+		public void CellToolMarksTogglesAndClears()
 		{
 			Open("mini.xsd");
 			TapText(Cell);
@@ -327,7 +327,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J22_NodeToolMarksTheKnotUnderTheFingerOnly()
+		public void NodeToolMarksTheKnotUnderTheFingerOnly()
 		{
 			Open("mini7.pat");
 			Variant(Cell, Node);
@@ -353,7 +353,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J23_LineToolMarksPartOfABackstitch()
+		public void LineToolMarksPartOfABackstitch()
 		{
 			Open("mini.xsd");
 			Variant(Cell, Line);
@@ -376,7 +376,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J24_FillMarksContiguousOrAllCellsOfAColour()
+		public void FillMarksContiguousOrAllCellsOfAColour()
 		{
 			Open("mini.xsd");
 			Variant(Cell, Fill);
@@ -404,7 +404,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J24_LoadingOverlayHiddenDuringItsFadeInOrShownAgainBeforeItsFadeOut()
+		public void LoadingOverlayHiddenDuringItsFadeInOrShownAgainBeforeItsFadeOut()
 		{
 			Open("mini.xsd");
 			var frame = host.Run(() => (Android.Widget.FrameLayout)view.Parent);
@@ -418,7 +418,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J25_CropLimitsMarkingAndATapOutsideChangesNothing()
+		public void CropLimitsMarkingAndATapOutsideChangesNothing()
 		{
 			Open("mini.xsd");
 			TapText(Crop);
@@ -451,7 +451,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J26_DiagonalBandAndItsDirection()
+		public void DiagonalBandAndItsDirection()
 		{
 			Open("mini.xsd");
 			Variant(Crop, Diagonal);
@@ -491,7 +491,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J27_EyedropperListsTheThreadsUnderTheFinger()
+		public void EyedropperListsTheThreadsUnderTheFinger()
 		{
 			Open("mini.xsd");
 			TapText(Eyedropper);
@@ -526,7 +526,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J28_LongPressShowsTheThreadsOfACell()
+		public void LongPressShowsTheThreadsOfACell()
 		{
 			Open("mini.xsd");
 			PointF p = At(0.5f, 0.5f);
@@ -543,7 +543,7 @@ namespace Evtelio.Tests
 		}
 
 		[Fact]
-		public void J29_FabricColourStrengthAndPatternDefault()
+		public void FabricColourStrengthAndPatternDefault()
 		{
 			Open("mini.xsd");
 			TapText(Background);
