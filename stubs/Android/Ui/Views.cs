@@ -268,7 +268,7 @@ namespace Android.Views
 			return TagEquals(Tag, tag) ? this : null;
 		}
 
-		/// <summary>Java's equals: CORE's boxes of strings and numbers compare by value.</summary>
+		/// <summary>Java's equals: boxes of strings and numbers compare by value.</summary>
 		static bool TagEquals(Java.Lang.Object a, Java.Lang.Object b)
 		{
 			return a != null && a.Equals(b);
