@@ -75,7 +75,7 @@ namespace Evtelio
                 // Each tab's Tag holds the FilesMode it switches the adapter to.
                 adapter.Mode = (FilesAdapter.FilesMode)item.Tag;
                 // Only the device list shows dividers; the Dropbox list gets none.
-                FileList.DividerHeight = (int)adapter.Mode == (int)FilesAdapter.FilesMode.Local ? (int)Math.Round(2f * (int)Context.Resources.DisplayMetrics.DensityDpi / 160f) : 0;
+                FileList.DividerHeight = adapter.Mode == FilesAdapter.FilesMode.Local ? (int)Math.Round(2f * (int)Context.Resources.DisplayMetrics.DensityDpi / 160f) : 0;
             };
 
             MenuBar.Items.Add(new CSBarItem("\uE625", "", CSBarItem.ItemAlignment.Left, "menu"));
@@ -217,7 +217,7 @@ namespace Evtelio
             var email = FindViewById<EditText>(Resource.Id.HelpFeedbackForm_EmailField).Text;
             var message = FindViewById<EditText>(Resource.Id.HelpFeedbackForm_MessageField).Text;
 
-            var report = Evtelio.CSReport.Generate(Context);
+            var report = CSReport.Generate(Context);
 
             values.Add("report", report);
             values.Add("email", email);
@@ -227,7 +227,7 @@ namespace Evtelio
             {
                 using (System.Net.WebClient client = new System.Net.WebClient())
                 {
-                    var response = client.UploadValues(url, values);
+                    client.UploadValues(url, values);
                 }
             }
             catch
@@ -249,13 +249,13 @@ namespace Evtelio
             {
                 if (feedbackLayout == null)
                     return;
-                ((ViewGroup)feedbackLayout).RemoveAllViews();
+                feedbackLayout.RemoveAllViews();
 
                 var successText = new CSTextView(Context);
                 successText.SetTextColor(Color.White);
                 successText.Alpha = 0f;
                 successText.Font = "OpenSans-Light";
-                ((ViewGroup)feedbackLayout).AddView(successText);
+                feedbackLayout.AddView(successText);
 
                 successText.Gravity = GravityFlags.Center;
                 successText.Text = Resources.GetString(Resource.String.feedback_success);
@@ -581,7 +581,7 @@ namespace Evtelio
 
             // Refreshes the device list after closing, since opening an intent file may have
             // copied a new file into the write folder.
-            if ((int)((FilesAdapter)FileList.Adapter).Mode == (int)FilesAdapter.FilesMode.Local)
+            if (((FilesAdapter)FileList.Adapter).Mode == FilesAdapter.FilesMode.Local)
                 ((FilesAdapter)FileList.Adapter).Reload();
         }
 
