@@ -292,14 +292,14 @@ namespace Evtelio
 							
 							try
 							{
-							var zip2 = new Java.Util.Zip.ZipInputStream(new FileStream(localPath, FileMode.Open, FileAccess.Read));
+							var zipStream = new Java.Util.Zip.ZipInputStream(new FileStream(localPath, FileMode.Open, FileAccess.Read));
 							Java.Util.Zip.ZipEntry entry = null;
-							while ((entry = zip2.NextEntry) != null)
+							while ((entry = zipStream.NextEntry) != null)
 							{
 								m = re.Match(entry.Name);
 								if (m.Success) Items.Add(new FilesItem(entry.Name, FilesItem.ItemType.Dropbox) { Size = entry.Size });
 							}
-							zip2.Close();
+							zipStream.Close();
 							} catch {};
 							
 							NotifyDataSetChanged();
@@ -335,23 +335,23 @@ namespace Evtelio
 		{
 			var item = (FilesItem)button.Tag;
 
-			Dialog progressDialog = new Dialog(this.Activity);
-			progressDialog.RequestWindowFeature((int)WindowFeatures.NoTitle);
-			progressDialog.Window.SetBackgroundDrawableResource(Android.Resource.Color.Transparent);
-			progressDialog.SetContentView(Resource.Layout.DeleteDialog);
-			progressDialog.Show();
+			Dialog deleteDialog = new Dialog(this.Activity);
+			deleteDialog.RequestWindowFeature((int)WindowFeatures.NoTitle);
+			deleteDialog.Window.SetBackgroundDrawableResource(Android.Resource.Color.Transparent);
+			deleteDialog.SetContentView(Resource.Layout.DeleteDialog);
+			deleteDialog.Show();
 	
-			var delete = progressDialog.FindViewById<CSButton>(Resource.Id.deleteButton);
+			var delete = deleteDialog.FindViewById<CSButton>(Resource.Id.deleteButton);
 			delete.Click += (sender, e) =>
 			{
 				DeleteLocalItem(item);
-				progressDialog.Dismiss();
+				deleteDialog.Dismiss();
 			};
 			
-			var cancel = progressDialog.FindViewById<CSButton>(Resource.Id.cancelButton);
+			var cancel = deleteDialog.FindViewById<CSButton>(Resource.Id.cancelButton);
 			cancel.Click += (sender, e) =>
 			{
-				progressDialog.Dismiss();
+				deleteDialog.Dismiss();
 			};
 		}
 		
@@ -365,15 +365,15 @@ namespace Evtelio
 			var storages = StorageUtils.GetStorageList();
 			for (int i = 0; i < storages.Count; i++)
 			{
-				var path = storages[i];
-				if (path.readOnly) continue;
-				Java.IO.File fpath = new Java.IO.File(path.path);
+				var storage = storages[i];
+				if (storage.readOnly) continue;
+				Java.IO.File fpath = new Java.IO.File(storage.path);
 				
 				var file = new Java.IO.File(fpath, "Patterns");
 				if (file.Exists())
 				{
 					selected = file.Path;
-					if (path.isInternal) break;
+					if (storage.isInternal) break;
 				}
 			}
 			
@@ -452,9 +452,9 @@ namespace Evtelio
 				
 			for (int i = 0; i < storages.Count; i++)
 			{
-				var path = storages[i];
+				var storage = storages[i];
 				
-				var file = new Java.IO.File(path.path, "Patterns");
+				var file = new Java.IO.File(storage.path, "Patterns");
 				if (!file.Exists())
 				{
                     try
