@@ -98,10 +98,10 @@ namespace Android.Widget
 				int g = f != null ? (int)f.Gravity : 0;
 				int w = child.MeasuredWidth, h = child.MeasuredHeight;
 				int x = PaddingLeft + lp.LeftMargin, y = PaddingTop + lp.TopMargin;
-				if ((g & 7) == 1) x = PaddingLeft + (width - PaddingLeft - PaddingRight - w) / 2 + lp.LeftMargin - lp.RightMargin;
-				else if ((g & 7) == 5) x = width - PaddingRight - w - lp.RightMargin;
-				if ((g & 0x70) == 0x10) y = PaddingTop + (height - PaddingTop - PaddingBottom - h) / 2 + lp.TopMargin - lp.BottomMargin;
-				else if ((g & 0x70) == 0x50) y = height - PaddingBottom - h - lp.BottomMargin;
+				if ((g & 7) == (int)GravityFlags.CenterHorizontal) x = PaddingLeft + (width - PaddingLeft - PaddingRight - w) / 2 + lp.LeftMargin - lp.RightMargin;
+				else if ((g & 7) == (int)GravityFlags.Right) x = width - PaddingRight - w - lp.RightMargin;
+				if ((g & 0x70) == (int)GravityFlags.CenterVertical) y = PaddingTop + (height - PaddingTop - PaddingBottom - h) / 2 + lp.TopMargin - lp.BottomMargin;
+				else if ((g & 0x70) == (int)GravityFlags.Bottom) y = height - PaddingBottom - h - lp.BottomMargin;
 				child.Layout(x, y - offsetY, x + w, y - offsetY + h);
 			}
 		}
@@ -251,8 +251,8 @@ namespace Android.Widget
 			int pos = vertical ? PaddingTop : PaddingLeft;
 			int mainGravity = vertical ? (int)LayoutGravity & 0x70 : (int)LayoutGravity & 7;
 			int space = (vertical ? height : width) - totalLength;
-			if (mainGravity == (vertical ? 0x10 : 1)) pos += space / 2;
-			else if (mainGravity == (vertical ? 0x50 : 5)) pos += space;
+			if (mainGravity == (vertical ? (int)GravityFlags.CenterVertical : (int)GravityFlags.CenterHorizontal)) pos += space / 2;
+			else if (mainGravity == (vertical ? (int)GravityFlags.Bottom : (int)GravityFlags.Right)) pos += space;
 			for (int i = 0; i < ChildCount; i++)
 			{
 				View child = GetChildAt(i);
@@ -263,8 +263,8 @@ namespace Android.Widget
 				if (vertical)
 				{
 					int x = PaddingLeft + lp.LeftMargin;
-					if ((g & 7) == 1) x = PaddingLeft + (width - PaddingLeft - PaddingRight - w) / 2 + lp.LeftMargin - lp.RightMargin;
-					else if ((g & 7) == 5) x = width - PaddingRight - w - lp.RightMargin;
+					if ((g & 7) == (int)GravityFlags.CenterHorizontal) x = PaddingLeft + (width - PaddingLeft - PaddingRight - w) / 2 + lp.LeftMargin - lp.RightMargin;
+					else if ((g & 7) == (int)GravityFlags.Right) x = width - PaddingRight - w - lp.RightMargin;
 					pos += lp.TopMargin;
 					child.Layout(x, pos, x + w, pos + h);
 					pos += h + lp.BottomMargin;
@@ -272,8 +272,8 @@ namespace Android.Widget
 				else
 				{
 					int y = PaddingTop + lp.TopMargin;
-					if ((g & 0x70) == 0x10) y = PaddingTop + (height - PaddingTop - PaddingBottom - h) / 2 + lp.TopMargin - lp.BottomMargin;
-					else if ((g & 0x70) == 0x50) y = height - PaddingBottom - h - lp.BottomMargin;
+					if ((g & 0x70) == (int)GravityFlags.CenterVertical) y = PaddingTop + (height - PaddingTop - PaddingBottom - h) / 2 + lp.TopMargin - lp.BottomMargin;
+					else if ((g & 0x70) == (int)GravityFlags.Bottom) y = height - PaddingBottom - h - lp.BottomMargin;
 					pos += lp.LeftMargin;
 					child.Layout(pos, y, pos + w, y + h);
 					pos += w + lp.RightMargin;
