@@ -454,7 +454,7 @@ namespace Android.StandIn
 		static View RootOf(object window)
 		{
 			var dialog = window as Dialog;
-			return dialog != null ? (View)dialog.Frame : ((PopupWindow)window).ContentView;
+			return dialog != null ? dialog.Frame : ((PopupWindow)window).ContentView;
 		}
 
 		View FindView(string idName)
