@@ -233,8 +233,8 @@ namespace Android.StandIn
 			lock (typeof (Host)) {
 				if (names != null || ResourceClass == null)
 					return;
-				var n = new Dictionary<int, string> ();
-				var i = new Dictionary<string, int> ();
+				var newNames = new Dictionary<int, string> ();
+				var newIds = new Dictionary<string, int> ();
 				foreach (Type nested in ResourceClass.GetNestedTypes (BindingFlags.Public | BindingFlags.NonPublic)) {
 					if (nested.Name == "Styleable")
 						continue;
@@ -244,12 +244,12 @@ namespace Android.StandIn
 							continue;
 						int id = (int)f.GetRawConstantValue ();
 						string key = kind + "/" + f.Name;
-						n.TryAdd (id, key);
-						i.TryAdd (key, id);
+						newNames.TryAdd (id, key);
+						newIds.TryAdd (key, id);
 					}
 				}
-				ids = i;
-				names = n;
+				ids = newIds;
+				names = newNames;
 			}
 		}
 	}
