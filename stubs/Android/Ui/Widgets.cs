@@ -573,14 +573,14 @@ namespace Android.Widget
 			int height = MeasureSpec.GetSize(heightMeasureSpec);
 			if (mode != MeasureSpecMode.Exactly)
 			{
-				int rows = PaddingTop + PaddingBottom;
-				for (int pos = 0; pos < Total && (mode == MeasureSpecMode.AtMost ? rows < height : pos < 1); pos++)
+				int rowsHeight = PaddingTop + PaddingBottom;
+				for (int pos = 0; pos < Total && (mode == MeasureSpecMode.AtMost ? rowsHeight < height : pos < 1); pos++)
 				{
 					View row = pos < HeaderViews.Count ? HeaderViews[pos] : adapter.GetView(pos - HeaderViews.Count, null, this);
 					MeasureRow(row, width);
-					rows += row.MeasuredHeight + (pos > 0 ? dividerHeight : 0);
+					rowsHeight += row.MeasuredHeight + (pos > 0 ? dividerHeight : 0);
 				}
-				height = mode == MeasureSpecMode.AtMost ? Math.Min(rows, height) : rows;
+				height = mode == MeasureSpecMode.AtMost ? Math.Min(rowsHeight, height) : rowsHeight;
 			}
 			SetMeasuredDimension(width, height);
 		}
