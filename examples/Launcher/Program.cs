@@ -40,12 +40,12 @@ namespace Launcher
 			string line;
 			while (!host.Finished && (line = Console.ReadLine()) != null)
 			{
-				string[] w = line.Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
-				if (w.Length == 0) continue;
+				string[] parts = line.Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+				if (parts.Length == 0) continue;
 				try
 				{
-					if (w[0] == "quit") break;
-					Run(host, w, line.Trim());
+					if (parts[0] == "quit") break;
+					Run(host, parts, line.Trim());
 					shown = ShowStarted(host, shown);
 					Console.WriteLine("ok");
 				}
@@ -59,36 +59,36 @@ namespace Launcher
 			return 0;
 		}
 
-		static void Run(AndroidHost host, string[] w, string line)
+		static void Run(AndroidHost host, string[] parts, string line)
 		{
-			string[] n = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-			switch (w[0])
+			string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			switch (parts[0])
 			{
 				case "tap":
-					if (n.Length == 3) host.Tap(F(n[1]), F(n[2]));
-					else host.Tap(n[1]);
+					if (words.Length == 3) host.Tap(F(words[1]), F(words[2]));
+					else host.Tap(words[1]);
 					break;
 				case "longpress":
-					if (n.Length == 3) host.LongPress(F(n[1]), F(n[2]));
-					else host.LongPress(n[1]);
+					if (words.Length == 3) host.LongPress(F(words[1]), F(words[2]));
+					else host.LongPress(words[1]);
 					break;
 				case "drag":
-					host.Drag(F(n[1]), F(n[2]), F(n[3]), F(n[4]));
+					host.Drag(F(words[1]), F(words[2]), F(words[3]), F(words[4]));
 					break;
 				case "type":
-					host.Type(w[1], w.Length > 2 ? w[2] : "");
+					host.Type(parts[1], parts.Length > 2 ? parts[2] : "");
 					break;
 				case "back":
 					host.Back();
 					break;
 				case "wait":
-					host.Wait(int.Parse(n[1], CultureInfo.InvariantCulture));
+					host.Wait(int.Parse(words[1], CultureInfo.InvariantCulture));
 					break;
 				case "dump":
 					Console.Write(host.Dump());
 					break;
 				default:
-					throw new ArgumentException("unknown command " + w[0]);
+					throw new ArgumentException("unknown command " + parts[0]);
 			}
 		}
 
