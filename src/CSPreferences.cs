@@ -74,10 +74,10 @@ namespace Evtelio
 			string s = prefs.GetString (name, "");
 			if (s == "")
 				return defaultValue == null ? new List<int>() : defaultValue;
-			string[] sse = s.Split (new char[]{ ';' });
+			string[] parts = s.Split (new char[]{ ';' });
 			List<int> ret = new List<int> ();
-			for (int i = 0; i < sse.Length; i++)
-				ret.Add (Convert.ToInt32 (sse [i]));
+			for (int i = 0; i < parts.Length; i++)
+				ret.Add (Convert.ToInt32 (parts [i]));
 			return ret;
 		}
 		/// <summary>

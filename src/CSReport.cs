@@ -63,7 +63,7 @@ namespace Evtelio
 			List<FilesItem> patterns = new List<FilesItem> ();
 			// Matches names ending in .xsd or .pat in any case. Files with other extensions in a
 			// Patterns folder are left out of the report.
-			Regex xsdRegex = new Regex ("\\.(xsd|pat)$", RegexOptions.IgnoreCase);
+			Regex patternRegex = new Regex ("\\.(xsd|pat)$", RegexOptions.IgnoreCase);
 
 			// Hardware Element
 			x.LastChild.AppendChild (x.CreateElement ("hardware"));
@@ -115,7 +115,7 @@ namespace Evtelio
 					FileInfo[] files = di.GetFiles ();
 
 					foreach (FileInfo f in files) {
-						if (xsdRegex.Match(f.FullName).Success) {
+						if (patternRegex.Match(f.FullName).Success) {
 							patterns.Add (new FilesItem (f.FullName, FilesItem.ItemType.Local, false));
 						}
 					}

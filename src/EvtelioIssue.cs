@@ -32,10 +32,10 @@ namespace Evtelio
                 // The token is the lowercase hash of SDK, key, version and salt, with the salt
                 // appended so that the receiver can recompute the hash from the fields sent with
                 // it.
-                string hash = (ZTHashes.SHA1GetHashString(sdkVersion + key + version.ToString() + salt).ToLower()) + salt;
+                string token = (ZTHashes.SHA1GetHashString(sdkVersion + key + version.ToString() + salt).ToLower()) + salt;
 
                 NameValueCollection data = new NameValueCollection();
-                data.Add("__token", hash);
+                data.Add("__token", token);
                 data.Add("__sdk", sdkVersion);
                 data.Add("__version", version.ToString());
                 data.Add("scope", scope);
