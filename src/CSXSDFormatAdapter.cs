@@ -27,31 +27,28 @@ namespace Evtelio
         }
         private uint ROL4(uint Val, uint Iterations)
         {
-            uint num = Val;
-            uint num2 = Val;
-            uint num3 = 32u;
-            uint num4 = Iterations % num3;
-            return (num << (int)num4) | (num2 >> (int)(num3 - num4));
+            uint shift = Iterations % 32u;
+            return (Val << (int)shift) | (Val >> (int)(32u - shift));
         }
         private void ObfuscateRandomizer(ref uint[] RandVal1Ptr, ref uint RandVal2Ptr, ref uint[] Array)
         {
-            uint num = 0u;
+            uint index = 0u;
             RandVal2Ptr = ((RandVal1Ptr[3] & 255u) | ((BitConverter.GetBytes(RandVal1Ptr[2])[2] | ((RandVal1Ptr[0] << 8 | BitConverter.GetBytes(RandVal1Ptr[1])[1]) << 8)) << 8));
             byte[] bytes = new byte[16];
             for (int i = 0; i < 4; i++)
             {
-                byte[] bytes2 = BitConverter.GetBytes(RandVal1Ptr[i]);
+                byte[] wordBytes = BitConverter.GetBytes(RandVal1Ptr[i]);
                 for (int j = 0; j < 4; j++)
                 {
-                    bytes[i * 4 + j] = bytes2[j];
+                    bytes[i * 4 + j] = wordBytes[j];
                 }
             }
             do
             {
-                Array[(int)num] = (BitConverter.ToUInt32(bytes, (int)(4 * (num / 4u))) >> (int)(num % 4u) & 31u);
-                num += 1u;
+                Array[(int)index] = (BitConverter.ToUInt32(bytes, (int)(4 * (index / 4u))) >> (int)(index % 4u) & 31u);
+                index += 1u;
             }
-            while (num < 16u);
+            while (index < 16u);
         }
         private void PreloadVendorList()
         {
@@ -460,173 +457,173 @@ namespace Evtelio
         private void LoadStitches(FileStream fs, uint propCount)
         {
             byte[] array = new byte[32768];
-            uint num = 1073741824u;
-            uint num2 = 2147483648u;
-            int num3 = this._pattern.Width * this._pattern.Height;
-            List<uint> list = new List<uint>();
-            uint num4 = 0u;
-            uint[] array2 = new uint[16];
-            uint[] array3 = new uint[4];
+            uint runBit = 1073741824u;
+            uint partBit = 2147483648u;
+            int cellCount = this._pattern.Width * this._pattern.Height;
+            List<uint> cellWords = new List<uint>();
+            uint key = 0u;
+            uint[] rotations = new uint[16];
+            uint[] seeds = new uint[4];
             for (int i = 0; i < 4; i++)
             {
                 fs.Read(array, 0, 4);
-                array3[i] = BitConverter.ToUInt32(array, 0);
+                seeds[i] = BitConverter.ToUInt32(array, 0);
             }
-            this.ObfuscateRandomizer(ref array3, ref num4, ref array2);
-            int num5 = 0;
-            while (list.Count < num3)
+            this.ObfuscateRandomizer(ref seeds, ref key, ref rotations);
+            int rotationIndex = 0;
+            while (cellWords.Count < cellCount)
             {
                 if (fs.Read(array, 0, 4) < 4)
                 {
                     break;
                 }
-                uint num7 = BitConverter.ToUInt32(array, 0);
-                if (num7 > (uint)(array.Length / 4))
+                uint wordCount = BitConverter.ToUInt32(array, 0);
+                if (wordCount > (uint)(array.Length / 4))
                 {
                     break;
                 }
-                if (num7 != 0u)
+                if (wordCount != 0u)
                 {
-                    fs.Read(array, 0, (int)(num7 * 4u));
-                    uint[] array4 = new uint[(int)num7];
-                    for (int j = 0; j < (int)num7; j++)
+                    fs.Read(array, 0, (int)(wordCount * 4u));
+                    uint[] words = new uint[(int)wordCount];
+                    for (int j = 0; j < (int)wordCount; j++)
                     {
-                        array4[j] = BitConverter.ToUInt32(array, j * 4);
-                        array4[j] = (array4[j] ^ num4 ^ array3[0]);
-                        num4 = this.ROL4(num4, array2[num5]);
-                        array3[0] += array3[1];
-                        num5 = (num5 + 1) % 16;
+                        words[j] = BitConverter.ToUInt32(array, j * 4);
+                        words[j] = (words[j] ^ key ^ seeds[0]);
+                        key = this.ROL4(key, rotations[rotationIndex]);
+                        seeds[0] += seeds[1];
+                        rotationIndex = (rotationIndex + 1) % 16;
                     }
-                    for (int k = 0; k < (int)num7; k++)
+                    for (int k = 0; k < (int)wordCount; k++)
                     {
-                        int num8 = 1;
-                        if ((array4[k] & num) != 0u && (array4[k] & num2) == 0u)
+                        int repeat = 1;
+                        if ((words[k] & runBit) != 0u && (words[k] & partBit) == 0u)
                         {
-                            num8 = ((int)array4[k] & 1073741823) >> 16;
+                            repeat = ((int)words[k] & 1073741823) >> 16;
                             k++;
                         }
-                        while (num8 > 0)
+                        while (repeat > 0)
                         {
-                            list.Add(array4[k]);
-                            num8--;
+                            cellWords.Add(words[k]);
+                            repeat--;
                         }
                     }
                 }
             }
-            List<byte[]> list2 = new List<byte[]>();
-            for (int l = 0; (long)l < (long)((ulong)propCount); l++)
+            List<byte[]> records = new List<byte[]>();
+            for (int l = 0; l < propCount; l++)
             {
-                byte[] array5 = new byte[10];
-                fs.Read(array5, 0, 10);
-                list2.Add(array5);
+                byte[] record = new byte[10];
+                fs.Read(record, 0, 10);
+                records.Add(record);
             }
-            for (int m = 0; m < num3; m++)
+            for (int m = 0; m < cellCount; m++)
             {
-                if (m >= list.Count)
+                if (m >= cellWords.Count)
                 {
                     break;
                 }
-                byte[] bytes = BitConverter.GetBytes(list[m]);
+                byte[] bytes = BitConverter.GetBytes(cellWords[m]);
                 if (bytes[3] != 15)
                 {
-                    int num9 = (int)Math.Floor((double)((float)m / (float)this._pattern.Width));
-                    int offset = m % this._pattern.Width * this._pattern.Height + num9;
+                    int row = (int)Math.Floor((float)m / this._pattern.Width);
+                    int offset = m % this._pattern.Width * this._pattern.Height + row;
                     if ((bytes[3] & 128) != 0)
                     {
-                        uint num10 = (list[m] & 65535u) >> 11 << 15;
-                        uint num11 = (list[m] >> 16 & 32767u) + num10;
-                        if (num11 < (uint)list2.Count)
+                        uint indexHigh = (cellWords[m] & 65535u) >> 11 << 15;
+                        uint recordIndex = (cellWords[m] >> 16 & 32767u) + indexHigh;
+                        if (recordIndex < (uint)records.Count)
                         {
-                            byte[] array6 = list2[(int)num11];
-                            if ((array6[0] & 1) != 0)
+                            byte[] record = records[(int)recordIndex];
+                            if ((record[0] & 1) != 0)
                             {
-                                CSStitch cSstitch = new CSStitch();
-                                cSstitch.Color = this._pattern.Colors[(int)array6[2]];
-                                cSstitch.Offset = (uint)offset;
-                                cSstitch.Type = CSStitch.StitchType.HalfTop;
-                                this._pattern.stitches.Add(cSstitch);
+                                CSStitch stitch = new CSStitch();
+                                stitch.Color = this._pattern.Colors[record[2]];
+                                stitch.Offset = (uint)offset;
+                                stitch.Type = CSStitch.StitchType.HalfTop;
+                                this._pattern.stitches.Add(stitch);
                             }
-                            if ((array6[0] & 2) != 0)
+                            if ((record[0] & 2) != 0)
                             {
-                                CSStitch cSstitch2 = new CSStitch();
-                                cSstitch2.Color = this._pattern.Colors[(int)array6[3]];
-                                cSstitch2.Offset = (uint)offset;
-                                cSstitch2.Type = CSStitch.StitchType.HalfBottom;
-                                this._pattern.stitches.Add(cSstitch2);
+                                CSStitch stitch = new CSStitch();
+                                stitch.Color = this._pattern.Colors[record[3]];
+                                stitch.Offset = (uint)offset;
+                                stitch.Type = CSStitch.StitchType.HalfBottom;
+                                this._pattern.stitches.Add(stitch);
                             }
-                            if ((array6[0] & 4) != 0)
+                            if ((record[0] & 4) != 0)
                             {
-                                CSStitch cSstitch3 = new CSStitch();
-                                cSstitch3.Color = this._pattern.Colors[(int)array6[4]];
-                                cSstitch3.Offset = (uint)offset;
-                                cSstitch3.Type = CSStitch.StitchType.QuarterTL;
-                                this._pattern.stitches.Add(cSstitch3);
+                                CSStitch stitch = new CSStitch();
+                                stitch.Color = this._pattern.Colors[record[4]];
+                                stitch.Offset = (uint)offset;
+                                stitch.Type = CSStitch.StitchType.QuarterTL;
+                                this._pattern.stitches.Add(stitch);
                             }
-                            if ((array6[0] & 16) != 0)
+                            if ((record[0] & 16) != 0)
                             {
-                                CSStitch cSstitch4 = new CSStitch();
-                                cSstitch4.Color = this._pattern.Colors[(int)array6[6]];
-                                cSstitch4.Offset = (uint)offset;
-                                cSstitch4.Type = CSStitch.StitchType.QuarterTR;
-                                this._pattern.stitches.Add(cSstitch4);
+                                CSStitch stitch = new CSStitch();
+                                stitch.Color = this._pattern.Colors[record[6]];
+                                stitch.Offset = (uint)offset;
+                                stitch.Type = CSStitch.StitchType.QuarterTR;
+                                this._pattern.stitches.Add(stitch);
                             }
-                            if ((array6[0] & 32) != 0)
+                            if ((record[0] & 32) != 0)
                             {
-                                CSStitch cSstitch5 = new CSStitch();
-                                cSstitch5.Color = this._pattern.Colors[(int)array6[7]];
-                                cSstitch5.Offset = (uint)offset;
-                                cSstitch5.Type = CSStitch.StitchType.QuarterBR;
-                                this._pattern.stitches.Add(cSstitch5);
+                                CSStitch stitch = new CSStitch();
+                                stitch.Color = this._pattern.Colors[record[7]];
+                                stitch.Offset = (uint)offset;
+                                stitch.Type = CSStitch.StitchType.QuarterBR;
+                                this._pattern.stitches.Add(stitch);
                             }
-                            if ((array6[0] & 8) != 0)
+                            if ((record[0] & 8) != 0)
                             {
-                                CSStitch cSstitch6 = new CSStitch();
-                                cSstitch6.Color = this._pattern.Colors[(int)array6[5]];
-                                cSstitch6.Offset = (uint)offset;
-                                cSstitch6.Type = CSStitch.StitchType.QuarterBL;
-                                this._pattern.stitches.Add(cSstitch6);
+                                CSStitch stitch = new CSStitch();
+                                stitch.Color = this._pattern.Colors[record[5]];
+                                stitch.Offset = (uint)offset;
+                                stitch.Type = CSStitch.StitchType.QuarterBL;
+                                this._pattern.stitches.Add(stitch);
                             }
-                            if ((array6[1] & 1) != 0)
+                            if ((record[1] & 1) != 0)
                             {
-                                CSStitch cSstitch7 = new CSStitch();
-                                cSstitch7.Color = this._pattern.Colors[(int)array6[4]];
-                                cSstitch7.Offset = (uint)offset;
-                                cSstitch7.Type = CSStitch.StitchType.PetitTL;
-                                this._pattern.stitches.Add(cSstitch7);
+                                CSStitch stitch = new CSStitch();
+                                stitch.Color = this._pattern.Colors[record[4]];
+                                stitch.Offset = (uint)offset;
+                                stitch.Type = CSStitch.StitchType.PetitTL;
+                                this._pattern.stitches.Add(stitch);
                             }
-                            if ((array6[1] & 4) != 0)
+                            if ((record[1] & 4) != 0)
                             {
-                                CSStitch cSstitch8 = new CSStitch();
-                                cSstitch8.Color = this._pattern.Colors[(int)array6[6]];
-                                cSstitch8.Offset = (uint)offset;
-                                cSstitch8.Type = CSStitch.StitchType.PetitTR;
-                                this._pattern.stitches.Add(cSstitch8);
+                                CSStitch stitch = new CSStitch();
+                                stitch.Color = this._pattern.Colors[record[6]];
+                                stitch.Offset = (uint)offset;
+                                stitch.Type = CSStitch.StitchType.PetitTR;
+                                this._pattern.stitches.Add(stitch);
                             }
-                            if ((array6[1] & 8) != 0)
+                            if ((record[1] & 8) != 0)
                             {
-                                CSStitch cSstitch9 = new CSStitch();
-                                cSstitch9.Color = this._pattern.Colors[(int)array6[7]];
-                                cSstitch9.Offset = (uint)offset;
-                                cSstitch9.Type = CSStitch.StitchType.PetitBR;
-                                this._pattern.stitches.Add(cSstitch9);
+                                CSStitch stitch = new CSStitch();
+                                stitch.Color = this._pattern.Colors[record[7]];
+                                stitch.Offset = (uint)offset;
+                                stitch.Type = CSStitch.StitchType.PetitBR;
+                                this._pattern.stitches.Add(stitch);
                             }
-                            if ((array6[1] & 2) != 0)
+                            if ((record[1] & 2) != 0)
                             {
-                                CSStitch cSstitch10 = new CSStitch();
-                                cSstitch10.Color = this._pattern.Colors[(int)array6[5]];
-                                cSstitch10.Offset = (uint)offset;
-                                cSstitch10.Type = CSStitch.StitchType.PetitBL;
-                                this._pattern.stitches.Add(cSstitch10);
+                                CSStitch stitch = new CSStitch();
+                                stitch.Color = this._pattern.Colors[record[5]];
+                                stitch.Offset = (uint)offset;
+                                stitch.Type = CSStitch.StitchType.PetitBL;
+                                this._pattern.stitches.Add(stitch);
                             }
                         }
                     }
                     else
                     {
-                        CSStitch cSstitch11 = new CSStitch();
-                        cSstitch11.Color = this._pattern.Colors[(int)bytes[2]];
-                        cSstitch11.Offset = (uint)offset;
-                        cSstitch11.Type = CSStitch.StitchType.Full;
-                        this._pattern.stitches.Add(cSstitch11);
+                        CSStitch stitch = new CSStitch();
+                        stitch.Color = this._pattern.Colors[bytes[2]];
+                        stitch.Offset = (uint)offset;
+                        stitch.Type = CSStitch.StitchType.Full;
+                        this._pattern.stitches.Add(stitch);
                     }
                 }
             }
