@@ -66,19 +66,19 @@ namespace Evtelio
                 {
                     XmlElement xmlElement = (XmlElement)xmlNode;
                     int key = Convert.ToInt32(xmlNode.Attributes["id"].Value);
-                    CSXSDFormatAdapter.CSXSDVendor value = default(CSXSDFormatAdapter.CSXSDVendor);
-                    foreach (XmlNode xmlNode2 in xmlElement.ChildNodes)
+                    CSXSDVendor vendor = default(CSXSDVendor);
+                    foreach (XmlNode childNode in xmlElement.ChildNodes)
                     {
-                        if (xmlNode2.Name == "code")
+                        if (childNode.Name == "code")
                         {
-                            value.Code = xmlNode2.InnerText;
+                            vendor.Code = childNode.InnerText;
                         }
-                        if (xmlNode2.Name == "title")
+                        if (childNode.Name == "title")
                         {
-                            value.Title = xmlNode2.InnerText;
+                            vendor.Title = childNode.InnerText;
                         }
                     }
-                    this.vendors.Add(key, value);
+                    this.vendors.Add(key, vendor);
                 }
             }
         }
@@ -110,42 +110,42 @@ namespace Evtelio
             fileStream.Read(array, 0, 14);
             this._pattern.Width = BitConverter.ToUInt16(array, 0);
             this._pattern.Height = BitConverter.ToUInt16(array, 2);
-            uint num = BitConverter.ToUInt32(array, 4);
-            ushort num2 = BitConverter.ToUInt16(array, 8);
+            uint propCount = BitConverter.ToUInt32(array, 4);
+            ushort jointCount = BitConverter.ToUInt16(array, 8);
             this._pattern.ThreadCountX = BitConverter.ToUInt16(array, 10);
             this._pattern.ThreadCountY = BitConverter.ToUInt16(array, 12);
             fileStream.Seek(761L, SeekOrigin.Begin);
             fileStream.Read(array, 0, 1);
-            int num3 = (int)array[0];
-            int num4 = 123;
+            int colorCount = array[0];
+            int recordLength = 123;
             fileStream.Seek(763L, SeekOrigin.Begin);
-            for (int i = 0; i < num3; i++)
+            for (int i = 0; i < colorCount; i++)
             {
-                fileStream.Read(array, 0, num4);
-                CSColor cScolor = new CSColor(i);
-                int key = (int)array[2];
+                fileStream.Read(array, 0, recordLength);
+                CSColor color = new CSColor(i);
+                int key = array[2];
                 if (this.vendors.ContainsKey(key))
                 {
-                    cScolor.VendorCode = this.vendors[key].Code;
-                    cScolor.VendorTitle = this.vendors[key].Title;
+                    color.VendorCode = this.vendors[key].Code;
+                    color.VendorTitle = this.vendors[key].Title;
                 }
                 else
                 {
-                    cScolor.VendorCode = "ZZZ";
-                    cScolor.VendorTitle = "Unknown";
+                    color.VendorCode = "ZZZ";
+                    color.VendorTitle = "Unknown";
                 }
-                cScolor.ColorCode = this.ReadStringTrim(array, 3, 11);
-                cScolor.ColorTitle = this.ReadStringTrim(array, 14, 41);
-                cScolor.RGB = new CSRGB((int)array[55], (int)array[56], (int)array[57]);
-                int num5 = (int)BitConverter.ToUInt16(array, 59);
-                int num6 = 61;
+                color.ColorCode = this.ReadStringTrim(array, 3, 11);
+                color.ColorTitle = this.ReadStringTrim(array, 14, 41);
+                color.RGB = new CSRGB(array[55], array[56], array[57]);
+                int blendCount = BitConverter.ToUInt16(array, 59);
+                int offset = 61;
                 for (int j = 0; j < 4; j++)
                 {
-                    key = (int)array[num6];
-                    num6++;
-                    string colorCode = this.ReadStringTrim(array, num6, 11);
-                    num6 += 11;
-                    if (j < num5)
+                    key = array[offset];
+                    offset++;
+                    string colorCode = this.ReadStringTrim(array, offset, 11);
+                    offset += 11;
+                    if (j < blendCount)
                     {
                         string vendorTitle;
                         string vendorCode;
@@ -159,64 +159,64 @@ namespace Evtelio
                             vendorCode = "ZZZ";
                             vendorTitle = "Unknown";
                         }
-                        CSColor.BlendColor item = new CSColor.BlendColor
+                        CSColor.BlendColor blend = new CSColor.BlendColor
                         {
                             VendorCode = vendorCode,
                             VendorTitle = vendorTitle,
                             ColorCode = colorCode
                         };
-                        cScolor.Blends.Add(item);
+                        color.Blends.Add(blend);
                     }
                 }
-                for (int k = 0; k < num5; k++)
+                for (int k = 0; k < blendCount; k++)
                 {
-                    cScolor.Blends[k].Strands.Full = (int)array[num6];
-                    cScolor.Blends[k].Strands.Half = (int)array[num6];
-                    cScolor.Blends[k].Strands.Quarter = (int)array[num6];
-                    cScolor.Blends[k].Strands.ThreeQuarter = (int)array[num6];
-                    cScolor.Blends[k].Strands.Petit = (int)array[num6];
-                    cScolor.Blends[k].Strands.FrenchKnot = (int)array[num6];
-                    cScolor.Blends[k].Strands.BackStitch = (int)array[num6];
-                    num6++;
+                    color.Blends[k].Strands.Full = array[offset];
+                    color.Blends[k].Strands.Half = array[offset];
+                    color.Blends[k].Strands.Quarter = array[offset];
+                    color.Blends[k].Strands.ThreeQuarter = array[offset];
+                    color.Blends[k].Strands.Petit = array[offset];
+                    color.Blends[k].Strands.FrenchKnot = array[offset];
+                    color.Blends[k].Strands.BackStitch = array[offset];
+                    offset++;
                 }
-                this._pattern.Colors.Add(cScolor);
+                this._pattern.Colors.Add(color);
             }
-            fileStream.Seek((long)(num3 * 2), SeekOrigin.Current);
-            for (int l = 0; l < num3 * 9; l++)
+            fileStream.Seek(colorCount * 2, SeekOrigin.Current);
+            for (int l = 0; l < colorCount * 9; l++)
             {
                 fileStream.Read(array, 0, 2);
-                int num9 = (int)BitConverter.ToUInt16(array, 0);
-                if (num9 > 0)
+                int blobLength = BitConverter.ToUInt16(array, 0);
+                if (blobLength > 0)
                 {
-                    byte[] data = new byte[num9];
-                    fileStream.Read(data, 0, num9);
+                    byte[] data = new byte[blobLength];
+                    fileStream.Read(data, 0, blobLength);
                 }
             }
-            for (int m = 0; m < num3 * 8; m++)
+            for (int m = 0; m < colorCount * 8; m++)
             {
-                int num10 = (int)Math.Floor((double)((float)m / 8f));
-                int num11 = m % 8;
+                int colorIndex = m / 8;
+                int strandKind = m % 8;
                 fileStream.Read(array, 0, 2);
-                int num12 = (int)BitConverter.ToUInt16(array, 0);
-                switch (num11)
+                int strandCount = BitConverter.ToUInt16(array, 0);
+                switch (strandKind)
                 {
                     case 0:
-                        this._pattern.Colors[num10].Strands.Full = num12;
+                        this._pattern.Colors[colorIndex].Strands.Full = strandCount;
                         break;
                     case 1:
-                        this._pattern.Colors[num10].Strands.Half = num12;
+                        this._pattern.Colors[colorIndex].Strands.Half = strandCount;
                         break;
                     case 2:
-                        this._pattern.Colors[num10].Strands.Quarter = num12;
+                        this._pattern.Colors[colorIndex].Strands.Quarter = strandCount;
                         break;
                     case 3:
-                        this._pattern.Colors[num10].Strands.BackStitch = num12;
+                        this._pattern.Colors[colorIndex].Strands.BackStitch = strandCount;
                         break;
                     case 4:
-                        this._pattern.Colors[num10].Strands.FrenchKnot = num12;
+                        this._pattern.Colors[colorIndex].Strands.FrenchKnot = strandCount;
                         break;
                     case 5:
-                        this._pattern.Colors[num10].Strands.Petit = num12;
+                        this._pattern.Colors[colorIndex].Strands.Petit = strandCount;
                         break;
                 }
             }
@@ -227,33 +227,33 @@ namespace Evtelio
             fileStream.Seek(2400L, SeekOrigin.Current);
             fileStream.Seek(2400L, SeekOrigin.Current);
             fileStream.Seek(2400L, SeekOrigin.Current);
-            ushort[] array2 = new ushort[num3];
-            string[] array3 = new string[num3];
+            ushort[] symbolCodes = new ushort[colorCount];
+            string[] fontNames = new string[colorCount];
             for (int n = 0; n < 240; n++)
             {
                 fileStream.Read(array, 0, 53);
-                if (n < num3)
+                if (n < colorCount)
                 {
-                    array3[n] = this.ReadStringTrim(array, 0, 33);
-                    array2[n] = 0;
+                    fontNames[n] = this.ReadStringTrim(array, 0, 33);
+                    symbolCodes[n] = 0;
                 }
             }
-            for (int num13 = 0; num13 < num3 * 6; num13++)
+            for (int i = 0; i < colorCount * 6; i++)
             {
                 fileStream.Read(array, 0, 2);
-                int num14 = (int)Math.Floor((double)((float)num13 / 6f));
-                int num15 = num13 % 6;
-                if (num15 == 0 && array[1] != 255 && BitConverter.ToInt16(array, 0) >= 0)
+                int colorIndex = i / 6;
+                int candidate = i % 6;
+                if (candidate == 0 && array[1] != 255 && BitConverter.ToInt16(array, 0) >= 0)
                 {
-                    array2[num14] = BitConverter.ToUInt16(array, 0);
+                    symbolCodes[colorIndex] = BitConverter.ToUInt16(array, 0);
                 }
-                if (num15 > 0 && array2[num14] == 0 && array[1] != 255 && BitConverter.ToInt16(array, 0) >= 0)
+                if (candidate > 0 && symbolCodes[colorIndex] == 0 && array[1] != 255 && BitConverter.ToInt16(array, 0) >= 0)
                 {
-                    array2[num14] = BitConverter.ToUInt16(array, 0);
+                    symbolCodes[colorIndex] = BitConverter.ToUInt16(array, 0);
                 }
             }
             fileStream.Read(array, 0, 53);
-            string text2 = this.ReadStringTrim(array, 0, 33);
+            string defaultFontName = this.ReadStringTrim(array, 0, 33);
             fileStream.Seek(33L, SeekOrigin.Current);
             fileStream.Seek(2L, SeekOrigin.Current);
             fileStream.Seek(4L, SeekOrigin.Current);
@@ -265,7 +265,7 @@ namespace Evtelio
             fileStream.Seek(2L, SeekOrigin.Current);
             fileStream.Seek(101L, SeekOrigin.Current);
             fileStream.Read(array, 0, 3);
-            this.pattern.canvas.DefaultRGB = new CSRGB((int)array[0], (int)array[1], (int)array[2]);
+            this.pattern.canvas.DefaultRGB = new CSRGB(array[0], array[1], array[2]);
             fileStream.Seek(65L, SeekOrigin.Current);
             fileStream.Read(array, 0, 41);
             this.pattern.info.title = this.ReadStringTrim(array, 0, 41);
@@ -288,53 +288,53 @@ namespace Evtelio
             this._pattern.strands.Petit = BitConverter.ToUInt16(array, 8);
             this._pattern.strands.FrenchKnot = 2;
             this._pattern.strands.ThreeQuarter = 2;
-            for (int num16 = 0; num16 < this.pattern.Colors.Count; num16++)
+            for (int i = 0; i < this.pattern.Colors.Count; i++)
             {
-                CSColor cScolor2 = this.pattern.Colors[num16];
-                if (array2[num16] > 0)
+                CSColor color = this.pattern.Colors[i];
+                if (symbolCodes[i] > 0)
                 {
-                    string key2 = array3[num16].Replace("@", "");
-                    if (!CSFormatReader.FontRelations.ContainsKey(key2))
+                    string fontName = fontNames[i].Replace("@", "");
+                    if (!CSFormatReader.FontRelations.ContainsKey(fontName))
                     {
-                        key2 = text2.Replace("@", "");
+                        fontName = defaultFontName.Replace("@", "");
                     }
-                    if (CSFormatReader.FontRelations.ContainsKey(key2) && CSFormatReader.FontRelations[key2].ContainsKey(array2[num16]))
+                    if (CSFormatReader.FontRelations.ContainsKey(fontName) && CSFormatReader.FontRelations[fontName].ContainsKey(symbolCodes[i]))
                     {
-                        ushort num17 = CSFormatReader.FontRelations[key2][array2[num16]];
-                        this.pattern.Colors[num16].Symbol = new String(Convert.ToChar(num17), 1);
-                        if (!this.pattern.UsedColorSymbols.ContainsKey(num17))
+                        ushort symbolCode = CSFormatReader.FontRelations[fontName][symbolCodes[i]];
+                        this.pattern.Colors[i].Symbol = new String(Convert.ToChar(symbolCode), 1);
+                        if (!this.pattern.UsedColorSymbols.ContainsKey(symbolCode))
                         {
-                            this.pattern.UsedColorSymbols.Add(num17, true);
+                            this.pattern.UsedColorSymbols.Add(symbolCode, true);
                         }
                     }
                 }
-                if (cScolor2.Strands.BackStitch == 0)
+                if (color.Strands.BackStitch == 0)
                 {
-                    cScolor2.Strands.BackStitch = this._pattern.strands.BackStitch;
+                    color.Strands.BackStitch = this._pattern.strands.BackStitch;
                 }
-                if (cScolor2.Strands.FrenchKnot == 0)
+                if (color.Strands.FrenchKnot == 0)
                 {
-                    cScolor2.Strands.FrenchKnot = this._pattern.strands.FrenchKnot;
+                    color.Strands.FrenchKnot = this._pattern.strands.FrenchKnot;
                 }
-                if (cScolor2.Strands.Full == 0)
+                if (color.Strands.Full == 0)
                 {
-                    cScolor2.Strands.Full = this._pattern.strands.Full;
+                    color.Strands.Full = this._pattern.strands.Full;
                 }
-                if (cScolor2.Strands.Half == 0)
+                if (color.Strands.Half == 0)
                 {
-                    cScolor2.Strands.Half = this._pattern.strands.Half;
+                    color.Strands.Half = this._pattern.strands.Half;
                 }
-                if (cScolor2.Strands.Petit == 0)
+                if (color.Strands.Petit == 0)
                 {
-                    cScolor2.Strands.Petit = this._pattern.strands.Petit;
+                    color.Strands.Petit = this._pattern.strands.Petit;
                 }
-                if (cScolor2.Strands.Quarter == 0)
+                if (color.Strands.Quarter == 0)
                 {
-                    cScolor2.Strands.Quarter = this._pattern.strands.Quarter;
+                    color.Strands.Quarter = this._pattern.strands.Quarter;
                 }
-                if (cScolor2.Strands.ThreeQuarter == 0)
+                if (color.Strands.ThreeQuarter == 0)
                 {
-                    cScolor2.Strands.ThreeQuarter = this._pattern.strands.ThreeQuarter;
+                    color.Strands.ThreeQuarter = this._pattern.strands.ThreeQuarter;
                 }
             }
             if (headerOnly)
@@ -343,11 +343,11 @@ namespace Evtelio
                 return;
             }
             fileStream.Seek(16994L, SeekOrigin.Current);
-            this.LoadStitches(fileStream, num);
+            this.LoadStitches(fileStream, propCount);
             fileStream.Seek(2L, SeekOrigin.Current);
             fileStream.Read(array, 0, 2);
-            ushort num18 = BitConverter.ToUInt16(array, 0);
-            for (int num19 = 0; num19 < (int)num18; num19++)
+            ushort recordCount = BitConverter.ToUInt16(array, 0);
+            for (int i = 0; i < recordCount; i++)
             {
                 fileStream.Read(array, 0, 2);
                 if (BitConverter.ToUInt16(array, 0) == 4)
@@ -359,22 +359,22 @@ namespace Evtelio
                         fileStream.Seek(256L, SeekOrigin.Current);
                         fileStream.Seek(256L, SeekOrigin.Current);
                         fileStream.Seek(2L, SeekOrigin.Current);
-                        int num20 = 0;
-                        while (num20 < 3)
+                        int layer = 0;
+                        while (layer < 3)
                         {
                             fileStream.Read(array, 0, 10);
                             fileStream.Read(array, 0, 2);
                             if (BitConverter.ToUInt16(array, 0) == 1296)
                             {
                                 fileStream.Read(array, 0, 2);
-                                ushort num21 = BitConverter.ToUInt16(array, 0);
-                                if (num21 > 0)
+                                ushort layerJointCount = BitConverter.ToUInt16(array, 0);
+                                if (layerJointCount > 0)
                                 {
-                                    List<CSNode> list = new List<CSNode>();
-                                    List<CSBackstitch> list2 = new List<CSBackstitch>();
-                                    this.LoadJoints(fileStream, num21, ref list, ref list2);
+                                    List<CSNode> layerNodes = new List<CSNode>();
+                                    List<CSBackstitch> layerBackstitches = new List<CSBackstitch>();
+                                    this.LoadJoints(fileStream, layerJointCount, ref layerNodes, ref layerBackstitches);
                                 }
-                                num20++;
+                                layer++;
                                 continue;
                             }
                             break;
@@ -382,7 +382,7 @@ namespace Evtelio
                     }
                 }
             }
-            this.LoadJoints(fileStream, num2, ref this._pattern.nodes, ref this._pattern.backstitches);
+            this.LoadJoints(fileStream, jointCount, ref this._pattern.nodes, ref this._pattern.backstitches);
             fileStream.Close();
         }
         private void LoadJoints(FileStream fs, ushort count, ref List<CSNode> nodes, ref List<CSBackstitch> backstitches)
