@@ -388,26 +388,26 @@ namespace Evtelio
         private void LoadJoints(FileStream fs, ushort count, ref List<CSNode> nodes, ref List<CSBackstitch> backstitches)
         {
             byte[] array = new byte[512];
-            for (int i = 0; i < (int)count; i++)
+            for (int i = 0; i < count; i++)
             {
                 fs.Read(array, 0, 2);
-                ushort num = BitConverter.ToUInt16(array, 0);
-                switch (num)
+                ushort type = BitConverter.ToUInt16(array, 0);
+                switch (type)
                 {
                     case 2:
                     case 5:
                     {
                         fs.Read(array, 0, 12);
-                        CSBackstitch cSbackstitch = new CSBackstitch();
-                        cSbackstitch.x1 = BitConverter.ToUInt16(array, 2);
-                        cSbackstitch.y1 = BitConverter.ToUInt16(array, 4);
-                        cSbackstitch.x2 = BitConverter.ToUInt16(array, 6);
-                        cSbackstitch.y2 = BitConverter.ToUInt16(array, 8);
+                        CSBackstitch backstitch = new CSBackstitch();
+                        backstitch.x1 = BitConverter.ToUInt16(array, 2);
+                        backstitch.y1 = BitConverter.ToUInt16(array, 4);
+                        backstitch.x2 = BitConverter.ToUInt16(array, 6);
+                        backstitch.y2 = BitConverter.ToUInt16(array, 8);
                         if (array[10] < this._pattern.Colors.Count)
                         {
-                            cSbackstitch.color = this._pattern.Colors[(int)array[10]];
+                            backstitch.color = this._pattern.Colors[array[10]];
                         }
-                        backstitches.Add(cSbackstitch);
+                        backstitches.Add(backstitch);
                         break;
                     }
                     case 4:
@@ -415,39 +415,39 @@ namespace Evtelio
                         break;
                     case 6:
                     {
-                        CSNode cSnode = new CSNode();
-                        cSnode.Type = CSNode.NodeType.Bead;
+                        CSNode bead = new CSNode();
+                        bead.Type = CSNode.NodeType.Bead;
                         fs.Read(array, 0, 10);
-                        cSnode.X = (ushort)BitConverter.ToUInt16(array, 2);
-                        cSnode.Y = (ushort)BitConverter.ToUInt16(array, 4);
+                        bead.X = BitConverter.ToUInt16(array, 2);
+                        bead.Y = BitConverter.ToUInt16(array, 4);
                         if (array[6] < this._pattern.Colors.Count)
                         {
-                            cSnode.Color = this._pattern.Colors[(int)array[6]];
+                            bead.Color = this._pattern.Colors[array[6]];
                         }
-                        nodes.Add(cSnode);
+                        nodes.Add(bead);
                         break;
                     }
                     default:
                     {
-                        if (num == 1)
+                        if (type == 1)
                         {
-                            CSNode cSnode2 = new CSNode();
-                            cSnode2.Type = CSNode.NodeType.FrenchKnot;
+                            CSNode knot = new CSNode();
+                            knot.Type = CSNode.NodeType.FrenchKnot;
                             fs.Read(array, 0, 12);
-                            cSnode2.X = (ushort)BitConverter.ToUInt16(array, 2);
-                            cSnode2.Y = (ushort)BitConverter.ToUInt16(array, 4);
+                            knot.X = BitConverter.ToUInt16(array, 2);
+                            knot.Y = BitConverter.ToUInt16(array, 4);
                             if (array[10] < this._pattern.Colors.Count)
                             {
-                                cSnode2.Color = this._pattern.Colors[(int)array[10]];
+                                knot.Color = this._pattern.Colors[array[10]];
                             }
-                            nodes.Add(cSnode2);
+                            nodes.Add(knot);
                         }
                         else
                         {
                             fs.Seek(3L, SeekOrigin.Current);
                             fs.Read(array, 0, 2);
-                            ushort num2 = BitConverter.ToUInt16(array, 0);
-                            fs.Seek((long)((int)(num2 * 4)), SeekOrigin.Current);
+                            ushort entryCount = BitConverter.ToUInt16(array, 0);
+                            fs.Seek(entryCount * 4, SeekOrigin.Current);
                         }
                         break;
                     }
