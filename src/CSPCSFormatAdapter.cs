@@ -236,7 +236,7 @@ namespace Evtelio
 			this.pattern.strands.FrenchKnot = this.pattern.strands.Full;
 
 			List<String[]> vendors = new List<String[]> ();
-			String vendorType = "";
+			String symbolFontName = "";
 			ushort colorCount = 0;
 
 			if (this.version == 7) {
@@ -269,8 +269,8 @@ namespace Evtelio
 				}
 
 				fs.Read (bytes, 0, 2);
-				int vendorTypeCount = BitConverter.ToUInt16 (bytes, 0);
-				vendorType = CSFormatCommon.ReadString (fs, vendorTypeCount, false).TrimEnd (trimChars);
+				int fontNameLength = BitConverter.ToUInt16 (bytes, 0);
+				symbolFontName = CSFormatCommon.ReadString (fs, fontNameLength, false).TrimEnd (trimChars);
 
 				fs.Seek (4, SeekOrigin.Current);
 			}
@@ -290,44 +290,44 @@ namespace Evtelio
 					pattern.Colors.Add (sColor);
 
 					int vendorIndex = 0;
-					int byteVal = 0;
+					int loc = 0;
 
 					if (this.version == 6) {
-						sColor.ColorTitle = CSFormatCommon.ReadString (bytes, byteVal, 30).TrimEnd (trimChars);
-						byteVal += 30;
+						sColor.ColorTitle = CSFormatCommon.ReadString (bytes, loc, 30).TrimEnd (trimChars);
+						loc += 30;
 
-						sColor.RGB = new CSRGB (bytes [byteVal], bytes [byteVal + 1], bytes [byteVal + 2]);
-						byteVal += 4;
+						sColor.RGB = new CSRGB (bytes [loc], bytes [loc + 1], bytes [loc + 2]);
+						loc += 4;
 
-						sColor.ColorCode = CSFormatCommon.ReadString (bytes, byteVal, 10).TrimEnd (trimChars);
-						byteVal += 10;
+						sColor.ColorCode = CSFormatCommon.ReadString (bytes, loc, 10).TrimEnd (trimChars);
+						loc += 10;
 
-						vendorIndex = BitConverter.ToUInt16 (bytes, byteVal);
-						byteVal += 2;
+						vendorIndex = BitConverter.ToUInt16 (bytes, loc);
+						loc += 2;
 						vendorIndex--;
 
-						byteVal += 2;
+						loc += 2;
 
-						byteVal += 54;
+						loc += 54;
 					} else {
-						sColor.RGB = new CSRGB (bytes [byteVal], bytes [byteVal + 1], bytes [byteVal + 2]);
-						byteVal += 4;
+						sColor.RGB = new CSRGB (bytes [loc], bytes [loc + 1], bytes [loc + 2]);
+						loc += 4;
 
-						sColor.ColorCode = CSFormatCommon.ReadString (bytes, byteVal, 10).TrimEnd (trimChars);
-						byteVal += 30;
+						sColor.ColorCode = CSFormatCommon.ReadString (bytes, loc, 10).TrimEnd (trimChars);
+						loc += 30;
 
-						sColor.ColorTitle = CSFormatCommon.ReadString (bytes, byteVal, 50).TrimEnd (trimChars);
-						byteVal += 50;
+						sColor.ColorTitle = CSFormatCommon.ReadString (bytes, loc, 50).TrimEnd (trimChars);
+						loc += 50;
 					}
 
-					fontRefs [i] = bytes [byteVal];
-					byteVal += 1;
+					fontRefs [i] = bytes [loc];
+					loc += 1;
 
-					sColor.Strands.Full = BitConverter.ToUInt16 (bytes, byteVal);
-					byteVal += 2;
+					sColor.Strands.Full = BitConverter.ToUInt16 (bytes, loc);
+					loc += 2;
 
-					sColor.Strands.BackStitch = BitConverter.ToInt16 (bytes, byteVal);
-					byteVal += 2;
+					sColor.Strands.BackStitch = BitConverter.ToInt16 (bytes, loc);
+					loc += 2;
 
 					if (sColor.Strands.Full == 0) {
 						sColor.Strands.Full = this.pattern.strands.Full;
@@ -348,7 +348,7 @@ namespace Evtelio
 						sColor.VendorTitle = vendors [vendorIndex] [1];
 					}
 
-					fontNames [i] = vendorType;
+					fontNames [i] = symbolFontName;
 
 				}
 			} else {
@@ -523,14 +523,14 @@ namespace Evtelio
 			uint totalCount = (uint)pattern.Width * (uint)pattern.Height;
 			int previousStitchIndex = -1;
 
-			ushort endOfRow = this.version >= 6 ? (ushort)65535 : (ushort)65280;
+			ushort gapMarker = this.version >= 6 ? (ushort)65535 : (ushort)65280;
 
 			do {
 				if (!ReadFull (fs, bytes, 4)) {
 					break;
 				}
 
-				if (BitConverter.ToUInt16 (bytes, 2) == endOfRow) {
+				if (BitConverter.ToUInt16 (bytes, 2) == gapMarker) {
 					ushort offset = BitConverter.ToUInt16 (bytes, 0);
 
 					if (previousStitchIndex >= 0) {
@@ -858,7 +858,7 @@ namespace Evtelio
 			fs.Read (bytes, 0, 4);
 			int colorCount = (int)BitConverter.ToUInt32 (bytes, 0);
 			for (int i = 0; i < colorCount; i++) {
-				CSColor sColor = new CSColor ((int)i);
+				CSColor sColor = new CSColor (i);
 
 				fs.Seek (4, SeekOrigin.Current);
 				if (!ReadFull (fs, bytes, 4)) {
@@ -1111,28 +1111,28 @@ namespace Evtelio
 				if (!ReadFull (fs, bytes, 8)) {
 					break;
 				}
-				uint xRef = BitConverter.ToUInt32 (bytes, 0);
-				uint xInfo = BitConverter.ToUInt32 (bytes, 4);
+				uint runLength = BitConverter.ToUInt32 (bytes, 0);
+				uint subStitchCount = BitConverter.ToUInt32 (bytes, 4);
 
-				if (xRef > totalCount - readTotal) {
-					xRef = totalCount - readTotal;
+				if (runLength > totalCount - readTotal) {
+					runLength = totalCount - readTotal;
 				}
 
-				if (xInfo == uint.MaxValue) {
+				if (subStitchCount == uint.MaxValue) {
 					if (previousStitchIndex >= 0) {
-						stitches [previousStitchIndex].offset = xRef;
+						stitches [previousStitchIndex].offset = runLength;
 						previousStitchIndex = -1;
 					} else {
 						PCSAStitch pcsStitch = new PCSAStitch {
-							offset = xRef
+							offset = runLength
 						};
 						stitches.Add (pcsStitch);
 					}
 				} else {
 					PCSAStitch stitch = new PCSAStitch ();
-					stitch.count = xRef;
+					stitch.count = runLength;
 
-					for (int i = 0; i < (int)xInfo; i++) {
+					for (int i = 0; i < (int)subStitchCount; i++) {
 						if (!ReadFull (fs, bytes, 14)) {
 							break;
 						}
@@ -1148,7 +1148,7 @@ namespace Evtelio
 					stitches.Add (stitch);
 				}
 
-				readTotal += xRef;
+				readTotal += runLength;
 			} while (readTotal < totalCount);
 
 			readTotal = 0;
