@@ -51,19 +51,19 @@ namespace Evtelio
 			// C1 C2 gives 1251.
 			if (detectEncoding) {
 				Boolean alldos = true;
-				int eem = 0;
+				int highByteRun = 0;
 				foreach (Byte b in result) {
 					if (b > 126) {
 						alldos = false;
 					}
 					
 					if (b >= 0xc0) {
-						eem++;
+						highByteRun++;
 					} else if (b != 0x20) {
-						eem = 0;
+						highByteRun = 0;
 					}
 					
-					if (eem >= 3) {
+					if (highByteRun >= 3) {
 						encoding = 1251;
 						break;
 					}
@@ -75,9 +75,7 @@ namespace Evtelio
 			}
 
 			try {
-                string ret = Encoding.GetEncoding(encoding).GetString(result);
-                
-				return ret;
+				return Encoding.GetEncoding(encoding).GetString(result);
 			} catch {
 				return "";
 			}

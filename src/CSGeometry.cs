@@ -21,9 +21,9 @@ namespace Evtelio
 		/// </summary>
 		public static Color ColorWidthBrightness(Color color, float correctionFactor)
 		{
-			float red = (float)color.R;
-			float green = (float)color.G;
-			float blue = (float)color.B;
+			float red = color.R;
+			float green = color.G;
+			float blue = color.B;
 			
 			if (correctionFactor < 0)
 			{
@@ -39,7 +39,7 @@ namespace Evtelio
 				blue = (255F - blue) * correctionFactor + blue;
 			}
 			
-			return Color.Argb((int)255, (int)red, (int)green, (int)blue);	
+			return Color.Argb(255, (int)red, (int)green, (int)blue);	
 		}
 		
 		/// <summary>
@@ -55,7 +55,7 @@ namespace Evtelio
 						
 			// Treat a horizontal segment as pointing down so the cosine keeps a defined sign.
 			float yDir = (py != 0F) ? py / Math.Abs(py) : 1F;
-			float ux = (float)Math.Abs(d) / d;
+			float ux = Math.Abs(d) / d;
 			float cosa = px / l * yDir;
 			float hd = Math.Abs(d) * cosa;
 			// The horizontal and vertical offsets are the legs of a right triangle with hypotenuse
@@ -119,7 +119,7 @@ namespace Evtelio
 				float s = 2 * (float)Math.Sqrt(p * (p - l) * (p - b) * (p - c)) / l;
 				// By Pythagoras, sqrt(b*b - s*s) is the projection of p1-m onto the segment;
 				// dividing by l turns it into a fraction.
-				return (float)Math.Sqrt(Math.Pow(b, 2) - Math.Pow(s, 2)) / (float)Math.Abs(l);
+				return (float)Math.Sqrt(Math.Pow(b, 2) - Math.Pow(s, 2)) / Math.Abs(l);
 			} else {
 				return -1F;
 			}
@@ -422,8 +422,7 @@ namespace Evtelio
 		
 		public static int SorterByMin(Interval<T> a, Interval<T> b)
 		{
-			int result = a.Min.CompareTo(b.Min);
-			return result;
+			return a.Min.CompareTo(b.Min);
 		}
 		
 		/// <summary>

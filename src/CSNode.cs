@@ -40,7 +40,7 @@ namespace Evtelio
 			if (renderer == null || Color == null)
 				return;
 
-			float meta = (float)(Type == NodeType.FrenchKnot ? 15 : 16) + (Color.Enabled ? 0.1f : 0.02f);
+			float meta = (Type == NodeType.FrenchKnot ? 15 : 16) + (Color.Enabled ? 0.1f : 0.02f);
 			if (hatched && renderer.Options.ShowHatching && renderer.StitchDisplay != CSOptions.StitchDisplayMode.Stitches)
 				meta += 100f;
 			float colorNum = Color.RGB.R * 1000 + Color.RGB.G + Color.RGB.B * 0.001f;
