@@ -160,7 +160,7 @@ namespace Evtelio
                     // The shift grows from 0 to the full distance between pages. For example,
                     // going from page 0 to page 2 on a 480 px view ends at 960 px, negated to move
                     // left.
-                    int offset = (int)Math.Round((float)(Math.Abs(itemIndex - ActivePage) * Width) * (float)ae.Animation.AnimatedValue);
+                    int offset = (int)Math.Round((Math.Abs(itemIndex - ActivePage) * Width) * (float)ae.Animation.AnimatedValue);
                     if (itemIndex > ActivePage)
                     {
                         offset *= -1;
@@ -336,14 +336,14 @@ namespace Evtelio
                 return;
             }
 
-            CSPatternStats.StatsCounter pwi = StitchView.Pattern.Stats.Counters[counterIndex];
-            if (pwi.Status == true)
+            CSPatternStats.StatsCounter counter = StitchView.Pattern.Stats.Counters[counterIndex];
+            if (counter.Status == true)
             {
-                pwi.Stop();
+                counter.Stop();
             }
             else
             {
-                pwi.Start();
+                counter.Start();
             }
 
             // The start or stop is committed before the list is refreshed, so the refresh shows
@@ -363,7 +363,6 @@ namespace Evtelio
 
         void LoadCounterList()
         {
-            var pattern = StitchView.Pattern;
 
         }
 
