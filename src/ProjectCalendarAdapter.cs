@@ -120,14 +120,14 @@ namespace Evtelio
 			LinearLayout data = v.FindViewById<LinearLayout> (Resource.Id.counterList);
 			for (int j = 0; j < data.ChildCount; j++) {
 				for (int k = 0; k < ((ViewGroup)data.GetChildAt (j)).ChildCount; k++) {
-					View d2 = ((ViewGroup)data.GetChildAt (j)).GetChildAt (k);
+					View tile = ((ViewGroup)data.GetChildAt (j)).GetChildAt (k);
 
-					int row = (int)((Java.Lang.Number)d2.Tag);
+					int row = (int)((Java.Lang.Number)tile.Tag);
 					// A type with a zero pattern total shows 100%. A negative result is clamped to
 					// 0, as in the progress list.
 					int percentComplete = Pattern.Totals [row] > 0 ? (int)Math.Round ((double)counter.Totals [row] / Pattern.Totals [row] * 100.0) : 100;
 					percentComplete = (percentComplete < 0 ? 0 : percentComplete);
-					d2.FindViewById<CSTextView> (Resource.Id.counterItemValue).Text = ((int)Math.Round(counter.Totals [row])).ToString("N0") + " ("
+					tile.FindViewById<CSTextView> (Resource.Id.counterItemValue).Text = ((int)Math.Round(counter.Totals [row])).ToString("N0") + " ("
 						+ percentComplete.ToString () + "%)";
 				}
 			}

@@ -113,8 +113,8 @@ namespace Evtelio
 			v.FindViewById<LinearLayout> (Resource.Id.counterControl).SetBackgroundColor (counter.Status ? Color.ParseColor("#FFD400F9") : Color.Black);
 
 			TimeSpan ts = TimeSpan.FromSeconds(counter.TotalTime);
-			string ts2 = FormatTimeSpan(ts);
-			v.FindViewById<CSTextView> (Resource.Id.counterLabel).Text = ts2;
+			string timeText = FormatTimeSpan(ts);
+			v.FindViewById<CSTextView> (Resource.Id.counterLabel).Text = timeText;
 
 			string started = counter.StartTime.ToShortDateString () + " " + counter.StartTime.ToShortTimeString ();
 			LinearLayout si = v.FindViewById<LinearLayout> (Resource.Id.counterStarted);
@@ -130,17 +130,17 @@ namespace Evtelio
 			LinearLayout data = v.FindViewById<LinearLayout> (Resource.Id.counterList);
 			for (int j = 0; j < data.ChildCount; j++) {
 				for (int k = 0; k < ((ViewGroup)data.GetChildAt (j)).ChildCount; k++) {
-					View d = ((ViewGroup)data.GetChildAt (j)).GetChildAt (k);
+					View tile = ((ViewGroup)data.GetChildAt (j)).GetChildAt (k);
 
 					// Each tile's tag holds the stitch type's integer value, set in
 					// BuildCounterView. It is used here as the index into the totals.
-					int row = (int)((Java.Lang.Number)d.Tag);
+					int row = (int)((Java.Lang.Number)tile.Tag);
 					// A type with a zero total shows 100%, so there is no division by zero. For
 					// example, 45 of 300 gives 15%.
 					int percentComplete = Pattern.Totals [row] > 0 ? (int)Math.Round ((double)counter.Totals [row] / Pattern.Totals [row] * 100.0) : 100;
 					// Negative counter totals are clamped to 0%. Values above 100% are not capped.
 					percentComplete = (percentComplete < 0 ? 0 : percentComplete);
-					d.FindViewById<CSTextView> (Resource.Id.counterItemValue).Text = ((int)Math.Round(counter.Totals [row])).ToString("N0") + " (" + percentComplete.ToString () + "%)";
+					tile.FindViewById<CSTextView> (Resource.Id.counterItemValue).Text = ((int)Math.Round(counter.Totals [row])).ToString("N0") + " (" + percentComplete.ToString () + "%)";
 				}
 			}
 
@@ -300,10 +300,10 @@ namespace Evtelio
 			si.FindViewById<CSTextView> (Resource.Id.counterInfoItemValue).Text = started;
 
 			TimeSpan ts = TimeSpan.FromSeconds(Pattern.Stats.DefaultCounter.TotalTime);
-			string ts2 = FormatTimeSpan(ts);
+			string timeText = FormatTimeSpan(ts);
 			LinearLayout li = v.FindViewById<LinearLayout> (Resource.Id.counterDefaultLast);
 			li.FindViewById<CSTextView> (Resource.Id.counterInfoItemTitle).Text = Context.Resources.GetString (Resource.String.labelElapsed);
-			li.FindViewById<CSTextView> (Resource.Id.counterInfoItemValue).Text = ts2;
+			li.FindViewById<CSTextView> (Resource.Id.counterInfoItemValue).Text = timeText;
 
 			// Colors Table
 			int i = 0;
@@ -311,7 +311,7 @@ namespace Evtelio
 
 			LinearLayout subLayout = null;
 			float total = 0;
-			float cardinal = 0;
+			float stitched = 0;
 			foreach (CSPattern.ItemType t in itemTypes.Keys) {
 				if ((hasItems & t) == t) {
 
@@ -356,14 +356,14 @@ namespace Evtelio
 					item.FindViewById<CSTextView> (Resource.Id.counterItemValue).Text = ((int)Math.Round(Pattern.Stats.DefaultCounter.Totals [(int)t])).ToString("N0") + " (" + ((int)Math.Round(Pattern.Totals [(int)t])).ToString("N0") + ")";
 
 					total += Pattern.Totals [(int)t];
-					cardinal += Pattern.Stats.DefaultCounter.Totals [(int)t];
+					stitched += Pattern.Stats.DefaultCounter.Totals [(int)t];
 					i++;
 				}
 			}
 
 			// Overall progress is summed only over the types present. With no totals it shows
 			// 100%. For example, 150 of 600 gives 25%.
-			int completePercentage = (total > 0 ? (int)Math.Round((double)cardinal / total * 100) : 100);
+			int completePercentage = (total > 0 ? (int)Math.Round((double)stitched / total * 100) : 100);
 			v.FindViewById<CSProgress>(Resource.Id.counterProgress).Progress = completePercentage;
 
 			return v;
