@@ -201,13 +201,13 @@ namespace Evtelio
 
         public void ShowBlend(CSColor color)
         {
-            var blendSlider = FindViewById<FrameLayout>(Resource.Id.legendContentFrame);
+            var contentFrame = FindViewById<FrameLayout>(Resource.Id.legendContentFrame);
             // The tag marks an open sheet; a second call while one is shown does nothing.
-            if (blendSlider.FindViewWithTag("BlendSlider") != null) return; // Only one at a time
+            if (contentFrame.FindViewWithTag("BlendSlider") != null) return; // Only one at a time
             var blendView = (LinearLayout)((Android.App.Activity)Context).LayoutInflater.Inflate(Resource.Layout.legend_view_blend, this, false);
-            blendSlider.AddView(blendView);
+            contentFrame.AddView(blendView);
             // Starts off-screen at the frame's right edge and slides in to 0 below.
-            blendView.SetX(blendSlider.Width);
+            blendView.SetX(contentFrame.Width);
             blendView.SetOnTouchListener(this);
             blendView.Tag = "BlendSlider";
             blendView.FindViewById<LegendColorSample>(Resource.Id.colorSample).Color = color;
@@ -237,7 +237,7 @@ namespace Evtelio
                 blendView.FindViewById<LinearLayout>(Resource.Id.blends).AddView(row);
             }
 
-            var animator = ValueAnimator.OfInt(blendSlider.Width, 0);
+            var animator = ValueAnimator.OfInt(contentFrame.Width, 0);
             animator.SetDuration(400);
             animator.SetInterpolator(new Android.Views.Animations.AccelerateDecelerateInterpolator());
             animator.Update += (object sender, ValueAnimator.AnimatorUpdateEventArgs e) =>
