@@ -61,12 +61,12 @@ namespace Evtelio
 			}
 			
 			// For example, a height of 40 px gives a 28 px symbol.
-			int symbolSize = (int)((double)this.Height * 0.7);
+			int symbolSize = (int)(this.Height * 0.7);
 			
 			if (Mode == LegendAdapter.LegendMode.Backstitch && BlendIndex < 0) {
-				CSFont sfm = CSFont.fonts ["glyphs"];
+				CSFont font = CSFont.fonts ["glyphs"];
 				Paint p = new Paint ();
-				p.SetTypeface (sfm.typeface);
+				p.SetTypeface (font.typeface);
 				p.TextSize = symbolSize;
 				
 				p.SetARGB (255, Color.RGB.R, Color.RGB.G, Color.RGB.B);
@@ -113,10 +113,10 @@ namespace Evtelio
 				}
 				
 				if (Color.Symbol != "") {
-					CSFont sfm = CSFont.fonts ["symbols"];
+					CSFont font = CSFont.fonts ["symbols"];
 					
 					Paint symbolPaint = new Paint ();
-					symbolPaint.SetTypeface (sfm.typeface);
+					symbolPaint.SetTypeface (font.typeface);
 					symbolPaint.TextSize = symbolSize;
 					symbolPaint.AntiAlias = true;
 					
@@ -266,8 +266,6 @@ namespace Evtelio
 			CSView viewPattern = context.FindViewById<CSView> (Resource.Id.StitchView);
 			if (viewPattern != null) {
 				if (sender.Tag is CSColor) {
-					CSColor c = (CSColor)sender.Tag;
-					
 		        	viewPattern.Renderer.UpdateVertices (CSRenderer.FactoryTarget.All);
 		        }
 		        NotifyDataSetChanged ();
@@ -352,8 +350,8 @@ namespace Evtelio
 				// Blends show a generic label and a component count. The contents button replaces
 				// the vendor label for these rows.
 				upperCodeVendor = "-";
-				upperCode = ((Android.Content.Context)context).Resources.GetString (Resource.String.thread_blend);
-				lowerCode = ((Android.Content.Context)context).Resources.GetString (Resource.String.thread_blendof) + ": " + color.Blends.Count.ToString ();
+				upperCode = context.Resources.GetString (Resource.String.thread_blend);
+				lowerCode = context.Resources.GetString (Resource.String.thread_blendof) + ": " + color.Blends.Count.ToString ();
 				
 				view.FindViewById<TextView> (Resource.Id.labelVendor).Visibility = ViewStates.Gone;
 				view.FindViewById<CSGlyphButton> (Resource.Id.buttonContents).Visibility = ViewStates.Visible;
