@@ -75,18 +75,18 @@ namespace Evtelio
 
 		public LegendColorStrands (Context context, IAttributeSet attrs) : base (context, attrs)
 		{
-			global::Android.Content.Res.TypedArray a = Context.ObtainStyledAttributes (attrs, Resource.Styleable.Evtelio);
+			Android.Content.Res.TypedArray a = Context.ObtainStyledAttributes (attrs, Resource.Styleable.Evtelio);
 			// Index 3 of the Evtelio styleable is read as the text color, falling back to black
 			// when the attribute is absent.
-			color = a.GetColor (3, (int)Color.Black);
+			color = a.GetColor (Resource.Styleable.Evtelio_color, (int)Color.Black);
 			a.Recycle ();
 			Initialize ();
 		}
 
 		public LegendColorStrands (Context context, IAttributeSet attrs, int defStyle) : base (context, attrs, defStyle)
 		{
-			global::Android.Content.Res.TypedArray a = Context.ObtainStyledAttributes (attrs, Resource.Styleable.Evtelio);
-			color = a.GetColor (3, (int)Color.Black);
+			Android.Content.Res.TypedArray a = Context.ObtainStyledAttributes (attrs, Resource.Styleable.Evtelio);
+			color = a.GetColor (Resource.Styleable.Evtelio_color, (int)Color.Black);
 			a.Recycle ();
 			Initialize ();
 		}
@@ -104,24 +104,24 @@ namespace Evtelio
 
 			// Running x position shared by every DrawStrands call, so the order of the checks
 			// below fixes the left-to-right order of the glyphs.
-			int o = 0;
+			int offset = 0;
 			if (Mode == LegendAdapter.LegendMode.Stitches) {
 				if ((types & CSPattern.ItemType.Full) == CSPattern.ItemType.Full)
-					DrawStrands (canvas, ref o, '\uE600', strands.Full);
+					DrawStrands (canvas, ref offset, '\uE600', strands.Full);
 				if ((types & CSPattern.ItemType.Half) == CSPattern.ItemType.Half)
-					DrawStrands (canvas, ref o, '\uE602', strands.Half);
+					DrawStrands (canvas, ref offset, '\uE602', strands.Half);
 				if ((types & CSPattern.ItemType.ThreeQuarter) == CSPattern.ItemType.ThreeQuarter)
-					DrawStrands (canvas, ref o, '\uE607', strands.ThreeQuarter);
+					DrawStrands (canvas, ref offset, '\uE607', strands.ThreeQuarter);
 				if ((types & CSPattern.ItemType.Quarter) == CSPattern.ItemType.Quarter)
-					DrawStrands (canvas, ref o, '\uE603', strands.Quarter);
+					DrawStrands (canvas, ref offset, '\uE603', strands.Quarter);
 				if ((types & CSPattern.ItemType.Petit) == CSPattern.ItemType.Petit)
-					DrawStrands (canvas, ref o, '\uE60B', strands.Petit);
+					DrawStrands (canvas, ref offset, '\uE60B', strands.Petit);
 				if ((types & CSPattern.ItemType.FrenchKnot) == CSPattern.ItemType.FrenchKnot)
-					DrawStrands (canvas, ref o, '\uE60F', strands.FrenchKnot);
+					DrawStrands (canvas, ref offset, '\uE60F', strands.FrenchKnot);
 			}
 			// Backstitch mode draws only the backstitch glyph, whatever flags Types holds.
 			if (Mode == LegendAdapter.LegendMode.Backstitch)
-				DrawStrands (canvas, ref o, '\uE611', strands.BackStitch);
+				DrawStrands (canvas, ref offset, '\uE611', strands.BackStitch);
 		}
 
 		/// <summary>
@@ -138,7 +138,7 @@ namespace Evtelio
 			paintGlyph.SetTypeface (CSFont.fonts ["glyphs"].typeface);
 			// Sizes scale with view height, so the glyph is 65% and the count 85% of it; a 40 px
 			// row gives 26 px and 34 px.
-			paintGlyph.TextSize = (float)Height * 0.65f;
+			paintGlyph.TextSize = Height * 0.65f;
 			// Alpha 200 of 255 draws the glyph slightly translucent in the same color as the
 			// count.
 			paintGlyph.SetARGB (200, Color.R, Color.G, Color.B);
@@ -146,7 +146,7 @@ namespace Evtelio
 
 			Paint paintText = new Paint ();
 			paintText.SetTypeface (CSFont.fonts ["OpenSans-Light"].typeface);
-			paintText.TextSize = (float)Height * 0.85f;
+			paintText.TextSize = Height * 0.85f;
 			paintText.Color = Color;
 			paintText.AntiAlias = true;
 
