@@ -64,15 +64,15 @@ namespace Evtelio
             // Metrics
             var metrics = Resources.DisplayMetrics;
             // Converts dp to pixels: 10 dp at 240 dpi gives 10 * 240 / 160 = 15 px.
-            var vspace = (int)Math.Round((double)(10f * (int)metrics.DensityDpi / 160f));
-            var hspace = (int)Math.Round((double)(7f * (int)metrics.DensityDpi / 160f));
+            var vspace = (int)Math.Round(10f * (int)metrics.DensityDpi / 160f);
+            var hspace = (int)Math.Round(7f * (int)metrics.DensityDpi / 160f);
 
             // Display mode
             var displayModeSegmentBar = new CSSegmentBar(Context)
             {
                 LayoutParameters = new LinearLayout.LayoutParams(
                     LayoutParams.MatchParent,
-                    (int)Math.Round((double)(SegmentBarHeight * (int)metrics.DensityDpi / 160f)))
+                    (int)Math.Round(SegmentBarHeight * (int)metrics.DensityDpi / 160f))
             };
             ((LinearLayout.LayoutParams)displayModeSegmentBar.LayoutParameters).SetMargins(hspace, vspace, hspace, vspace);
             displayModeSegmentBar.Items.Add(new CSBarItem("", Resources.GetString(Resource.String.options_display_mode_symbols), CSBarItem.ItemAlignment.Left, CSOptions.StitchDisplayMode.Symbols));
@@ -97,7 +97,7 @@ namespace Evtelio
             {
                 LayoutParameters = new LinearLayout.LayoutParams(
                     LayoutParams.MatchParent,
-                    (int)Math.Round((double)(SegmentBarHeight * (int)metrics.DensityDpi / 160f)))
+                    (int)Math.Round(SegmentBarHeight * (int)metrics.DensityDpi / 160f))
             };
             ((LinearLayout.LayoutParams)hatchingDisplaySegmentBar.LayoutParameters).SetMargins(hspace, vspace, hspace, vspace);
             hatchingDisplaySegmentBar.Items.Add(new CSBarItem("", Resources.GetString(Resource.String.options_hatching_hatching), CSBarItem.ItemAlignment.Left, CSOptions.HatchingDisplayMode.Hatching));
@@ -127,11 +127,11 @@ namespace Evtelio
             // Change handler.
             hatchingDisplaySegmentBar.Disabled = !StitchView.Options.ShowHatching;
             // Set up marker selector
-            hspace = (int)Math.Round((double)(10f * (int)metrics.DensityDpi / 160f));
+            hspace = (int)Math.Round(10f * (int)metrics.DensityDpi / 160f);
             markerSelector.Disabled = !StitchView.Options.ShowHatching || StitchView.Options.HatchingDisplay != CSOptions.HatchingDisplayMode.Marker;
             markerSelector.LayoutParameters = new LinearLayout.LayoutParams(
                 LayoutParams.MatchParent,
-                (int)Math.Round((double)(30f * (int)metrics.DensityDpi / 160f)));
+                (int)Math.Round(30f * (int)metrics.DensityDpi / 160f));
             ((LinearLayout.LayoutParams)markerSelector.LayoutParameters).SetMargins(hspace, vspace, hspace, vspace);
             // Index into the marker selector, stored directly in the options.
             markerSelector.SelectedIndex = StitchView.Options.HatchingMarker;
@@ -245,15 +245,15 @@ namespace Evtelio
         {
             var metrics = Resources.DisplayMetrics;
             var separator = new View(Context);
-            var vspace = (int)Math.Round((double)(11f * (int)metrics.DensityDpi / 160f));
+            var vspace = (int)Math.Round(11f * (int)metrics.DensityDpi / 160f);
             separator.SetBackgroundColor(Color.Argb(255, 50, 50, 50));            
             AddView(separator);
             // LayoutParameters are read after AddView because the parent supplies them then; the
             // cast assumes margin-capable params.
             var separatorLP = (ViewGroup.MarginLayoutParams)separator.LayoutParameters;
             // -1 is MatchParent.
-            separatorLP.Width = -1;
-            separatorLP.Height = (int)Math.Round((double)((int)metrics.DensityDpi / 160f));
+            separatorLP.Width = ViewGroup.LayoutParams.MatchParent;
+            separatorLP.Height = (int)Math.Round((int)metrics.DensityDpi / 160f);
             separatorLP.SetMargins(0, vspace, 0, vspace);
             separator.LayoutParameters = separatorLP;
         }
