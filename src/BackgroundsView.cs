@@ -57,11 +57,11 @@ namespace Evtelio
 
 					// Each child of the document's last top-level node is one fabric; the type,
 					// title and color children fill its fields.
-					foreach (XmlNode end in xml.LastChild.ChildNodes) {
-						XmlElement endElement = (XmlElement)end;
+					foreach (XmlNode fabricNode in xml.LastChild.ChildNodes) {
+						XmlElement fabricElement = (XmlElement)fabricNode;
 						BackgroundsItem bgItem = new BackgroundsItem ();
 						
-						foreach (XmlNode node in endElement.ChildNodes) {
+						foreach (XmlNode node in fabricElement.ChildNodes) {
 							if (node.Name == "type") bgItem.Type = node.InnerText;
 							if (node.Name == "title") bgItem.Title = node.InnerText;
 							if (node.Name == "color") {
@@ -128,9 +128,9 @@ namespace Evtelio
 			}
 		}
 
-		public override BackgroundsAdapter.BackgroundsItem this[int position] {
+		public override BackgroundsItem this[int position] {
 			get {
-				return new BackgroundsAdapter.BackgroundsItem ();
+				return new BackgroundsItem ();
 			}
 		}
 
