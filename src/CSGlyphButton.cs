@@ -116,18 +116,18 @@ namespace Evtelio
 			base(context, attrs)
 		{
 			TypedArray styled = Context.ObtainStyledAttributes(attrs, Resource.Styleable.Evtelio);
-			_color = styled.GetColor(3, (int)Color.Black);
-			_glyph = styled.GetString(0);
-			_checked = styled.GetBoolean(4, false);
-			_disabled = styled.GetBoolean(5, false);
-			_text = styled.GetString(1);
+			_color = styled.GetColor(Resource.Styleable.Evtelio_color, (int)Color.Black);
+			_glyph = styled.GetString(Resource.Styleable.Evtelio_glyph);
+			_checked = styled.GetBoolean(Resource.Styleable.Evtelio_checked, false);
+			_disabled = styled.GetBoolean(Resource.Styleable.Evtelio_disabled, false);
+			_text = styled.GetString(Resource.Styleable.Evtelio_text);
 			// The default spacing is 10 dp converted to pixels. At 320 dpi that is 20.
-			_glyphSpacing = styled.GetDimension(7, 10f * (int)Resources.DisplayMetrics.DensityDpi / 160f);
+			_glyphSpacing = styled.GetDimension(Resource.Styleable.Evtelio_glyphSpacing, 10f * (int)Resources.DisplayMetrics.DensityDpi / 160f);
 			if(_text == null)
 				_text = "";
 			if(_glyph == null)
 				_glyph = "";
-			if(styled.GetString(2) == "toggle")
+			if(styled.GetString(Resource.Styleable.Evtelio_style) == "toggle")
 				_style = ButtonStyle.Toggle;
 			styled.Recycle();
 			Initialize ();
