@@ -176,14 +176,14 @@ namespace Evtelio
 
 			Paint paint = new Paint();
 			paint.SetTypeface(CSFont.fonts["glyphs"].typeface);
-			paint.TextSize = (float)heightAvailable * glyphSizeFactor;
+			paint.TextSize = heightAvailable * glyphSizeFactor;
 			paint.GetTextBounds(Glyph, 0, Glyph.Length, bounds);
 			// The width is left padding plus glyph width plus spacing plus label width plus right
 			// padding. Each part is measured with the font and size that OnDraw uses.
 			width = PaddingLeft + bounds.Width() + GlyphSpacing;
 			
 			paint.SetTypeface(CSFont.fonts["OpenSans-Light"].typeface);
-			paint.TextSize = (float)heightAvailable * textSizeFactor;
+			paint.TextSize = heightAvailable * textSizeFactor;
 			paint.GetTextBounds(Text, 0, Text.Length, bounds);
 			width += bounds.Width() + PaddingRight;
 			
@@ -231,11 +231,10 @@ namespace Evtelio
 			if(Text != "") {
 				left += GlyphSpacing;
 				paint.SetTypeface(CSFont.fonts["OpenSans-Light"].typeface);
-				paint.TextSize = (float)heightAvailable * CSGlyphButton.textSizeFactor;
+				paint.TextSize = heightAvailable * textSizeFactor;
 				paint.GetTextBounds(Text, 0, Text.Length, bounds);
-				int textX = (int)(left);
 				float textY = PaddingTop + heightAvailable / 2f - bounds.Height() / 2f;
-				canvas.DrawText(Text, textX - bounds.Left, textY - bounds.Top, paint);
+				canvas.DrawText(Text, left - bounds.Left, textY - bounds.Top, paint);
 				left += bounds.Width() + PaddingRight;
 			}
 			
