@@ -726,11 +726,11 @@ namespace Evtelio
                 var viewLeft = downItemBounds.Left;
                 // The list starts at the bottom of the bar, so its top equals the item's bottom
                 // edge.
-                var viewHeight = viewTop;
+                var listTop = viewTop;
                 // The list grows downward one bar height per choice other than the current one,
                 // scaled by downVisibility. With 4 choices at a 55 px bar and full visibility, the
                 // list is 165 px tall.
-                var viewWidth = (int)Math.Round(((float)Items[downIndex].Items.Count - 1) * BarHeight * downVisibility);
+                var listHeight = (int)Math.Round(((float)Items[downIndex].Items.Count - 1) * BarHeight * downVisibility);
                 //Widen the drop down to fit the widest item text
                 var downBoundsWidth = (itemBounds[downIndex].Width() - (padding * 2));
                 foreach (var item in Items[downIndex].Items)
@@ -742,7 +742,7 @@ namespace Evtelio
                     }
                 }
                 downBoundsWidth += padding * 2;
-                downBounds = new Rect(viewLeft, viewHeight, viewLeft + downBoundsWidth, viewHeight + viewWidth);
+                downBounds = new Rect(viewLeft, listTop, viewLeft + downBoundsWidth, listTop + listHeight);
                 whitePaint.SetStyle(Paint.Style.Fill);
                 whitePaint.Color = Color.Argb(255, 100, 100, 100);
                 canvas.DrawRect(new Rect(downBounds.Left - 1, downBounds.Top, downBounds.Right + 1, downBounds.Bottom + 1), whitePaint);
