@@ -588,7 +588,7 @@ namespace Evtelio
                 currentX += width;
                 //Extra padding for space
                 var extra = Width - currentX - (Width - rightAlignPosition) - leftWidth - rightWidth;
-                currentX += (int)Math.Round((double)extra * 0.3);
+                currentX += (int)Math.Round(extra * 0.3);
             }
             if (Title != "")
             {
@@ -820,10 +820,10 @@ namespace Evtelio
         /// </summary>
         private Color ColorBlend(Color c1, Color c2, float amount)
         {
-            var aDiff = (int)c2.A - (int)c1.A;
-            var rDiff = (int)c2.R - (int)c1.R;
-            var gDiff = (int)c2.G - (int)c1.G;
-            var bDiff = (int)c2.B - (int)c1.B;
+            var aDiff = c2.A - c1.A;
+            var rDiff = c2.R - c1.R;
+            var gDiff = c2.G - c1.G;
+            var bDiff = c2.B - c1.B;
             var a = c1.A + (int)Math.Round(aDiff * amount);
             var r = c1.R + (int)Math.Round(rDiff * amount);
             var g = c1.G + (int)Math.Round(gDiff * amount);
