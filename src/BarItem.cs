@@ -272,7 +272,6 @@ namespace Evtelio
 				return;
 			}
 			
-			DisplayMetrics dm = this.Resources.DisplayMetrics;
 			// Integer division leaves leftover pixels unused at the right edge. For example, width
 			// 1000 with 3 items gives 333-pixel columns.
 			int interval = this.Width / Items.Count;
@@ -344,18 +343,14 @@ namespace Evtelio
 				int gx = (interval * i) + (interval / 2) - (sumWidth / 2);
 				int gy = (this.Height / 2) - (gbounds.Height () / 2);
 				
-				int gxr = gx;
-				
 				// Subtracting the bounds' Left and Top turns the baseline-relative bounds into
 				// top-left placement.
-				canvas.DrawText (Items [i].Glyph, gxr - gbounds.Left, gy - gbounds.Top, glyph);
+				canvas.DrawText (Items [i].Glyph, gx - gbounds.Left, gy - gbounds.Top, glyph);
 				
 				int tx = gx + (gbounds.Width () + spacing);
 				int ty = (this.Height / 2) - (tbounds.Height () / 2);
 				
-				int tyr = ty;
-				
-				canvas.DrawText (Items [i].Text, tx - tbounds.Left, tyr - tbounds.Top, text);
+				canvas.DrawText (Items [i].Text, tx - tbounds.Left, ty - tbounds.Top, text);
 			}
 			
 			glyph.Dispose ();
