@@ -751,7 +751,7 @@ namespace Evtelio
 
 				// The 1 px gap matches separatorHeight and is part of why BarHeight uses
 				// fractional cell counts.
-				oTop += thisHeight + 1.0f;
+				oTop += thisHeight + separatorHeight;
 			}
 
 			if (!CompactMode)
