@@ -456,7 +456,7 @@ namespace Evtelio
 				resizeOffset.Y = point.Y;
 				float heightRatio = BarHeight/barWidth;
 				float oldBarWidth = barWidth;
-				barWidth = barWidth + (float)deltaY;		
+				barWidth = barWidth + deltaY;		
 				// Width is clamped so the bar still fits below its current top, and the minimum of
 				// 30 dp is applied after this, so the minimum wins if both apply.
 				if (barOrigin.Y + BarHeight > Height)
@@ -561,7 +561,7 @@ namespace Evtelio
 				{
 					// Using 3.5 cells instead of 2.75 leaves some slack below the full view
 					// height.
-					barWidth = Height / (float)(Items.Count + 3.5f);
+					barWidth = Height / (Items.Count + 3.5f);
 					barOrigin.Y = Height * 0.5f - BarHeight * 0.5f;
 					MainActivity.Defaults.SetFloat("toolbarOriginY", barOrigin.Y);
 					MainActivity.Defaults.SetFloat("toolbarWidth", barWidth);
@@ -638,24 +638,24 @@ namespace Evtelio
 
 			antiAliasPaint.SetARGB(255, 255, 255, 0);
 			antiAliasPaint.TextSize = BarWidth * 0.3f;
-			antiAliasPaint.GetTextBounds(CSToolBar.moveGlyph, 0, 1, bounds);
+			antiAliasPaint.GetTextBounds(moveGlyph, 0, 1, bounds);
 			thisHeight = BarWidth * 0.75f;
 			oX = (oLeft + (BarWidth / 2.0f)) - (bounds.Width() / 2);			
 			oY = (oTop + (thisHeight / 2.0f)) - (bounds.Height() / 2);
 
-			canvas.DrawText(CSToolBar.moveGlyph, oX - bounds.Left, oY - bounds.Top, antiAliasPaint);
+			canvas.DrawText(moveGlyph, oX - bounds.Left, oY - bounds.Top, antiAliasPaint);
 			moveControlRect = new RectF(oLeft, oTop, oLeft + BarWidth, oTop + thisHeight);
 			oTop += thisHeight;
 
 
 			antiAliasPaint.SetARGB(255, 0, 0, 0);
-			antiAliasPaint.TextSize = (((float)BarWidth) * 0.4f);
-			antiAliasPaint.GetTextBounds(Docked ? CSToolBar.pinInGlyph : CSToolBar.pinOutGlyph, 0, 1, bounds);
+			antiAliasPaint.TextSize = (BarWidth * 0.4f);
+			antiAliasPaint.GetTextBounds(Docked ? pinInGlyph : pinOutGlyph, 0, 1, bounds);
 			thisHeight = BarWidth * 0.75f;
 			oX = (oLeft + (BarWidth / 2.0f)) - (bounds.Width() / 2);			
 			oY = (oTop + (thisHeight / 2.0f)) - (bounds.Height() / 2);
 
-			canvas.DrawText(Docked ? CSToolBar.pinInGlyph : CSToolBar.pinOutGlyph, oX - bounds.Left, oY - bounds.Top, antiAliasPaint);
+			canvas.DrawText(Docked ? pinInGlyph : pinOutGlyph, oX - bounds.Left, oY - bounds.Top, antiAliasPaint);
 			pinControlRect = new RectF(oLeft, oTop, oLeft + BarWidth, oTop + thisHeight);
 			oTop += thisHeight;
 
@@ -698,7 +698,7 @@ namespace Evtelio
 				}
 
 				antiAliasPaint.SetARGB(255, 255, 255, 255);
-				antiAliasPaint.TextSize = ((float)BarWidth * 0.5f);
+				antiAliasPaint.TextSize = (BarWidth * 0.5f);
 				antiAliasPaint.GetTextBounds(barItem.Glyph, 0, 1, bounds);
 				oX = (oLeft + (BarWidth / 2.0f)) - (bounds.Width() / 2);			
 				oY = (oTop + (thisHeight / 2.0f)) - (bounds.Height() / 2);
@@ -739,7 +739,7 @@ namespace Evtelio
 						if (j == barItem.SelectedIndex)
 							continue;
 						antiAliasPaint.SetARGB((int)(255.0f * popupOpacity), 0, 0, 0);
-						antiAliasPaint.TextSize = ((float)BarWidth * 0.5f);
+						antiAliasPaint.TextSize = (BarWidth * 0.5f);
 						antiAliasPaint.GetTextBounds(barItem.Items[j].Glyph, 0, 1, bounds);
 						oX = (popupLeft + (BarWidth / 2.0f)) - (bounds.Width() / 2);			
 						oY = (oTop + (thisHeight / 2.0f)) - (bounds.Height() / 2);
