@@ -11,7 +11,7 @@ namespace Evtelio
 	/// Horizontal bar of equal-width glyph cells. Tapping a cell selects it, plays a click and
 	/// raises ItemSelect.
 	/// </summary>
-	public class CSGlyphToggle : Android.Views.View, Android.Views.View.IOnTouchListener, Android.Runtime.IJavaObject, IDisposable, ICSBarItemHolder
+	public class CSGlyphToggle : View, View.IOnTouchListener, ICSBarItemHolder
 	{
 		private int selectedIndex;
 
@@ -78,7 +78,7 @@ namespace Evtelio
 			this.SetBackgroundColor(Color.Transparent);
 		}
 
-		public bool OnTouch(Android.Views.View v, MotionEvent e)
+		public bool OnTouch(View v, MotionEvent e)
 		{
 			System.Drawing.PointF position = new System.Drawing.PointF(e.GetX(0), e.GetY(0));
 			if (e.Action == MotionEventActions.Up)
@@ -97,7 +97,7 @@ namespace Evtelio
 			return true;
 		}
 
-		protected override void OnDraw(Android.Graphics.Canvas canvas)
+		protected override void OnDraw(Canvas canvas)
 		{
 			base.OnDraw(canvas);
 

@@ -63,7 +63,7 @@ namespace Evtelio
 		{
 			this.container = container;
 
-			Orientation = global::Android.Widget.Orientation.Vertical;
+			Orientation = Orientation.Vertical;
 			LayoutParameters = new LayoutParams (100, 100);
 			SetPadding(0, 0, 0, 0);
 
@@ -86,13 +86,13 @@ namespace Evtelio
 			else
 				fillPaint.SetARGB(255, 255, 255, 255);
 
-			fillPaint.SetStyle(global::Android.Graphics.Paint.Style.Fill);
+			fillPaint.SetStyle(Paint.Style.Fill);
 			fillPaint.AntiAlias = true;
 
 			var strokePaint = new Paint();
 			// Alpha is zero, so this outline never shows even though it is drawn.
 			strokePaint.SetARGB(0, 155, 155, 155);
-			strokePaint.SetStyle(global::Android.Graphics.Paint.Style.Stroke);
+			strokePaint.SetStyle(Paint.Style.Stroke);
 			strokePaint.StrokeWidth = 1;
 			strokePaint.AntiAlias = true;
 
@@ -134,7 +134,7 @@ namespace Evtelio
 			// until Show sets a side.
 			switch(location) {
 			case Location.Left:
-				Path rightArrow = new global::Android.Graphics.Path();
+				Path rightArrow = new Path();
 				rightArrow.MoveTo(Width - margin, arrowOffset + arrowSize);
 				rightArrow.LineTo(Width, arrowOffset);
 				rightArrow.LineTo(Width - margin, arrowOffset - arrowSize);
@@ -144,7 +144,7 @@ namespace Evtelio
 			    rightArrow.Dispose();
 				break;
 			case Location.Right:
-				Path leftArrow = new global::Android.Graphics.Path();
+				Path leftArrow = new Path();
 				leftArrow.MoveTo(margin, arrowOffset + arrowSize);
 				leftArrow.LineTo(0, arrowOffset);
 				leftArrow.LineTo(margin, arrowOffset - arrowSize);
@@ -154,7 +154,7 @@ namespace Evtelio
 				leftArrow.Dispose();
 				break;
 			case Location.Top:
-				Path bottomArrow = new global::Android.Graphics.Path();
+				Path bottomArrow = new Path();
 				bottomArrow.MoveTo(arrowOffset + arrowSize, Height - margin);
 				bottomArrow.LineTo(arrowOffset, Height);
 				bottomArrow.LineTo(arrowOffset - arrowSize, Height - margin);
@@ -164,7 +164,7 @@ namespace Evtelio
 				bottomArrow.Dispose();
 				break;
 			case Location.Bottom:
-				Path topArrow = new global::Android.Graphics.Path();
+				Path topArrow = new Path();
 				topArrow.MoveTo(arrowOffset + arrowSize, margin);
 				topArrow.LineTo(arrowOffset, 0);
 				topArrow.LineTo(arrowOffset - arrowSize, margin);

@@ -114,7 +114,7 @@ namespace Evtelio
 			Invalidate ();
 		}
 
-		public bool OnTouch(View v, global::Android.Views.MotionEvent e) {
+		public bool OnTouch(View v, MotionEvent e) {
 			if(Disabled) {
 				return true;
 			}
