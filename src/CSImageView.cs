@@ -159,16 +159,16 @@ namespace Evtelio
 
 			var dest = new RectF(offx, offy, offx + rw, offy + rh);
 
-			var paint2 = new Paint();
-			paint2.AntiAlias = true;
-			paint2.FilterBitmap = true;
+			var bitmapPaint = new Paint();
+			bitmapPaint.AntiAlias = true;
+			bitmapPaint.FilterBitmap = true;
 			
-			if (fadeinAlpha >= 0) paint2.Alpha = fadeinAlpha;
-			else paint2.Alpha = 255;
+			if (fadeinAlpha >= 0) bitmapPaint.Alpha = fadeinAlpha;
+			else bitmapPaint.Alpha = 255;
 
-			canvas.DrawBitmap(BMP, null, dest, paint2);
+			canvas.DrawBitmap(BMP, null, dest, bitmapPaint);
 			
-			paint2.Dispose();
+			bitmapPaint.Dispose();
 			dest.Dispose();
 		}
 
