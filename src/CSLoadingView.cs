@@ -72,14 +72,14 @@ namespace Evtelio {
 				Task.Factory.StartNew(() => {
 					Thread.Sleep(250);
 					((Activity)view.Context).RunOnUiThread(() => {
-						ValueAnimator animator2 = ValueAnimator.OfFloat(new float[] { 1f, 0f});
-						animator2.SetInterpolator(new LinearInterpolator());
-						animator2.Update += delegate(object sender, ValueAnimator.AnimatorUpdateEventArgs ev) {
+						ValueAnimator animator = ValueAnimator.OfFloat(new float[] { 1f, 0f});
+						animator.SetInterpolator(new LinearInterpolator());
+						animator.Update += delegate(object sender, ValueAnimator.AnimatorUpdateEventArgs ev) {
 							if(activeView == view) {
 								view.Alpha = view.hiding ? (float)ev.Animation.AnimatedValue : 1f;
 							}
 						};
-						animator2.AnimationEnd += delegate {
+						animator.AnimationEnd += delegate {
 							// A Show or non animated Hide within the delay or the fade may
 							// already have kept, cleared or replaced this overlay, so it is
 							// removed only while it is still the one being hidden.
@@ -89,8 +89,8 @@ namespace Evtelio {
 								activeView = null;
 							}
 						};
-						animator2.SetDuration(150);
-						animator2.Start();
+						animator.SetDuration(150);
+						animator.Start();
 					});
 				});
 			} else {
