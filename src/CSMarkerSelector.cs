@@ -25,10 +25,10 @@ namespace Evtelio {
 			set { 
 				// Change fires only when the index really changes, but the view redraws on every
 				// assignment.
-				bool legendChanged = !(value == selectedIndex);
+				bool indexChanged = !(value == selectedIndex);
 				selectedIndex = value; 
 				
-				if(legendChanged && Change != null) {
+				if(indexChanged && Change != null) {
 					Change(this);
 				}
 				
