@@ -125,7 +125,7 @@ namespace Evtelio
 
 				// Snaps the release point to the nearest item slot and clamps it into the list
 				// range.
-				targetSelectedIndex = (int)Math.Round ((double)((p.X - circleDiameter * 0.5f) / spacing));
+				targetSelectedIndex = (int)Math.Round ((p.X - circleDiameter * 0.5f) / spacing);
 				if (targetSelectedIndex < 0) targetSelectedIndex = 0;
 				if (targetSelectedIndex >= Items.Count) targetSelectedIndex = Items.Count - 1;
 
@@ -162,8 +162,6 @@ namespace Evtelio
 
 		protected override void OnDraw (Canvas canvas) {
 			base.OnDraw (canvas);
-
-			DisplayMetrics displayMetrics = Resources.DisplayMetrics;
 
 			float circleDiameter = this.Height * 0.5f;
 			Rect textBounds = new Rect ();
