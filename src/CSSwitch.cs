@@ -130,14 +130,14 @@ namespace Evtelio
 
 			var linePaint = new Paint ();
 			linePaint.SetStyle (Paint.Style.Stroke);
-			linePaint.StrokeWidth = (float)Height * 0.15f;
+			linePaint.StrokeWidth = Height * 0.15f;
 			linePaint.AntiAlias = true;
 
 			var pointPaint = new Paint ();
 			pointPaint.SetStyle (Paint.Style.Fill);
 			pointPaint.AntiAlias = true;
 
-			var baseX = (float)Height * 0.5f;
+			var baseX = Height * 0.5f;
 			var baseCircleRadius = baseX * 0.8f;
 			
 			var pointX = Status ? Width - baseCircleRadius : baseCircleRadius;
@@ -153,7 +153,7 @@ namespace Evtelio
 				// it sits at baseCircleRadius from the edge, so it can shift slightly at the start
 				// and end.
 				var full = Width - baseX * 2;
-				pointX = baseX + (float)full * transitionValue;
+				pointX = baseX + full * transitionValue;
 			} else {
 				pointPaint.Color = Status ? Color.Argb(255, 248, 0, 255) : Color.White;
 				linePaint.Color = Status ? Color.Argb(255, 248, 0, 255) : Color.White;
