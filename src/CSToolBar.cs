@@ -607,7 +607,6 @@ namespace Evtelio
 			itemRects.Clear();
 
 			Paint antiAliasPaint;
-			Paint transPaint;
 
 
 
