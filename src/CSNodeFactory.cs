@@ -44,9 +44,9 @@ namespace Evtelio
 			if (sectorEndX >= rawSectorsWide) sectorEndX = rawSectorsWide - 1;
 			if (sectorEndY >= rawSectorsTall) sectorEndY = rawSectorsTall - 1;
 
-			List<float> vertices = new List<float>();
-			List<float> vertices2 = new List<float>();
-			List<float> vertices3 = new List<float>();
+			List<float> shapeVertices = new List<float>();
+			List<float> symbolVertices = new List<float>();
+			List<float> threadVertices = new List<float>();
 			for (int ix = sectorStartX; ix <= sectorEndX; ix++)
 			{
 				for (int iy = sectorStartY; iy <= sectorEndY; iy++)
@@ -56,11 +56,11 @@ namespace Evtelio
 
 					if (index >= 0 && index < Renderer.Pattern.Sectors.Length)
 					{
-						foreach (object obj in Renderer.Pattern.Sectors[index])
+						foreach (object item in Renderer.Pattern.Sectors[index])
 						{
-							if (!(obj is CSNode)) continue;
+							if (!(item is CSNode)) continue;
 
-							CSNode node = (CSNode)obj;
+							CSNode node = (CSNode)item;
 							node.Renderer = this.Renderer;
 
 							// The symbol atlas has SymbolTextureSlices cells per side. With colour
@@ -73,7 +73,7 @@ namespace Evtelio
 							float uvV = uvYi / Renderer.SymbolTextureSlices;
 							float uvS = uvU + uvSize;
 							float uvT = uvV + uvSize;
-							bool hat = Renderer.Pattern.Stats.TestNodeHatch(node);
+							bool hatched = Renderer.Pattern.Stats.TestNodeHatch(node);
 
 							// The backing quad is 0.8 units wide, centred on (X / 2, Y / 2).
 							float stitchSize = 1f * 80f / 100f;
@@ -89,10 +89,10 @@ namespace Evtelio
 							// Packs the colour as R * 1000 + G + B / 1000, so (12, 34, 56) becomes
 							// 12034.056.
 							float colorNum = node.Color.RGB.R * 1000 + node.Color.RGB.G + node.Color.RGB.B * 0.001f;
-							vertices3.AddRange(CSFactoryUtil.PackThreadNodeData(node.Type, x1, y1, x2, y2, stitchState, colorNum));
+							threadVertices.AddRange(CSFactoryUtil.PackThreadNodeData(node.Type, x1, y1, x2, y2, stitchState, colorNum));
 
 							// Backing (Shape)
-							vertices.AddRange(new[] {
+							shapeVertices.AddRange(new[] {
 								x1, y1,   stitchState, CSFactoryUtil.PackNodeTextureUV(0), colorNum,
 								x1, y2,   stitchState, CSFactoryUtil.PackNodeTextureUV(1), colorNum,
 								x2, y2,   stitchState, CSFactoryUtil.PackNodeTextureUV(2), colorNum,
@@ -108,13 +108,13 @@ namespace Evtelio
 							y2 -= 0.05f;
 
 							// Hatch (Shape)
-							if (Renderer.Options.ShowHatching && Renderer.StitchDisplay != CSOptions.StitchDisplayMode.Stitches && hat)
+							if (Renderer.Options.ShowHatching && Renderer.StitchDisplay != CSOptions.StitchDisplayMode.Stitches && hatched)
 							{
 								// Adding 100 marks the inset quad and the symbol as hatched. The
 								// backing was already emitted and stays unmarked.
 								stitchState += 100f;
 							}
-							vertices.AddRange(new[] {
+							shapeVertices.AddRange(new[] {
 								x1, y1,   stitchState, CSFactoryUtil.PackNodeTextureUV(0), colorNum,
 								x1, y2,   stitchState, CSFactoryUtil.PackNodeTextureUV(1), colorNum,
 								x2, y2,   stitchState, CSFactoryUtil.PackNodeTextureUV(2), colorNum,
@@ -123,10 +123,10 @@ namespace Evtelio
 								x2, y1,   stitchState, CSFactoryUtil.PackNodeTextureUV(3), colorNum 
 							});
 							// Start of the inset quad: 6 vertices of 5 floats each is 30.
-							node.RendererOffset[0] = vertices.Count - 30;
+							node.RendererOffset[0] = shapeVertices.Count - 30;
 
 							// Atlas (Symbol)
-							vertices2.AddRange(new[] {
+							symbolVertices.AddRange(new[] {
 								x1, y1,   stitchState, uvU, uvV, colorNum,
 								x1, y2,   stitchState, uvU, uvT, colorNum,
 								x2, y2,   stitchState, uvS, uvT, colorNum,
@@ -135,7 +135,7 @@ namespace Evtelio
 								x2, y1,   stitchState, uvS, uvV, colorNum 
 							});
 							// 6 vertices of 6 floats each is 36.
-							node.RendererOffset[1] = vertices2.Count - 36;
+							node.RendererOffset[1] = symbolVertices.Count - 36;
 						}
 					}
 				}
@@ -146,9 +146,9 @@ namespace Evtelio
 			Renderer.NodeSem.Acquire();
 			try
 			{
-				Renderer.NodeShapeVertices = vertices.ToArray();
-				Renderer.NodeSymbolVertices = vertices2.ToArray();
-				Renderer.NodeThreadVertices = vertices3.ToArray();
+				Renderer.NodeShapeVertices = shapeVertices.ToArray();
+				Renderer.NodeSymbolVertices = symbolVertices.ToArray();
+				Renderer.NodeThreadVertices = threadVertices.ToArray();
 				// The chosen hatching mode applies only in Symbols display with hatching shown.
 				// Otherwise plain Hatching is used.
 				Renderer.NodeHatchingDisplay = (Renderer.Options.ShowHatching && Renderer.StitchDisplay == CSOptions.StitchDisplayMode.Symbols) ? Renderer.Options.HatchingDisplay : CSOptions.HatchingDisplayMode.Hatching;
