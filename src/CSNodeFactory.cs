@@ -20,8 +20,8 @@ namespace Evtelio
 			float factor = Renderer.Factor;
 
 			// Counts Width + 1 columns in sectors of 10: Width 25 gives ceil(26 / 10) = 3.
-			int rawSectorsWide = (int)Math.Ceiling((float)(Renderer.Pattern.Width + 1) / 10f);
-			int rawSectorsTall = (int)Math.Ceiling((float)(Renderer.Pattern.Height + 1) / 10f);
+			int rawSectorsWide = (int)Math.Ceiling((Renderer.Pattern.Width + 1) / CSPattern.SectorSize);
+			int rawSectorsTall = (int)Math.Ceiling((Renderer.Pattern.Height + 1) / CSPattern.SectorSize);
 
 			// Determine visible nodes
 			int nodesWide = (int)Math.Ceiling(screen.Width * 2 / factor);
@@ -33,10 +33,10 @@ namespace Evtelio
 			int nodeEndX = nodeStartX + nodesWide;
 			int nodeEndY = nodeStartY + nodesTall;
 
-			int sectorStartX = (int)Math.Floor((float)nodeStartX / 10f);
-			int sectorStartY = (int)Math.Floor((float)nodeStartY / 10f);
-			int sectorEndX = (int)Math.Ceiling((float)nodeEndX / 10f);
-			int sectorEndY = (int)Math.Ceiling((float)nodeEndY / 10f);
+			int sectorStartX = (int)Math.Floor(nodeStartX / CSPattern.SectorSize);
+			int sectorStartY = (int)Math.Floor(nodeStartY / CSPattern.SectorSize);
+			int sectorEndX = (int)Math.Ceiling(nodeEndX / CSPattern.SectorSize);
+			int sectorEndY = (int)Math.Ceiling(nodeEndY / CSPattern.SectorSize);
 
 			// Both ends are clamped: a negative row would map into the previous column's sectors.
 			if (sectorStartX < 0) sectorStartX = 0;
@@ -66,7 +66,7 @@ namespace Evtelio
 							// The symbol atlas has SymbolTextureSlices cells per side. With colour
 							// index 13 and 4 slices: column floor(13 / 4) = 3 and row 13 % 4 = 1
 							// give origin (0.75, 0.25) and size 0.25.
-							float uvXi = (float)Math.Floor((float)node.Color.Index / Renderer.SymbolTextureSlices);
+							float uvXi = node.Color.Index / Renderer.SymbolTextureSlices;
 							float uvYi = node.Color.Index % Renderer.SymbolTextureSlices;
 							float uvSize = 1f / Renderer.SymbolTextureSlices;
 							float uvU = uvXi / Renderer.SymbolTextureSlices;
@@ -77,15 +77,15 @@ namespace Evtelio
 
 							// The backing quad is 0.8 units wide, centred on (X / 2, Y / 2).
 							float stitchSize = 1f * 80f / 100f;
-							float x1 = (float)node.X / 2f - stitchSize * 0.5f;
-							float y1 = (float)node.Y / 2f - stitchSize * 0.5f;
+							float x1 = node.X / 2f - stitchSize * 0.5f;
+							float y1 = node.Y / 2f - stitchSize * 0.5f;
 							float x2 = x1 + stitchSize;
 							float y2 = y1 + stitchSize;
 
 							// The integer part holds the type (15 for French knots, 16 otherwise).
 							// The fraction is 0.1 for an enabled colour and 0.02 for a disabled
 							// one.
-							float stitchState = (float)(node.Type == CSNode.NodeType.FrenchKnot ? 15 : 16) + (node.Color.Enabled ? 0.1f : 0.02f);
+							float stitchState = (node.Type == CSNode.NodeType.FrenchKnot ? 15 : 16) + (node.Color.Enabled ? 0.1f : 0.02f);
 							// Packs the colour as R * 1000 + G + B / 1000, so (12, 34, 56) becomes
 							// 12034.056.
 							float colorNum = node.Color.RGB.R * 1000 + node.Color.RGB.G + node.Color.RGB.B * 0.001f;

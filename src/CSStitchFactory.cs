@@ -105,7 +105,7 @@ namespace Evtelio
 						stitch.RendererOffset[0] = fill.Count - 30;
 
 						// Atlas (Symbol): the colour's cell, column-major as in CSNodeFactory.
-						float uvXi = (float)Math.Floor((float)stitch.Color.Index / Renderer.SymbolTextureSlices);
+						float uvXi = stitch.Color.Index / Renderer.SymbolTextureSlices;
 						float uvYi = stitch.Color.Index % Renderer.SymbolTextureSlices;
 						float uvSize = 1f / Renderer.SymbolTextureSlices;
 						float uvU = uvXi / Renderer.SymbolTextureSlices;
