@@ -93,7 +93,7 @@ namespace Evtelio
 
 				// Lookup key for LineHatches, e.g. "2,4,6,4". With a non-Hatching mode, a wider
 				// state-2 copy is emitted before the pieces.
-				string str = backstitch.x1 + "," + backstitch.y1 + "," + backstitch.x2 + "," + backstitch.y2;
+				string key = backstitch.x1 + "," + backstitch.y1 + "," + backstitch.x2 + "," + backstitch.y2;
 				
 				if (Renderer.Options.ShowHatching && Renderer.StitchDisplay != CSOptions.StitchDisplayMode.Stitches && Renderer.Options.HatchingDisplay != CSOptions.HatchingDisplayMode.Hatching)
 				{
@@ -121,7 +121,7 @@ namespace Evtelio
 					continue;
 				}
 				
-				if (!Renderer.Pattern.Stats.LineHatches.ContainsKey(str))
+				if (!Renderer.Pattern.Stats.LineHatches.ContainsKey(key))
 				{
 					vertices.AddRange(MakeData(
 						backstitch.x1, backstitch.y1,
@@ -139,49 +139,49 @@ namespace Evtelio
 				float sinA = dx / l;
 				float cosA = dy / l;
 
-				float row = 0f;
+				float distance = 0f;
 				float x1 = backstitch.x1;
 				float y1 = backstitch.y1;
 				Interval<float> last = null;
-				// Intervals are fractions of the length from 0 to 1, taken in list order. row is
-				// the distance already emitted along the line.
-				for (int i = 0; i < Renderer.Pattern.Stats.LineHatches[str].Count; i++)
+				// Intervals are fractions of the length from 0 to 1, taken in list order. distance
+				// counts the length already emitted along the line.
+				for (int i = 0; i < Renderer.Pattern.Stats.LineHatches[key].Count; i++)
 				{
-					Interval<float> interval = Renderer.Pattern.Stats.LineHatches[str][i];
+					Interval<float> interval = Renderer.Pattern.Stats.LineHatches[key][i];
 					last = interval;
-					float rowStart = l * interval.Min;
-					float rowEnd = l * interval.Max;
+					float intervalStart = l * interval.Min;
+					float intervalEnd = l * interval.Max;
 					
 					// The gap before an interval is drawn plain.
-					if (rowStart > row)
+					if (intervalStart > distance)
 					{
-						float dist = rowStart - row;
+						float dist = intervalStart - distance;
 						float x2 = x1 + dist * sinA;
 						float y2 = y1 + dist * cosA;
 						vertices.AddRange(MakeData(x1, y1, x2, y2, backstitch.color, backstitch.color.Strands.BackStitch, 0));
 						x1 = x2;
 						y1 = y2;
-						row = rowStart;
+						distance = intervalStart;
 					}
 					
 					if (Renderer.Options.HatchingDisplay == CSOptions.HatchingDisplayMode.Marker || Renderer.Options.HatchingDisplay == CSOptions.HatchingDisplayMode.Filling)
 					{
 						// Highlight
-						float dist = rowEnd - row;
+						float dist = intervalEnd - distance;
 						float x2 = x1 + dist * sinA;
 						float y2 = y1 + dist * cosA;
 						vertices.AddRange(MakeData(x1, y1, x2, y2, backstitch.color, backstitch.color.Strands.BackStitch, 1));
 						x1 = x2;
 						y1 = y2;
-						row = rowEnd;
+						distance = intervalEnd;
 					}
 					else
 					{
 						// Dashes
 						int j = 0;
 						// 0.2-unit steps in which only odd steps are drawn, so each run starts
-						// with a gap. The last step can pass rowEnd by up to 0.2.
-						while (row < rowEnd)
+						// with a gap. The last step can pass intervalEnd by up to 0.2.
+						while (distance < intervalEnd)
 						{
 							float len = 0.2f;
 							float x2 = x1 + len * sinA;
@@ -190,7 +190,7 @@ namespace Evtelio
 							{
 								vertices.AddRange(MakeData(x1, y1, x2, y2, backstitch.color, backstitch.color.Strands.BackStitch, 0));
 							}
-							row += len;
+							distance += len;
 							x1 = x2;
 							y1 = y2;
 							j++;
