@@ -189,44 +189,44 @@ namespace Evtelio
 
 		public static float PackShapeTextureUV(CSStitch.StitchType stitchType, int vertexIndex)
 		{
-			int stateFactor;
+			int cornerCode;
 			// Corner codes are 100, 200, 400 and 300 for vertices 0 to 3, not in index order. Any
 			// other index is treated as vertex 0.
-			if (vertexIndex == 1) stateFactor = 200;
-			else if (vertexIndex == 2) stateFactor = 400;
-			else if (vertexIndex == 3) stateFactor = 300;
-			else stateFactor = 100;
+			if (vertexIndex == 1) cornerCode = 200;
+			else if (vertexIndex == 2) cornerCode = 400;
+			else if (vertexIndex == 3) cornerCode = 300;
+			else cornerCode = 100;
 
-			return PackShapeTextureUV(GetShapeTextureUV(stitchType, vertexIndex), stateFactor);
+			return PackShapeTextureUV(GetShapeTextureUV(stitchType, vertexIndex), cornerCode);
 		}
 
 		public static float PackNodeTextureUV(int vertexIndex)
 		{
-			int stateFactor;
-			if (vertexIndex == 1) stateFactor = 200;
-			else if (vertexIndex == 2) stateFactor = 400;
-			else if (vertexIndex == 3) stateFactor = 300;
-			else stateFactor = 100;
+			int cornerCode;
+			if (vertexIndex == 1) cornerCode = 200;
+			else if (vertexIndex == 2) cornerCode = 400;
+			else if (vertexIndex == 3) cornerCode = 300;
+			else cornerCode = 100;
 
-			return PackShapeTextureUV(GetNodeTextureUV(vertexIndex), stateFactor);
+			return PackShapeTextureUV(GetNodeTextureUV(vertexIndex), cornerCode);
 		}
 
 		public static float PackSolidTextureUV(int vertexIndex)
 		{
-			int stateFactor;
-			if (vertexIndex == 1) stateFactor = 200;
-			else if (vertexIndex == 2) stateFactor = 400;
-			else if (vertexIndex == 3) stateFactor = 300;
-			else stateFactor = 100;
+			int cornerCode;
+			if (vertexIndex == 1) cornerCode = 200;
+			else if (vertexIndex == 2) cornerCode = 400;
+			else if (vertexIndex == 3) cornerCode = 300;
+			else cornerCode = 100;
 
-			return stateFactor;
+			return cornerCode;
 		}
 
-		public static float PackShapeTextureUV(PointF uvs, int stateFactor = 0)
+		public static float PackShapeTextureUV(PointF uvs, int cornerCode = 0)
 		{
 			// With u and v at most 1, the UV part stays below 10.1, so the hundreds keep the
 			// corner code. For example, (0.5, 1) with 200 gives 205.1.
-			return uvs.X * 10 + uvs.Y * 0.1f + stateFactor;
+			return uvs.X * 10 + uvs.Y * 0.1f + cornerCode;
 		}
 	}
 }
