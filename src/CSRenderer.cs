@@ -965,8 +965,8 @@ namespace Evtelio
             if (Options.ShowCenterlines)
             {
                 // Centre cell boundary rounded down. For example, Width 45 gives line 22.
-                var cx = (int)Math.Floor((float)Pattern.Width / 2);
-                var cy = (int)Math.Floor((float)Pattern.Height / 2);
+                var cx = Pattern.Width / 2;
+                var cy = Pattern.Height / 2;
 
                 // Fixed 3 px red, not scaled by zoom or DPI.
                 const float lineWidth = 3.0f;
@@ -1230,9 +1230,9 @@ namespace Evtelio
             var textureVertices = new List<float>();
 
             // Backgrounds are always added, so the line draw below never has an empty array.
-            lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(0, 0, (float)view.RulerWidth, (float)Screen.Height), Screen, 0.25f, 0.25f, 0.25f, 1.0f));
+            lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(0, 0, view.RulerWidth, Screen.Height), Screen, 0.25f, 0.25f, 0.25f, 1.0f));
             // The bottom strip starts right of the left strip, so the corner is painted once.
-            lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF((float)view.RulerWidth, (float)Screen.Height - view.RulerWidth, (float)Screen.Width - view.RulerWidth, (float)view.RulerWidth), Screen, 0.25f, 0.25f, 0.25f, 1.0f));
+            lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(view.RulerWidth, Screen.Height - view.RulerWidth, Screen.Width - view.RulerWidth, view.RulerWidth), Screen, 0.25f, 0.25f, 0.25f, 1.0f));
 
             for (int col2 = col1; col2 < col1 + width; col2++)
             {
@@ -1247,7 +1247,7 @@ namespace Evtelio
                 lineHeight *= view.DPIFactor;
 
                 var x = AreaOffset + offset.X + col2 * factor - lineWidth * 0.5f;
-                var y = (float)Screen.Height - view.RulerWidth;
+                var y = Screen.Height - view.RulerWidth;
                 // Skips ticks that would fall under the vertical ruler in the bottom-left corner.
                 if (x < view.RulerWidth)
                     continue;
@@ -1262,11 +1262,11 @@ namespace Evtelio
 
                     // Each label is one row of the ruler texture. For example, column 30 with
                     // rulerCount 10 gives v = 0.3, and the row height is 1/10.
-                    var u = (float)Math.Floor((float)col2 / 10) / rulerCount;
+                    var u = (float)(col2 / 10) / rulerCount;
                     var webu = 1.0f / rulerCount;
 
                     var vx = AreaOffset + offset.X + col2 * factor - rulerSize.Height / 2;
-                    var vy = (float)Screen.Height - view.RulerWidth + hoffset * view.DPIFactor;
+                    var vy = Screen.Height - view.RulerWidth + hoffset * view.DPIFactor;
 
                     // U and v are swapped in these corners to turn the label a quarter turn. The
                     // rectangle also swaps width and height.
@@ -1302,7 +1302,7 @@ namespace Evtelio
                 {
                     const int hoffset = 8;
 
-                    var u = (float)Math.Floor((float)row2 / 10) / rulerCount;
+                    var u = (float)(row2 / 10) / rulerCount;
                     var webu = 1.0f / rulerCount;
 
                     // Row labels are right-aligned against the tick, leaving an 8 dp gap.
@@ -1830,7 +1830,7 @@ namespace Evtelio
                     if (col2diag >= Pattern.Height)
                         break;
 
-                    var px = (float)AreaOffset + offset.X + col2d * factor;
+                    var px = AreaOffset + offset.X + col2d * factor;
                     var py = offset.Y + col2diag * factor;
                     var pw = (Pattern.Width - col2d) * factor;
                     var ph = (col2d == 0 && col2diag < Pattern.Height) ? (Pattern.Height - col2diag) * factor : factor;
@@ -1898,7 +1898,7 @@ namespace Evtelio
             {
                 // Quadrant origin. For example, i = 3 gives (256, 256).
                 var x = (i % 2) * textureSize;
-                var y = (float)Math.Floor((float)i / 2) * textureSize;
+                var y = i / 2 * textureSize;
 
                 if (i == 0)
                 {
@@ -2170,14 +2170,14 @@ namespace Evtelio
             {
                 // Cell origin. For example, i = 6 gives (256, 128).
                 var x = (i % 4) * slice;
-                var y = (float)Math.Floor((float)i / 4) * slice;
+                var y = i / 4 * slice;
 
                 if (i == 1 || i == 6)
                 {
                     var matrix = new Matrix();
                     // Scales the floss image to one cell. The shader is shared, so its matrix is
                     // reset before every use.
-                    matrix.SetScale((float)slice / bitmap2.Width, (float)slice / bitmap2.Height);
+                    matrix.SetScale(slice / bitmap2.Width, slice / bitmap2.Height);
                     shader2.SetLocalMatrix(matrix);
 
                     // Translating the canvas also moves the shader, so the floss image lines up
@@ -2199,7 +2199,7 @@ namespace Evtelio
                 if (i == 1 || i == 7)
                 {
                     var matrix = new Matrix();
-                    matrix.SetScale((float)slice / bitmap1.Width, (float)slice / bitmap1.Height);
+                    matrix.SetScale(slice / bitmap1.Width, slice / bitmap1.Height);
                     shader1.SetLocalMatrix(matrix);
 
                     canvas.Save();
@@ -2219,7 +2219,7 @@ namespace Evtelio
                 if (i == 8 || i == 10)
                 {
                     var matrix = new Matrix();
-                    matrix.SetScale((float)slice / bitmap1.Width, (float)slice / bitmap1.Height);
+                    matrix.SetScale(slice / bitmap1.Width, slice / bitmap1.Height);
                     shader1.SetLocalMatrix(matrix);
 
                     canvas.Save();
@@ -2244,7 +2244,7 @@ namespace Evtelio
                 if (i == 9 || i == 11)
                 {
                     var matrix = new Matrix();
-                    matrix.SetScale((float)slice / bitmap2.Width, (float)slice / bitmap2.Height);
+                    matrix.SetScale(slice / bitmap2.Width, slice / bitmap2.Height);
                     shader2.SetLocalMatrix(matrix);
 
                     canvas.Save();
@@ -2270,7 +2270,7 @@ namespace Evtelio
                 if (i == 0 || i == 5 || i == 8 || i == 10)
                 {
                     var matrix = new Matrix();
-                    matrix.SetScale((float)slice / bitmap2.Width, (float)slice / bitmap2.Height);
+                    matrix.SetScale(slice / bitmap2.Width, slice / bitmap2.Height);
                     shader2.SetLocalMatrix(matrix);
 
                     canvas.Save();
@@ -2290,7 +2290,7 @@ namespace Evtelio
                 if (i == 0 || i == 4 || i == 9 || i == 11)
                 {
                     var matrix = new Matrix();
-                    matrix.SetScale((float)slice / bitmap1.Width, (float)slice / bitmap1.Height);
+                    matrix.SetScale(slice / bitmap1.Width, slice / bitmap1.Height);
                     shader1.SetLocalMatrix(matrix);
 
                     canvas.Save();
@@ -2318,7 +2318,7 @@ namespace Evtelio
                     if (i == 2)
                     {
                         var matrix = new Matrix();
-                        matrix.SetScale((float)slice / bitmap1.Width, (float)slice / bitmap1.Height);
+                        matrix.SetScale(slice / bitmap1.Width, slice / bitmap1.Height);
                         shader1.SetLocalMatrix(matrix);
                         paint2.SetShader(shader1);
                     }
@@ -2358,7 +2358,7 @@ namespace Evtelio
         {
             var maxLength = (Pattern.Width > Pattern.Height) ? Pattern.Width : Pattern.Height;
             // For example, a longer side of 95 gives 10 labels, 0 to 90.
-            rulerCount = (int)Math.Floor((float)maxLength / 10) + 1;
+            rulerCount = maxLength / 10 + 1;
 
             var paint = new Paint();
             paint.Color = Color.White;
@@ -2654,7 +2654,7 @@ namespace Evtelio
             string program;
             try
             {
-                using (IO.StreamReader sr = new IO.StreamReader((MainActivity.CurrentInstance as Context).Assets.Open("shaders/" + shaderName + ".glsl")))
+                using (IO.StreamReader sr = new IO.StreamReader(MainActivity.CurrentInstance.Assets.Open("shaders/" + shaderName + ".glsl")))
                     program = sr.ReadToEnd();
             }
             catch { return -1; }
