@@ -1262,8 +1262,8 @@ namespace Evtelio
 
                     // Each label is one row of the ruler texture. For example, column 30 with
                     // rulerCount 10 gives v = 0.3, and the row height is 1/10.
-                    var u = (float)(col2 / 10) / rulerCount;
-                    var webu = 1.0f / rulerCount;
+                    var v = (float)(col2 / 10) / rulerCount;
+                    var rowHeight = 1.0f / rulerCount;
 
                     var vx = AreaOffset + offset.X + col2 * factor - rulerSize.Height / 2;
                     var vy = Screen.Height - view.RulerWidth + hoffset * view.DPIFactor;
@@ -1271,10 +1271,10 @@ namespace Evtelio
                     // U and v are swapped in these corners to turn the label a quarter turn. The
                     // rectangle also swaps width and height.
                     var letterUVs = new PointF[] {
-                        new PointF(1, u),
-                        new PointF(0, u),
-                        new PointF(0, u + webu),
-                        new PointF(1, u + webu)
+                        new PointF(1, v),
+                        new PointF(0, v),
+                        new PointF(0, v + rowHeight),
+                        new PointF(1, v + rowHeight)
                     };
                     textureVertices.AddRange(CSRendererTexturedVertex.VerticesForRect(new RectangleF(vx, vy, rulerSize.Height, rulerSize.Width), Screen, letterUVs));
                 }
@@ -1302,14 +1302,14 @@ namespace Evtelio
                 {
                     const int hoffset = 8;
 
-                    var u = (float)(row2 / 10) / rulerCount;
-                    var webu = 1.0f / rulerCount;
+                    var v = (float)(row2 / 10) / rulerCount;
+                    var rowHeight = 1.0f / rulerCount;
 
                     // Row labels are right-aligned against the tick, leaving an 8 dp gap.
                     var vx = view.RulerWidth - rulerSize.Width - hoffset * view.DPIFactor;
                     var vy = offset.Y + row2 * factor - rulerSize.Height / 2;
 
-                    textureVertices.AddRange(CSRendererTexturedVertex.VerticesForRect(new RectangleF(vx, vy, rulerSize.Width, rulerSize.Height), Screen, new RectangleF(0, u, 1, webu)));
+                    textureVertices.AddRange(CSRendererTexturedVertex.VerticesForRect(new RectangleF(vx, vy, rulerSize.Width, rulerSize.Height), Screen, new RectangleF(0, v, 1, rowHeight)));
                 }
             }
 
