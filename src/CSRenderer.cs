@@ -1382,17 +1382,17 @@ namespace Evtelio
             else
                 cropRect = new RectangleF(AreaOffset + offset.X + crop.Col1 * factor, offset.Y + crop.Row1 * factor, crop.Width * factor, crop.Height * factor);
 
-            const float gridLineWidth = 1.5f;
-            const float textureSize = 10;
+            const float outlineWidthDP = 1.5f;
+            const float markerSizeDP = 10;
 
             // Idle crops get a light veil at 0.7 with black outline and text. Editing switches to
             // a dark veil at 0.5 with white outline and text.
             var veilOpacity = (view.CropState == CSView.CropStates.Show) ? 0.7f : 0.5f;
             var veilBrightness = (view.CropState == CSView.CropStates.Show) ? 1 : 0;
             var outlineBrightness = (view.CropState == CSView.CropStates.Show) ? 0 : 1;
-            var outlineWidth = view.DPIFactor * gridLineWidth;
+            var outlineWidth = view.DPIFactor * outlineWidthDP;
             var textBrightness = (view.CropState == CSView.CropStates.Show) ? 0 : 1;
-            var markerSize = view.DPIFactor * textureSize;
+            var markerSize = view.DPIFactor * markerSizeDP;
 
             var markerLineWidth = outlineWidth;
             // Inner handle radius is one outline width smaller, so the outer disc shows as a ring
@@ -1493,18 +1493,18 @@ namespace Evtelio
             var heightString = height.ToString();
 
             var textHeight = cropTextureSize.Height;
-            var iStrings = new int[] { 0, 1 };
-            var jStrings = new string[] { widthString, heightString };
+            var labelIndices = new int[] { 0, 1 };
+            var labels = new string[] { widthString, heightString };
 
-            foreach (var istring in iStrings)
+            foreach (var labelIndex in labelIndices)
             {
-                var size = jStrings[istring].Length;
+                var size = labels[labelIndex].Length;
 
                 var digits = new List<int>();
                 var totalWidth = 0f;
                 for (int j = 0; j < size; j++)
                 {
-                    var character = jStrings[istring].Substring(j, 1);
+                    var character = labels[labelIndex].Substring(j, 1);
 
                     try
                     {
@@ -1513,12 +1513,12 @@ namespace Evtelio
                         // no width.
                         var index = Convert.ToInt16(character);
 
-                        var index2 = index * 2;
+                        var offsetIndex = index * 2;
                         digits.Add(index);
 
                         // Text width adds each digit's own width, so narrow digits take less
                         // space.
-                        totalWidth += cropTextureSize.Width * cropOffsets[index2 + 1];
+                        totalWidth += cropTextureSize.Width * cropOffsets[offsetIndex + 1];
                     }
                     catch { }
                 }
@@ -1527,7 +1527,7 @@ namespace Evtelio
                 // edited one needs the text width plus 1.5 text heights. For example, 30 px text
                 // on an idle crop needs more than 45 px.
                 var veilThreshold = (view.CropState == CSView.CropStates.Show) ? totalWidth * 1.5f : totalWidth + textHeight * 1.5f;
-                var available = (istring == 0) ? cropRect.Width : cropRect.Height;
+                var available = (labelIndex == 0) ? cropRect.Width : cropRect.Height;
 
                 if (veilThreshold < available)
                 {
@@ -1535,17 +1535,17 @@ namespace Evtelio
                     // Width label sits 3 px above the top edge and is centred horizontally.
                     var cy = cropRect.Top - textHeight - 3;
 
-                    switch (istring)
+                    switch (labelIndex)
                     {
                         case 0:
                             cx = cropRect.Left + cropRect.Width / 2 - totalWidth / 2;
 
                             foreach (var index in digits)
                             {
-                                var index2 = index * 2;
+                                var offsetIndex = index * 2;
 
-                                var uvOffset = cropOffsets[index2];
-                                var length = cropOffsets[index2 + 1];
+                                var uvOffset = cropOffsets[offsetIndex];
+                                var length = cropOffsets[offsetIndex + 1];
 
                                 var ow = cropTextureSize.Width * length;
 
@@ -1564,10 +1564,10 @@ namespace Evtelio
 
                             foreach (var index in digits)
                             {
-                                var index2 = index * 2;
+                                var offsetIndex = index * 2;
 
-                                var uvOffset = cropOffsets[index2];
-                                var length = cropOffsets[index2 + 1];
+                                var uvOffset = cropOffsets[offsetIndex];
+                                var length = cropOffsets[offsetIndex + 1];
 
                                 var oh = cropTextureSize.Width * length;
 
