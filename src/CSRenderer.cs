@@ -1626,17 +1626,17 @@ namespace Evtelio
             var veilOpacity = (view.DiagonalState == CSView.DiagonalStates.Show) ? 0.7f : 0.5f;
             var veilBrightness = (view.DiagonalState == CSView.DiagonalStates.Show) ? 1 : 0;
             var pointBrightnesses = new float[3];
-            var badPointBrightnesses = new float[3];
+            var secondPointBrightnesses = new float[3];
 
             if (view.DiagonalState == CSView.DiagonalStates.Show)
             {
                 pointBrightnesses = new float[3];
-                badPointBrightnesses = new float[3];
+                secondPointBrightnesses = new float[3];
             }
             else
             {
                 pointBrightnesses = view.DiagonalState == CSView.DiagonalStates.MoveFirst ? new float[3] { 0.97f, 0, 1 } : new float[] { 1, 1, 1 };
-                badPointBrightnesses = view.DiagonalState == CSView.DiagonalStates.MoveSecond ? new float[3] { 0.97f, 0, 1 } : new float[] { 1, 1, 1 };
+                secondPointBrightnesses = view.DiagonalState == CSView.DiagonalStates.MoveSecond ? new float[3] { 0.97f, 0, 1 } : new float[] { 1, 1, 1 };
             }
 
             var pointSizeRelevant = pointSize * view.DPIFactor;
@@ -1658,7 +1658,7 @@ namespace Evtelio
             // When the ends meet during a drag, the second line is tinted like the first so both
             // read as being moved.
             if (diagonalCol1 == diagonalCol2 && view.DiagonalState == CSView.DiagonalStates.MoveFirst)
-                badPointBrightnesses = new float[3] { 0.97f, 0, 1 };
+                secondPointBrightnesses = new float[3] { 0.97f, 0, 1 };
 
             var width = (int)Math.Ceiling(Screen.Width / factor);
             var height = (int)Math.Ceiling(Screen.Height / factor);
@@ -1679,7 +1679,7 @@ namespace Evtelio
             // column 0. For example, -3 starts at row 3.
             if (Pattern.Diagonal.Direction == 1)
             {
-                int col2diag;
+                int diagonalRow;
 
                 // Start point is drawn at the bottom-left corner once the first end is at or past
                 // -(Height - 1).
@@ -1692,26 +1692,26 @@ namespace Evtelio
 
                 if (diagonalCol1 < 0)
                 {
-                    col2diag = diagonalCol1 * -1;
+                    diagonalRow = diagonalCol1 * -1;
                     diagonalCol1 = 0;
                 }
                 else
-                    col2diag = 0;
+                    diagonalRow = 0;
 
                 // For each step: veil from the left edge to this column on the current row, a
                 // vertical segment, and the horizontal segment back to the previous column.
                 for (int col2d = diagonalCol1; col2d <= Pattern.Width; col2d++)
                 {
                     var px = AreaOffset + offset.X + col2d * factor;
-                    var py = offset.Y + col2diag * factor;
+                    var py = offset.Y + diagonalRow * factor;
                     var pcw = px - AreaOffset - offset.X;
                     float pch;
 
-                    if (col2diag >= Pattern.Height)
+                    if (diagonalRow >= Pattern.Height)
                         break;
 
                     // In the last column, the veil extends down to the pattern bottom.
-                    pch = (col2d == Pattern.Width && col2diag < Pattern.Height) ? (Pattern.Height - col2diag) * factor : factor;
+                    pch = (col2d == Pattern.Width && diagonalRow < Pattern.Height) ? (Pattern.Height - diagonalRow) * factor : factor;
                     
                     lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(AreaOffset + offset.X, py, pcw, pch), Screen, veilBrightness, veilBrightness, veilBrightness, veilOpacity));
 
@@ -1721,7 +1721,7 @@ namespace Evtelio
                     if (col2d > diagonalCol1)
                         lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px - factor - pointSizeRelevant * 0.5f, py - pointSizeRelevant * 0.5f, factor + pointSizeRelevant, pointSizeRelevant), Screen, pointBrightnesses[0], pointBrightnesses[1], pointBrightnesses[2], 1.0f));
 
-                    col2diag++;
+                    diagonalRow++;
                 }
 
                 // End point for the second line at the top-right corner, when that end has reached
@@ -1730,43 +1730,43 @@ namespace Evtelio
                 {
                     var px = AreaOffset + offset.X + Pattern.Width * factor;
                     var py = offset.Y;
-                    lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px - pointSizeRelevant, py - pointSizeRelevant, pointSizeRelevant * 2, pointSizeRelevant * 2), Screen, badPointBrightnesses[0], badPointBrightnesses[1], badPointBrightnesses[2], 1.0f));
+                    lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px - pointSizeRelevant, py - pointSizeRelevant, pointSizeRelevant * 2, pointSizeRelevant * 2), Screen, secondPointBrightnesses[0], secondPointBrightnesses[1], secondPointBrightnesses[2], 1.0f));
                 }
 
                 if (diagonalCol2 < 0)
                 {
-                    col2diag = diagonalCol2 * -1;
+                    diagonalRow = diagonalCol2 * -1;
                     diagonalCol2 = 0;
                 }
                 else
-                    col2diag = 0;
+                    diagonalRow = 0;
 
                 // Second staircase. It veils full columns from the top down to one cell below the
                 // current row.
                 for (int col2d = diagonalCol2; col2d < Pattern.Width; col2d++)
                 {
                     var px = AreaOffset + offset.X + col2d * factor;
-                    var py = offset.Y + col2diag * factor;
+                    var py = offset.Y + diagonalRow * factor;
                     // Once the row passes the bottom, the veil stops at the pattern height.
-                    var vh = (col2diag < Pattern.Height) ? factor * (col2diag + 1) : Pattern.Height * factor;
+                    var vh = (diagonalRow < Pattern.Height) ? factor * (diagonalRow + 1) : Pattern.Height * factor;
                     
                     lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px, offset.Y, factor, vh), Screen, veilBrightness, veilBrightness, veilBrightness, veilOpacity));
 
-                    if (col2diag < Pattern.Height)
+                    if (diagonalRow < Pattern.Height)
                     {
                         if (col2d > 0)
-                            lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px - pointSizeRelevant * 0.5f, py - pointSizeRelevant * 0.5f, pointSizeRelevant, factor + pointSizeRelevant), Screen, badPointBrightnesses[0], badPointBrightnesses[1], badPointBrightnesses[2], 1.0f));
+                            lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px - pointSizeRelevant * 0.5f, py - pointSizeRelevant * 0.5f, pointSizeRelevant, factor + pointSizeRelevant), Screen, secondPointBrightnesses[0], secondPointBrightnesses[1], secondPointBrightnesses[2], 1.0f));
  
-                        if (col2diag < Pattern.Height - 1)
-                            lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px, py + factor - pointSizeRelevant * 0.5f, factor, pointSizeRelevant), Screen, badPointBrightnesses[0], badPointBrightnesses[1], badPointBrightnesses[2], 1.0f));
+                        if (diagonalRow < Pattern.Height - 1)
+                            lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px, py + factor - pointSizeRelevant * 0.5f, factor, pointSizeRelevant), Screen, secondPointBrightnesses[0], secondPointBrightnesses[1], secondPointBrightnesses[2], 1.0f));
                     }
 
-                    col2diag++;
+                    diagonalRow++;
                 }
             }
             else
             {
-                int col2diag;
+                int diagonalRow;
                 
                 if (diagonalCol1 <= 0 && view.DiagonalState != CSView.DiagonalStates.Show)
                 {
@@ -1779,31 +1779,31 @@ namespace Evtelio
                 // right edge. For example, Width 50 and col 53 start at row 3.
                 if (diagonalCol1 > Pattern.Width)
                 {
-                    col2diag = diagonalCol1 - Pattern.Width;
+                    diagonalRow = diagonalCol1 - Pattern.Width;
                     diagonalCol1 = Pattern.Width;
                 }
                 else
-                    col2diag = 0;
+                    diagonalRow = 0;
 
                 // Walks leftwards, veiling each column from the top down through the current row.
                 for (int col2d = diagonalCol1; col2d > 0; col2d--)
                 {
                     var px = AreaOffset + offset.X + col2d * factor;
-                    var py = offset.Y + col2diag * factor;
-                    var ph = (col2diag < Pattern.Height) ? factor * (col2diag + 1) : Pattern.Height * factor;
+                    var py = offset.Y + diagonalRow * factor;
+                    var ph = (diagonalRow < Pattern.Height) ? factor * (diagonalRow + 1) : Pattern.Height * factor;
 
                     lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px - factor, offset.Y, factor, ph), Screen, veilBrightness, veilBrightness, veilBrightness, veilOpacity));
 
-                    if (col2diag < Pattern.Height)
+                    if (diagonalRow < Pattern.Height)
                     {
                         if (col2d < Pattern.Width)
                             lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px - pointSizeRelevant * 0.5f, py - pointSizeRelevant * 0.5f, pointSizeRelevant, factor + pointSizeRelevant), Screen, pointBrightnesses[0], pointBrightnesses[1], pointBrightnesses[2], 1.0f));
 
-                        if (col2diag < Pattern.Height - 1)
+                        if (diagonalRow < Pattern.Height - 1)
                             lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px - factor, py + factor - pointSizeRelevant * 0.5f, factor, pointSizeRelevant), Screen, pointBrightnesses[0], pointBrightnesses[1], pointBrightnesses[2], 1.0f));
                     }
 
-                    col2diag++;
+                    diagonalRow++;
                 }
 
                 // End point at the bottom-right corner when the second end reaches Width + Height
@@ -1812,38 +1812,38 @@ namespace Evtelio
                 {
                     var px = AreaOffset + offset.X + Pattern.Width * factor;
                     var py = offset.Y + Pattern.Height * factor;
-                    lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px - pointSizeRelevant, py - pointSizeRelevant, pointSizeRelevant * 2, pointSizeRelevant * 2), Screen, badPointBrightnesses[0], badPointBrightnesses[1], badPointBrightnesses[2], 1.0f));
+                    lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px - pointSizeRelevant, py - pointSizeRelevant, pointSizeRelevant * 2, pointSizeRelevant * 2), Screen, secondPointBrightnesses[0], secondPointBrightnesses[1], secondPointBrightnesses[2], 1.0f));
                 }
 
                 if (diagonalCol2 > Pattern.Width)
                 {
-                    col2diag = diagonalCol2 - Pattern.Width;
+                    diagonalRow = diagonalCol2 - Pattern.Width;
                     diagonalCol2 = Pattern.Width;
                 }
                 else
-                    col2diag = 0;
+                    diagonalRow = 0;
 
                 // Veils from this column to the right edge on each row, down to the bottom in
                 // column 0.
                 for (int col2d = diagonalCol2; col2d >= 0; col2d--)
                 {
-                    if (col2diag >= Pattern.Height)
+                    if (diagonalRow >= Pattern.Height)
                         break;
 
                     var px = AreaOffset + offset.X + col2d * factor;
-                    var py = offset.Y + col2diag * factor;
+                    var py = offset.Y + diagonalRow * factor;
                     var pw = (Pattern.Width - col2d) * factor;
-                    var ph = (col2d == 0 && col2diag < Pattern.Height) ? (Pattern.Height - col2diag) * factor : factor;
+                    var ph = (col2d == 0 && diagonalRow < Pattern.Height) ? (Pattern.Height - diagonalRow) * factor : factor;
 
                     lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px, py, pw, ph), Screen, veilBrightness, veilBrightness, veilBrightness, veilOpacity));
 
                     if (col2d < diagonalCol2)
-                        lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px - pointSizeRelevant * 0.5f, py - pointSizeRelevant * 0.5f, factor + pointSizeRelevant, pointSizeRelevant), Screen, badPointBrightnesses[0], badPointBrightnesses[1], badPointBrightnesses[2], 1.0f));
+                        lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px - pointSizeRelevant * 0.5f, py - pointSizeRelevant * 0.5f, factor + pointSizeRelevant, pointSizeRelevant), Screen, secondPointBrightnesses[0], secondPointBrightnesses[1], secondPointBrightnesses[2], 1.0f));
 
                     if (col2d < Pattern.Width && col2d > 0)
-                        lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px - pointSizeRelevant * 0.5f, py, pointSizeRelevant, factor), Screen, badPointBrightnesses[0], badPointBrightnesses[1], badPointBrightnesses[2], 1.0f));
+                        lineVertices.AddRange(CSRendererRGBAVertex.VerticesForRect(new RectangleF(px - pointSizeRelevant * 0.5f, py, pointSizeRelevant, factor), Screen, secondPointBrightnesses[0], secondPointBrightnesses[1], secondPointBrightnesses[2], 1.0f));
 
-                    col2diag++;
+                    diagonalRow++;
                 }
             }
 
