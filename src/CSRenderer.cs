@@ -266,9 +266,9 @@ namespace Evtelio
         /// <summary>
         /// While on, OnDrawFrame skips its idle wait so gestures redraw every frame.
         /// </summary>
-        public void PerformanceMode(bool flag)
+        public void PerformanceMode(bool enabled)
         {
-            performance = flag;
+            performance = enabled;
         }
 
         /// <summary>
@@ -2154,11 +2154,11 @@ namespace Evtelio
 
             var font = CSFont.fonts["glyphs"];
             
-            var paint2 = new Paint();
-            paint2.AntiAlias = true;
-            paint2.SetTypeface(font.typeface);
-            paint2.TextSize = slice;
-            paint2.Color = Color.Black;
+            var glyphPaint = new Paint();
+            glyphPaint.AntiAlias = true;
+            glyphPaint.SetTypeface(font.typeface);
+            glyphPaint.TextSize = slice;
+            glyphPaint.Color = Color.Black;
             
             var textBounds = new Android.Graphics.Rect();
 
@@ -2313,31 +2313,31 @@ namespace Evtelio
                     // cell 3 plain black.
                     var letter = (i == 2) ? "\uE60F" : "\uE610";
 
-                    paint2.GetTextBounds(letter, 0, letter.Length, textBounds);
+                    glyphPaint.GetTextBounds(letter, 0, letter.Length, textBounds);
 
                     if (i == 2)
                     {
                         var matrix = new Matrix();
                         matrix.SetScale(slice / bitmap1.Width, slice / bitmap1.Height);
                         shader1.SetLocalMatrix(matrix);
-                        paint2.SetShader(shader1);
+                        glyphPaint.SetShader(shader1);
                     }
                     else
-                        paint2.SetShader(null);
+                        glyphPaint.SetShader(null);
 
                     canvas.Save();
                     canvas.Translate(x, y);
 
                     var vx = slice * 0.5f - textBounds.Width() * 0.5f;
                     var vy = slice * 0.5f - textBounds.Height() * 0.5f;
-                    canvas.DrawText(letter, vx - textBounds.Left, vy - textBounds.Top, paint2);
+                    canvas.DrawText(letter, vx - textBounds.Left, vy - textBounds.Top, glyphPaint);
 
                     canvas.Restore();
                 }
             }
 
             paint.Dispose();
-            paint2.Dispose();
+            glyphPaint.Dispose();
             textBounds.Dispose();
             shader1.Dispose();
             shader2.Dispose();
@@ -2374,22 +2374,22 @@ namespace Evtelio
             var bitmap = Bitmap.CreateBitmap(rulerSize.Width, rulerSize.Height * rulerCount, Bitmap.Config.Argb8888);
             var canvas = new Canvas(bitmap);
             
-            var textBounds2 = new Android.Graphics.Rect();
+            var labelBounds = new Android.Graphics.Rect();
 
             for (int i = 0; i < rulerCount; i++)
             {
                 var text = (i * 10).ToString();
-                paint.GetTextBounds(text, 0, text.Length, textBounds2);
+                paint.GetTextBounds(text, 0, text.Length, labelBounds);
 
                 // Right-aligns the label and offsets by its bounds so the ink starts at the row
                 // top.
-                var x = rulerSize.Width - textBounds2.Width();
+                var x = rulerSize.Width - labelBounds.Width();
                 var y = i * rulerSize.Height;
 
-                canvas.DrawText(text, x - textBounds2.Left, y - textBounds2.Top, paint);
+                canvas.DrawText(text, x - labelBounds.Left, y - labelBounds.Top, paint);
             }
 
-            textBounds2.Dispose();
+            labelBounds.Dispose();
 
             paint.Dispose();
             textBounds.Dispose();
