@@ -25,8 +25,8 @@ namespace Evtelio
 			// The scale is the smaller of the two fits, so the whole pattern stays inside maxWidth
 			// by maxHeight at its aspect ratio. Example: a 100x50 pattern in 400x400 gives size 4
 			// and a 400x200 bitmap.
-			float s1 = (float)maxWidth / (float)Pattern.Width;
-			float s2 = (float)maxHeight / (float)Pattern.Height;
+			float s1 = (float)maxWidth / Pattern.Width;
+			float s2 = (float)maxHeight / Pattern.Height;
 			float size = (s1 < s2) ? s1 : s2;
 			int w = (int)Math.Ceiling((double)Pattern.Width * size);
 			int h = (int)Math.Ceiling((double)Pattern.Height * size);
@@ -234,13 +234,13 @@ namespace Evtelio
 					
 					// Cells are placed at b times their index even when the icon is half size, so
 					// every cell starts on the grid.
-					int cw = b * i;
-					int ch = b * c;
+					int cellLeft = b * i;
+					int cellTop = b * c;
 					
-					textureClip.Left = cw;
-					textureClip.Top  = ch;
-					textureClip.Right = cw + (int)iSize;
-					textureClip.Bottom = ch + (int)iSize;
+					textureClip.Left = cellLeft;
+					textureClip.Top  = cellTop;
+					textureClip.Right = cellLeft + (int)iSize;
+					textureClip.Bottom = cellTop + (int)iSize;
 					
 					textureCanvas.DrawBitmap(icon, null, textureClip, null);
 					icon.Dispose();
@@ -256,7 +256,7 @@ namespace Evtelio
 				// Stitch offsets run column by column: the column is the offset divided by the
 				// pattern height and the row is the remainder. Example: height 50 and offset 123
 				// give column 2, row 23.
-				int cx = (int)Math.Floor((decimal)stitch.Offset / Pattern.Height);
+				int cx = (int)(stitch.Offset / Pattern.Height);
 				int cy = (int)stitch.Offset % Pattern.Height;
 				float rx = cx * size;
 				float ry = cy * size;
