@@ -128,8 +128,8 @@ namespace Evtelio
             }
 
             byte[] buffer;
-            ushort fileVer;
-            ushort fileCellCount = 0;
+            ushort fileType;
+            ushort fileVersion = 0;
 
             //
             // HEADER
@@ -145,15 +145,14 @@ namespace Evtelio
 
             // The header is three ushorts, as Commit writes them: a file type word, the format
             // version, and the type word shifted left by (version % 8, or 8 when that is 0).
-            // Despite its name, fileCellCount holds the format version from here on.
-            fileVer = BitConverter.ToUInt16(buffer, 0);
-            fileCellCount = BitConverter.ToUInt16(buffer, 2);
+            fileType = BitConverter.ToUInt16(buffer, 0);
+            fileVersion = BitConverter.ToUInt16(buffer, 2);
             ushort fileSal = BitConverter.ToUInt16(buffer, 4);
 
             // For example, version 3 gives a shift of 3, so 12461 << 3 = 99688. Cast to ushort
             // this is 34152, and that is the third word the file must hold.
-            int sh = (fileCellCount % 8 != 0 ? fileCellCount % 8 : 8);
-            if (fileSal != (ushort)(fileVer << sh)) {
+            int sh = (fileVersion % 8 != 0 ? fileVersion % 8 : 8);
+            if (fileSal != (ushort)(fileType << sh)) {
                 s.Close();
                 return;
             }
@@ -176,7 +175,7 @@ namespace Evtelio
 
             // Version 2 stored only one done bit per cell, so the sub-positions are rebuilt from
             // the pattern's stitches.
-            if (fileCellCount == 2) {
+            if (fileVersion == 2) {
                 V2ReadHatches(s, fileCellImgSize);
             }
             else {
@@ -265,7 +264,7 @@ namespace Evtelio
 
             // Version 2 files have no calendar. All current progress is booked to today, so the
             // per-day history starts from what the file already shows as done.
-            if (fileCellCount == 2) {
+            if (fileVersion == 2) {
                 string dateKey = DateTime.Now.ToString("yyyy-M-d");
 
                 StatsCounter today = new StatsCounter();
@@ -306,7 +305,7 @@ namespace Evtelio
                     counter.LastTime = unixBaseTime.AddSeconds(BitConverter.ToUInt32(buffer, 5));
                     counter.TimeSpent = BitConverter.ToUInt32(buffer, 9);
                     
-                    if (fileCellCount == 2) {
+                    if (fileVersion == 2) {
                         // Version 2 counters store a packed cell map instead of totals. With a
                         // counter passed in, V2ReadHatches only adds to that counter's totals and
                         // leaves CellHatches untouched.
@@ -343,7 +342,7 @@ namespace Evtelio
                 }
 
                 // The calendar block exists only from version 3 onward.
-                if (fileCellCount > 2) {
+                if (fileVersion > 2) {
                     //
                     // CALENDAR
                     //
