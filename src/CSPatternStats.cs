@@ -1099,24 +1099,24 @@ namespace Evtelio
         /// is word 1, bit 5. Without a counter it fills CellHatches; with a counter it only adds
         /// one to the totals per stitch of each marked cell.
         /// </summary>
-        private void V2ReadHatches(Stream s, uint fileCellCount,
+        private void V2ReadHatches(Stream s, uint fileWordCount,
                                    StatsCounter counter = null)
         {
-            byte[] buffer = new byte[4 * fileCellCount];
+            byte[] buffer = new byte[4 * fileWordCount];
             s.Read(buffer, 0, buffer.Length);
-            UInt32[] compressedW = new UInt32[fileCellCount];
-            for (int i = 0; i < fileCellCount; i++) {
+            UInt32[] compressedW = new UInt32[fileWordCount];
+            for (int i = 0; i < fileWordCount; i++) {
                 compressedW[i] = BitConverter.ToUInt32(buffer, i * 4);
             }
 
             for (int i = 0; i < Pattern.Offsets.Length; i++) {
-                int compressedArrayIndex = (int)Math.Floor((double)i / 32);
+                int compressedArrayIndex = i / 32;
                 int compressedBitOffset = i % 32;
                 byte hatch = 0;
                 if ((compressedW[compressedArrayIndex] & (1 << compressedBitOffset)) != 0) {
-                    foreach (CSStitch s1 in Pattern.Offsets[i]) {
+                    foreach (CSStitch stitch in Pattern.Offsets[i]) {
                         int offset;
-                        switch (s1.Type) {
+                        switch (stitch.Type) {
                             case CSStitch.StitchType.HalfBottom:
                             case CSStitch.StitchType.ThreeQuarterTR:
                             case CSStitch.StitchType.QuarterTR:
@@ -1141,8 +1141,8 @@ namespace Evtelio
                         hatch |= (byte)(1 << offset);
 
                         // Stitches whose ItemType is 0 (unused) add nothing to the totals.
-                        if (counter != null && (int)s1.ItemType > 0) {
-                            counter.Totals[(int)s1.ItemType]++;
+                        if (counter != null && (int)stitch.ItemType > 0) {
+                            counter.Totals[(int)stitch.ItemType]++;
                         }
                     }
                 }
