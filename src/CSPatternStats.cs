@@ -583,7 +583,7 @@ namespace Evtelio
             float cellCount = bs.CellCount;
             // The previous done fraction is read before the change so that the difference can be
             // computed afterwards.
-            float previousTotalCells = GetLineTotal(bs);
+            float previousFraction = GetLineTotal(bs);
             
             dataSem.Acquire();
             string key = bs.x1.ToString() + "," + bs.y1.ToString() + "," + bs.x2.ToString() + "," + bs.y2.ToString();
@@ -634,10 +634,10 @@ namespace Evtelio
             }
             dataSem.Release();
 
-            float newCellCount = GetLineTotal(bs);
+            float newFraction = GetLineTotal(bs);
             // For example, a 4-cell line going from 0.25 done to 0.75 done adds (0.75 - 0.25) * 4
             // = 2 cells.
-            float inc = newCellCount * cellCount - previousTotalCells * cellCount;
+            float inc = newFraction * cellCount - previousFraction * cellCount;
 
             if (inc != 0) {
                 UpdateTotalsByType(BackstitchType, inc); // 64 = Backstitch64
@@ -886,14 +886,12 @@ namespace Evtelio
         {
             float count = 0;
             if (type == CSPattern.ItemType.BackStitch) {
-                float tmpCount = 0;
                 foreach (CSBackstitch bs in pattern.backstitches) {
                     float lineFraction = GetLineTotal(bs);
                     if (lineFraction > 0) {
-                        tmpCount += bs.CellCount * lineFraction;
+                        count += bs.CellCount * lineFraction;
                     }
                 }
-                count = tmpCount;
             }
             else if (type == CSPattern.ItemType.FrenchKnot ||
                      type == CSPattern.ItemType.Bead) {
