@@ -61,18 +61,14 @@ namespace Evtelio
 				float fwidth = (float)Widget.WidgetWidth - (padding * 2);
 				// This value is the preview's height in pixels, derived from the padded width and
 				// the bitmap aspect. For example, 300 px wide at ratio 1.5 gives 200.
-				int width = (int)Math.Round(fwidth / bmpRatio);
-
-				Paint backgroundPaint = new Paint();
-				backgroundPaint.SetARGB(255, 63, 63, 63);
-				backgroundPaint.SetStyle (Paint.Style.Fill);
+				int previewHeight = (int)Math.Round(fwidth / bmpRatio);
 
 				float pw = Widget.StitchView.Pattern.Width * Widget.StitchView.Factor;
 				float ph = Widget.StitchView.Pattern.Height * Widget.StitchView.Factor;
 				// Offset is negative once the canvas scrolls right, so negating it and scaling by
 				// preview width over pattern pixel width gives the outline's left edge inside the
 				// preview.
-				float offx = (float)fwidth * (float)-Widget.StitchView.Offset.X / pw;
+				float offx = fwidth * -Widget.StitchView.Offset.X / pw;
 				// The clamp to half a stroke keeps the outline line fully inside the preview when
 				// the view is at or past the pattern's edge.
 				if (offx < stroke * 0.5f)
@@ -80,14 +76,14 @@ namespace Evtelio
 					offx = stroke * 0.5f;
 				}
 
-				float offy = (float)width * (float)-Widget.StitchView.Offset.Y / ph;
+				float offy = previewHeight * -Widget.StitchView.Offset.Y / ph;
 				if (offy < stroke * 0.5f)
 				{
 					offy = stroke * 0.5f;
 				}
 
-				float w = (float)fwidth * (float)Widget.StitchView.Width / pw;
-				float h = (float)width * (float)Widget.StitchView.Height / ph;
+				float w = fwidth * Widget.StitchView.Width / pw;
+				float h = previewHeight * (float)Widget.StitchView.Height / ph;
 				// When the view is larger than the rest of the pattern, the outline is clipped so
 				// its right and bottom strokes also stay inside the preview.
 				if (offx + w > fwidth - stroke * 0.5f)
@@ -95,9 +91,9 @@ namespace Evtelio
 					w = fwidth - offx - (stroke * 0.5f);
 				}
 
-				if (offy + h > width - stroke * 0.5f)
+				if (offy + h > previewHeight - stroke * 0.5f)
 				{
-					h = width - offy - (stroke * 0.5f);
+					h = previewHeight - offy - (stroke * 0.5f);
 				}
 
 				// The frame is drawn in widget coordinates, so the preview's top-left from the
@@ -107,11 +103,11 @@ namespace Evtelio
 				frame.Right = frame.Left + w;
 				frame.Bottom = frame.Top + h;
 
-				var videPaint = new Paint();
-				videPaint.SetStyle(Paint.Style.Stroke);
-				videPaint.StrokeWidth = stroke;
-				videPaint.SetARGB(255, 248, 0, 255);
-				canvas.DrawRect(frame, videPaint);
+				var outlinePaint = new Paint();
+				outlinePaint.SetStyle(Paint.Style.Stroke);
+				outlinePaint.StrokeWidth = stroke;
+				outlinePaint.SetARGB(255, 248, 0, 255);
+				canvas.DrawRect(frame, outlinePaint);
 			}
 		}
 
