@@ -210,8 +210,8 @@ namespace Evtelio
 			// Растянуть рамку на весь виджет
 			var frameParams = navigatorFrame.LayoutParameters;
 			// -1 is MatchParent for both sides, so the frame covers the widget's full area.
-			frameParams.Width = -1;
-			frameParams.Height = -1;
+			frameParams.Width = ViewGroup.LayoutParams.MatchParent;
+			frameParams.Height = ViewGroup.LayoutParams.MatchParent;
 			navigatorFrame.LayoutParameters = frameParams;
 
 			// Запустить поток для мониторинга перемещений и масштабирований холста. 
@@ -222,9 +222,9 @@ namespace Evtelio
 					// The finish flag is read under the same semaphore that Finish uses to set it,
 					// and the loop exits on the next pass after Finish.
 					finishSem.Acquire();
-					bool qf = finish;
+					bool finished = finish;
 					finishSem.Release();
-					if (qf)
+					if (finished)
 					{
 						break;
 					}
@@ -293,9 +293,8 @@ namespace Evtelio
 				moveOffset.X = e.GetX(0);
 				moveOffset.Y = e.GetY(0);
 
-				var newPos = new { x = widgetOrigin.X + dx, y = widgetOrigin.Y + dy };
-				widgetOrigin.X = newPos.x;
-				widgetOrigin.Y = newPos.y;
+				widgetOrigin.X += dx;
+				widgetOrigin.Y += dy;
 
 				Invalidate();
 				SetExtrasPosition();
@@ -498,7 +497,7 @@ namespace Evtelio
 
 				// The preview height must match the formula in OnDraw and CalculatedHeight, or the
 				// extras view would overlap or gap the preview.
-				int displayHeight = (int)Math.Round((float)(widgetWidth - dp * 2) / ratio);
+				int displayHeight = (int)Math.Round((widgetWidth - dp * 2) / ratio);
 
 				float offset = dh;
 				// When minimized, the extras view sits directly under the header.
@@ -548,7 +547,6 @@ namespace Evtelio
 
 				float dp = PreviewPadding * (int)dm.DensityDpi / 160f;
 				float dh = HeaderHeight * (int)dm.DensityDpi / 160f;
-				float stroke = AreaStroke * (int)dm.DensityDpi / 160;
 				float total = dh;
 
 				// Without a preview bitmap (OnLayout's else branch) the preview takes no height.
@@ -599,7 +597,6 @@ namespace Evtelio
 
 			float dp = PreviewPadding * (int)dm.DensityDpi / 160f;
 			float dh = HeaderHeight * (int)dm.DensityDpi / 160f;
-			float stroke = AreaStroke * (int)dm.DensityDpi / 160;
 
 			float ratio = (float)StitchView.Pattern.PreviewBitmap.Width / 
 			              StitchView.Pattern.PreviewBitmap.Height;
@@ -626,10 +623,10 @@ namespace Evtelio
 			backgroundPaint.SetARGB(255, 63, 63, 63);
 			backgroundPaint.SetStyle (Paint.Style.Fill);
 
-			Paint videPaint = new Paint();
-			videPaint.AntiAlias = true;
-			videPaint.FilterBitmap = true;
-			videPaint.Dither = true;
+			Paint bitmapPaint = new Paint();
+			bitmapPaint.AntiAlias = true;
+			bitmapPaint.FilterBitmap = true;
+			bitmapPaint.Dither = true;
 
 			Paint glyph = new Paint();
 			glyph.SetTypeface(CSFont.fonts["glyphs"].typeface);
@@ -717,14 +714,14 @@ namespace Evtelio
 				canvas.DrawBitmap(StitchView.Pattern.PreviewBitmap,
 				                  null,
 				                  previewFrame,
-				                  videPaint);
+				                  bitmapPaint);
 			}
 
 			// Recording the drawn offset and factor here keeps the polling loop from posting a
 			// second redraw for the same state.
-			lastPreviewOffset.X = (float)StitchView.Offset.X;
-			lastPreviewOffset.Y = (float)StitchView.Offset.Y;
-			lastPreviewFactor = (float)StitchView.Factor;
+			lastPreviewOffset.X = StitchView.Offset.X;
+			lastPreviewOffset.Y = StitchView.Offset.Y;
+			lastPreviewFactor = StitchView.Factor;
 
 			// Перерисовать рамку видимой области
 			navigatorFrame.Invalidate();
@@ -733,7 +730,7 @@ namespace Evtelio
 			// disposed here rather than left for collection.
 			drawFrame.Dispose();
 			fdim.Dispose();
-			videPaint.Dispose();
+			bitmapPaint.Dispose();
 			backgroundPaint.Dispose();
 			glyph.Dispose();
 		}
