@@ -358,7 +358,7 @@ namespace Evtelio
 						newFactor = (float)Height * 0.2f;
 
 					if (newFactor / DPIFactor < 5f)
-						newFactor = (float)(5f * DPIFactor);
+						newFactor = 5f * DPIFactor;
 				
 					float oldWidth = Factor * Pattern.Width;
 					float oldHeight = Factor * Pattern.Height;
@@ -743,8 +743,8 @@ namespace Evtelio
 				float xCoord											= e2.GetX() - Offset.X - Renderer.AreaOffset;
 				float yCoord											= e2.GetY() - Offset.Y;
 				
-				int col 												= (int)Math.Floor((double)(xCoord / Factor));
-				int row 												= (int)Math.Floor((double)(yCoord / Factor));
+				int col 												= (int)Math.Floor(xCoord / Factor);
+				int row 												= (int)Math.Floor(yCoord / Factor);
 				
 				if (!CellInsideCrop(col, row))
 					return true;
@@ -822,8 +822,8 @@ namespace Evtelio
 				float xCoord											= e.GetX() - Offset.X - RenderAreaOffset;
 				float yCoord											= e.GetY() - Offset.Y;
 				
-				int col 												= (int)Math.Floor((double)(xCoord / widthFactor));
-				int row 												= (int)Math.Floor((double)(yCoord / widthFactor));
+				int col 												= (int)Math.Floor(xCoord / widthFactor);
+				int row 												= (int)Math.Floor(yCoord / widthFactor);
 				
 				if (!CellInsideCrop(col, row))
 					return true;
@@ -973,8 +973,8 @@ namespace Evtelio
 				float xCoord											= e.GetX() - Offset.X - Renderer.AreaOffset;
 				float yCoord											= e.GetY() - Offset.Y;
 				
-				int col 												= (int)Math.Floor((double)(xCoord / Factor));
-				int row 												= (int)Math.Floor((double)(yCoord / Factor));
+				int col 												= (int)Math.Floor(xCoord / Factor);
+				int row 												= (int)Math.Floor(yCoord / Factor);
 				
 				if (!CellInsideCrop(col, row))
 					return true;
@@ -1102,18 +1102,18 @@ namespace Evtelio
 			float x 													= point.X - Offset.X - Renderer.AreaOffset;
 			float y 													= point.Y - Offset.Y;
 			
-			int col 													= (int)Math.Floor((double)(x / Factor));
-			int row 													= (int)Math.Floor((double)(y / Factor));
+			int col 													= (int)Math.Floor(x / Factor);
+			int row 													= (int)Math.Floor(y / Factor);
 				
 			// With ignoreCrop true the sector is returned even outside the work area. By default,
 			// a point outside it returns -1, which callers treat as no hit.
 			if (!CellInsideCrop(col, row) && !ignoreCrop)
 				return -1;
 				
-			int x1 														= (int)Math.Floor((double)(col / CSPattern.SectorSize));
-			int y1 														= (int)Math.Floor((double)(row / CSPattern.SectorSize));
+			int x1 														= (int)Math.Floor(col / CSPattern.SectorSize);
+			int y1 														= (int)Math.Floor(row / CSPattern.SectorSize);
 			// Sector row stride for the column-major sector index.
-			int sectorLineCount 										= (int)Math.Ceiling((double)((Pattern.Height + 1) / CSPattern.SectorSize));
+			int sectorLineCount 										= (int)Math.Ceiling((Pattern.Height + 1) / CSPattern.SectorSize);
 			int offset 													= x1 * sectorLineCount + y1;
 
 			return offset;
