@@ -886,10 +886,10 @@ namespace Evtelio
 																	// Decoding a column-major offset: column = offset /
 																	// Height, row = offset % Height. For example, with
 																	// Height 50, offset 157 gives column 3, row 7.
-																	int bb 	= (int)Math.Floor((float)cstitch.Offset / Pattern.Height);
-																	int a 	= (int)cstitch.Offset % Pattern.Height;
+																	int stitchCol 	= (int)Math.Floor((float)cstitch.Offset / Pattern.Height);
+																	int stitchRow 	= (int)cstitch.Offset % Pattern.Height;
 
-																	if (CellInsideCrop(bb, a))
+																	if (CellInsideCrop(stitchCol, stitchRow))
 																		current.Add(cstitch);
 																}
 														}
@@ -1317,10 +1317,10 @@ namespace Evtelio
 			
 				// A new band is centred on the cell in the middle of the screen. It is 2 *
 				// PaddingDP columns wide, with PaddingDP used here as a cell count.
-				float xx 												= -(Renderer.AreaOffset + Offset.X) / Factor;
-				float yy 												= -Offset.Y / Factor;
-				int lineColumn 											= (int)(xx + Renderer.Screen.Width / Factor * 0.5f);
-				int lineRow 											= (int)(yy + Renderer.Screen.Height / Factor * 0.5f);
+				float leftColumn 										= -(Renderer.AreaOffset + Offset.X) / Factor;
+				float topRow 											= -Offset.Y / Factor;
+				int lineColumn 											= (int)(leftColumn + Renderer.Screen.Width / Factor * 0.5f);
+				int lineRow 											= (int)(topRow + Renderer.Screen.Height / Factor * 0.5f);
 				
 				// The last chosen direction is taken from the pattern preferences, defaulting to
 				// 0.
@@ -1526,21 +1526,21 @@ namespace Evtelio
 			if (eyedropperView == null)
 				return;
 				
-			float xx 													= Factor;
-			float yy 													= Factor;
+			float cellWidth 											= Factor;
+			float cellHeight 											= Factor;
 			// An empty legendVendor means no conversion is applied.
 			string vendorSlot											= Pattern.Preferences.GetString("legendVendor", "");
 
 			float brX 													= x - Offset.X - RenderAreaOffset;
 			float brY 													= y - Offset.Y;
 
-			int xCell 													= (int)Math.Floor((double)(brX / xx));
-			int yCell 													= (int)Math.Floor((double)(brY / yy));
+			int xCell 													= (int)Math.Floor(brX / cellWidth);
+			int yCell 													= (int)Math.Floor(brY / cellHeight);
 
 			int sectorLineCount 										= (int)Math.Ceiling((double)(Pattern.Height + 1) / CSPattern.SectorSize);
 			int xSector 												= (int)Math.Floor((double)xCell / CSPattern.SectorSize);
 			int ySector 												= (int)Math.Floor((double)yCell / CSPattern.SectorSize);
-			int cellOffset 												= xSector * sectorLineCount + ySector;
+			int sector 													= xSector * sectorLineCount + ySector;
 
 			int patternOffset 											= xCell * Pattern.Height + yCell;
 
@@ -1563,21 +1563,21 @@ namespace Evtelio
 						items.Add(stitch);
 				}
 
-			if (cellOffset >= 0 && cellOffset < Pattern.Sectors.Length)
-				foreach (object item in Pattern.Sectors[cellOffset])
+			if (sector >= 0 && sector < Pattern.Sectors.Length)
+				foreach (object item in Pattern.Sectors[sector])
 				{
 					if (item is CSBackstitch)
 					{
 						CSBackstitch backstitch 						= (CSBackstitch)item;
-						float x1 										= RenderAreaOffset + Offset.X + backstitch.x1 * xx * 0.5f;
-						float y1 										= Offset.Y + backstitch.y1 * yy * 0.5f;
-						float x2 										= RenderAreaOffset + Offset.X + backstitch.x2 * xx * 0.5f;
-						float y2 										= Offset.Y + backstitch.y2 * yy * 0.5f;
+						float x1 										= RenderAreaOffset + Offset.X + backstitch.x1 * cellWidth * 0.5f;
+						float y1 										= Offset.Y + backstitch.y1 * cellHeight * 0.5f;
+						float x2 										= RenderAreaOffset + Offset.X + backstitch.x2 * cellWidth * 0.5f;
+						float y2 										= Offset.Y + backstitch.y2 * cellHeight * 0.5f;
 
 						PointF a 										= new PointF(x1, y1);
 						PointF b 										= new PointF(x2, y2);
 						
-						if (CSGeometry.PointVicinity(new PointF(x, y), a, b, xx * 0.5f) >= 0)
+						if (CSGeometry.PointVicinity(new PointF(x, y), a, b, cellWidth * 0.5f) >= 0)
 						{
 							bool exists 								= false;
 							foreach (object eitem in items)
@@ -1596,11 +1596,11 @@ namespace Evtelio
 					if (item is CSNode)
 					{
 						CSNode node 									= (CSNode)item;
-						float xxx 										= Offset.X + node.X * xx / 2 + RenderAreaOffset;
-						float yyy 										= Offset.Y + node.Y * xx / 2;
+						float nodeX 									= Offset.X + node.X * cellWidth / 2 + RenderAreaOffset;
+						float nodeY 									= Offset.Y + node.Y * cellWidth / 2;
 
-						if (x > xxx - xx * 0.5 && x < xxx + xx * 0.5 &&
-							y > yyy - xx * 0.5 && y < yyy + xx * 0.5)
+						if (x > nodeX - cellWidth * 0.5 && x < nodeX + cellWidth * 0.5 &&
+							y > nodeY - cellWidth * 0.5 && y < nodeY + cellWidth * 0.5)
 						{
 							bool exists 								= false;
 							foreach (object eitem in items)
