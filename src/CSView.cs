@@ -479,7 +479,7 @@ namespace Evtelio
 			float x 													= e.GetX();
 			float y 													= e.GetY();
 
-			float legendWidth 											= Factor;
+			float cellSize 												= Factor;
 			
 			Rect popoverFrame 											= null;
 			
@@ -504,8 +504,8 @@ namespace Evtelio
 			// Screen to cell conversion: subtract the pan and the ruler offset, then divide by the
 			// cell size. For example, with x 200, Offset.X -100, RenderAreaOffset 40 and Factor
 			// 20, the cell column is (200 + 100 - 40) / 20 = 13.
-			int xCell 													= (int)Math.Floor((x - Offset.X - RenderAreaOffset) / legendWidth);
-			int yCell 													= (int)Math.Floor((y - Offset.Y) / legendWidth);
+			int xCell 													= (int)Math.Floor((x - Offset.X - RenderAreaOffset) / cellSize);
+			int yCell 													= (int)Math.Floor((y - Offset.Y) / cellSize);
 
 			// Sectors are also column-major, in blocks of SectorSize cells. The column stride is
 			// ceil((Height + 1) / SectorSize), so a backstitch or node lying on the bottom edge
@@ -516,8 +516,8 @@ namespace Evtelio
 			int ySector 												= (int)Math.Floor((double)yCell / CSPattern.SectorSize);
 			int sector 													= xSector * sectorLineCount + ySector;
 
-			float xPos 													= Offset.X + xCell * legendWidth + RenderAreaOffset;
-			float yPos 													= Offset.Y + yCell * legendWidth;
+			float xPos 													= Offset.X + xCell * cellSize + RenderAreaOffset;
+			float yPos 													= Offset.Y + yCell * cellSize;
 
 			// Offsets are stored column-major: index = col * Height + row. For example, with
 			// Height 50, column 3 and row 7 give index 157. A negative or too large index means
@@ -528,7 +528,7 @@ namespace Evtelio
 				{
 					// The popover anchors to the touched cell when it holds stitches. A later
 					// backstitch or node hit moves the anchor to that item.
-					popoverFrame 										= new Rect((int)xPos, (int)yPos, (int)xPos + (int)legendWidth, (int)yPos + (int)legendWidth);
+					popoverFrame 										= new Rect((int)xPos, (int)yPos, (int)xPos + (int)cellSize, (int)yPos + (int)cellSize);
 					
 					foreach (CSStitch stitch in Pattern.Offsets[patternOffset])
 					{
@@ -560,18 +560,18 @@ namespace Evtelio
 						CSBackstitch backstitch 						= (CSBackstitch)item;
 						// Backstitch and node coordinates are in half-cell units, so a value of 2
 						// * col is the left edge of that cell.
-						float x1 										= RenderAreaOffset + Offset.X + backstitch.x1 * legendWidth * 0.5f;
-						float y1 										= Offset.Y + backstitch.y1 * legendWidth * 0.5f;
-						float x2 										= RenderAreaOffset + Offset.X + backstitch.x2 * legendWidth * 0.5f;
-						float y2 										= Offset.Y + backstitch.y2 * legendWidth * 0.5f;
+						float x1 										= RenderAreaOffset + Offset.X + backstitch.x1 * cellSize * 0.5f;
+						float y1 										= Offset.Y + backstitch.y1 * cellSize * 0.5f;
+						float x2 										= RenderAreaOffset + Offset.X + backstitch.x2 * cellSize * 0.5f;
+						float y2 										= Offset.Y + backstitch.y2 * cellSize * 0.5f;
 
 						PointF a 										= new PointF(x1, y1);
 						PointF b 										= new PointF(x2, y2);
 						
-						if (CSGeometry.PointVicinity(new PointF(x, y), a, b, legendWidth * 0.5f) >= 0)
+						if (CSGeometry.PointVicinity(new PointF(x, y), a, b, cellSize * 0.5f) >= 0)
 						{
 							bool exists 								= false;
-							popoverFrame 								= new Rect((int)(x - legendWidth * 0.5f), (int)(y - legendWidth * 0.5f), (int)(x + legendWidth * 0.5f), (int)(y + legendWidth * 0.5f));
+							popoverFrame 								= new Rect((int)(x - cellSize * 0.5f), (int)(y - cellSize * 0.5f), (int)(x + cellSize * 0.5f), (int)(y + cellSize * 0.5f));
 							foreach (object citem in adapter.CustomItems)
 								if (citem is CSBackstitch)
 								{
@@ -593,14 +593,14 @@ namespace Evtelio
 					if (item is CSNode)
 					{
 						CSNode node 									= (CSNode)item;
-						float nxPos 									= Offset.X + node.X * legendWidth / 2 + RenderAreaOffset;
-						float nyPos 									= Offset.Y + node.Y * legendWidth / 2;
+						float nxPos 									= Offset.X + node.X * cellSize / 2 + RenderAreaOffset;
+						float nyPos 									= Offset.Y + node.Y * cellSize / 2;
 						
-						if (x > nxPos - legendWidth * 0.5 && x < nxPos + legendWidth * 0.5 &&
-							y > nyPos - legendWidth * 0.5 && y < nyPos + legendWidth * 0.5)
+						if (x > nxPos - cellSize * 0.5 && x < nxPos + cellSize * 0.5 &&
+							y > nyPos - cellSize * 0.5 && y < nyPos + cellSize * 0.5)
 						{
 							bool exists 								= false;
-							popoverFrame 								= new Rect((int)(nxPos - legendWidth * 0.5f), (int)(nyPos - legendWidth * 0.5f), (int)(nxPos + legendWidth * 0.5f), (int)(nyPos + legendWidth * 0.5f));
+							popoverFrame 								= new Rect((int)(nxPos - cellSize * 0.5f), (int)(nyPos - cellSize * 0.5f), (int)(nxPos + cellSize * 0.5f), (int)(nyPos + cellSize * 0.5f));
 							foreach (object citem in adapter.CustomItems)
 								if (citem is CSNode)
 								{
